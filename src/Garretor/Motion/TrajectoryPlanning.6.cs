@@ -1,0 +1,406 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using MathNet.Numerics.LinearAlgebra;
+using System.Security.Principal;
+using System.Security.AccessControl;
+using System.Runtime.CompilerServices;
+
+namespace Garretor.Motion
+{
+    public partial class TrajectoryPlanning
+    {
+        #region methods
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static double[] SolveLinearAxes(Matrix<double> a, double b, double c, Matrix<double> o)
+        {
+            Matrix<double> J_0123 = matrixBuilder.Dense(3, 9);
+            Matrix<double> M_456 = matrixBuilder.Dense(3, 3);
+            Vector<double> dev = BuildPoseFeatureVector(new Pose6D(0.0, 0.0, 0.0, 0.0,
+                b * Math.PI / 180, c * Math.PI / 180));
+            Vector<double> ii = vectorBuilder.Dense(9);
+            for (int i = 0; i < 3; i++)
+            {
+                for (int j = 0; j < 9; j++)
+                {
+                    J_0123[i, j] = o[i * 4 + 3, j];
+                    ii[j] = dev[j];
+                }
+                for (int j = 0; j < 3; j++)
+                {
+                    M_456[i, j] = o[i * 4 + 3, j + 9];
+                }
+            }
+            var res = J_0123 * ii;
+            Vector<double> A_04 = vectorBuilder.Dense(new double[] { a[0, 3], a[1, 3], a[2, 3] });
+            return (M_456.Inverse() * (A_04 - res)).ToArray();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static Matrix<double> BuildTransform(Pose6D a, Matrix<double> o)
+        {
+            Matrix<double> res = matrixBuilder.Dense(4, 4);
+            Vector<double> dev = BuildPoseFeatureVector(new Pose6D(a.X, a.Y, a.Z, 0.0,
+                a.B * Math.PI / 180, a.C * Math.PI / 180));
+            res[3, 3] = 1;
+            for (int i = 0; i < 3; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    int k = 4 * i + j;
+                    res[i, j] = dev * o.Row(k);
+                }
+            }
+            return res;
+        }
+        #endregion methods
+
+        #region interfaces
+
+        /// <summary>
+        /// 工件坐标系配置函数
+        /// 在顺/逆运动学求解前调用,以工装坐标系为基础添加offset
+        /// 比如：基础坐标系加上offset[0]就是在x轴添加offset，offset[1]、offset[2]同理
+        /// </summary>
+        /// <param name="stationID">工件ID</param>
+        /// <param name="offset">以工装坐标系为基准添加的位置</param>
+        /// <returns> '静默'状态码 </returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static KT_RetCode WorkPiece_Offset(uint stationID, double[] offset)
+        {
+            Vector<double> v = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(offset);
+            if (stations.TryGetValue(stationID, out var args))
+            {
+                Position pI = new Position(offset);
+                if (pI != args.EndPoint)
+                {
+                    args.groundall = CopyMatrix(args.InverseMatrix);
+                    for (int i = 0; i < 4 * 3; i++)
+                    {
+                        args.groundall[0 * 4 + 3, i] +=
+                        MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
+                            new double[] { args.InverseMatrix[0, i] , args.InverseMatrix[1, i], args.InverseMatrix[2, i] }) * v;
+                        args.groundall[1 * 4 + 3, i] +=
+                        MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
+                            new double[] { args.InverseMatrix[4, i] , args.InverseMatrix[5, i] , args.InverseMatrix[6, i] })* v;
+                        args.groundall[2 * 4 + 3, i] +=
+                        MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
+                            new double[] { args.InverseMatrix[8, i] , args.InverseMatrix[9, i] , args.InverseMatrix[10, i] })* v;
+                        args.EndPoint = pI;
+                        stations[stationID] = args;
+                    }
+                }
+                return KT_RetCode.OK;
+            }
+            else return KT_RetCode.StationIDNotExist;
+        }
+
+        /// <summary>
+        /// 刀具坐标系配置函数
+        /// 在顺/逆运动学求解前调用,以刀头力控中心基准添加offset
+        /// 比如：基础坐标系加上offset[0]就是在x轴添加offset，offset[1]、offset[2]同理
+        /// </summary>
+        /// <param name="stationID">工件ID</param>
+        /// <param name="offset">以工装坐标系为基准添加的位置</param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static KT_RetCode Tool_PhyAxis_Offset(uint stationID, double[] offset)
+        {
+            offset[0] *= -1;
+            offset[1] *= -1;
+            offset[2] *= -1;
+            Vector<double> v = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(offset);
+            if (stations.TryGetValue(stationID, out var args))
+            {
+                args.groundall = CopyMatrix(args.InverseMatrix);
+                Position pI = new Position(offset);
+                if (pI != args.StartPoint)
+                {
+                    for (int i = 0; i < 3; i++)
+                    {
+                        args.groundall[i * 4 + 3, 8] +=
+                        MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
+                            new double[] { args.InverseMatrix[i * 4 + 3, 9], args.InverseMatrix[i * 4 + 3, 10], args.InverseMatrix[i * 4 + 3, 11] }) * v;
+                    }
+                    args.StartPoint = pI;
+                    stations[stationID] = args;
+                }
+                return KT_RetCode.OK;
+            }
+            else return KT_RetCode.StationIDNotExist;
+        }
+
+        /// <summary>
+        /// 设置轴限位值函数
+        /// 在顺/逆运动学求解前调用,如果求解值超过限位范围则返回错误值
+        /// </summary>
+        /// <param name="stationID">工件ID</param>
+        /// <param name="axis">轴名（X,Y,Z...）</param>
+        /// <param name="max_pos">轴极大值</param>
+        /// <param name="min_pos">轴极小值</param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static KT_RetCode Set_Axis_Limit(uint stationID, Axis axis, double max_pos, double min_pos)
+        {
+            if (stations.TryGetValue(stationID, out var args))
+            {
+                args.Options.SetPosition(axis, min_pos);
+                args.Options.SetVelocity(axis, max_pos);
+                stations[stationID] = args;
+            }
+            else
+            {
+                args = new StationData();
+                args.Options.SetPosition(axis, min_pos);
+                args.Options.SetVelocity(axis, max_pos);
+                stations.Add(stationID, args);
+            }
+
+            return KT_RetCode.OK;
+        }
+
+        /// <summary>
+        /// 获取轴限位值函数
+        /// 返回参数就是极大值和极小值
+        /// </summary>
+        /// <param name="stationID">工件ID</param>
+        /// <param name="axis">轴名（X,Y,Z...）</param>
+        /// <param name="min_and_max_pos"></param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static KT_RetCode Get_Axis_Limit(uint stationID, Axis axis, out double[] min_and_max_pos)
+        {
+            min_and_max_pos = new double[2];
+            if (stations.TryGetValue(stationID, out var args))
+            {
+                min_and_max_pos = new double[] { args.Options.GetPosition(axis), args.Options.GetVelocity(axis) };
+                if (min_and_max_pos[0] == min_and_max_pos[1])
+                {
+                    return KT_RetCode.AxisLimitNotSet;
+                }
+                return KT_RetCode.OK;
+            }
+            else return KT_RetCode.StationIDNotExist;
+        }
+
+        /// <summary>
+        /// 锁定A轴角度
+        /// </summary>
+        /// <param name="stationID">工件ID</param>
+        /// <param name="th_A">A轴的转角</param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static KT_RetCode Lock_RotAxis_A(uint stationID, double th_A)//角度转弧度
+        {
+            if (stations.TryGetValue(stationID, out var args))
+            {
+                th_A = th_A * Math.PI / 180;
+                var dG = CopyMatrix(args.groundall);
+                for (int i = 0; i < 4 * 3; i++)
+                {
+                    dG[i, 2] += dG[i, 4] * Math.Sin(th_A) + dG[i, 6] * Math.Cos(th_A);
+                    dG[i, 3] += dG[i, 5] * Math.Sin(th_A) + dG[i, 7] * Math.Cos(th_A);
+                    dG[i, 8] += dG[i, 0] * Math.Sin(th_A) + dG[i, 1] * Math.Cos(th_A);
+                    dG[i, 0] = dG[i, 1] = dG[i, 4] = dG[i, 5] = dG[i, 6] = dG[i, 7] = 0;
+                }
+                args.groundall = CopyMatrix(dG);
+                stations[stationID] = args;
+                return KT_RetCode.OK;
+            }
+            else return KT_RetCode.StationIDNotExist;
+
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static KT_RetCode Lock_RotAxis_AC(uint stationID, double thetaA, double thetaC)//角度转弧度
+        {
+            if (stations.TryGetValue(stationID, out var args))
+            {
+                thetaA = thetaA * Math.PI / 180;
+                thetaC = thetaC * Math.PI / 180;
+
+                var dG = CopyMatrix(args.InverseMatrix);
+                Vector<double> trigeV = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
+                    new[] {Math.Sin(thetaA) , Math.Cos(thetaA) ,
+                           Math.Sin(thetaC) , Math.Cos(thetaC) ,
+                           Math.Sin(thetaA) * Math.Sin(thetaC) ,
+                           Math.Sin(thetaA) * Math.Cos(thetaC) ,
+                           Math.Cos(thetaA) * Math.Sin(thetaC) ,
+                           Math.Cos(thetaA) * Math.Cos(thetaC) });
+                Vector<double> Greduceapart = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(8);
+                for (int i = 0; i < 4 * 3; i++)
+                {
+                    for (int j = 0; j < 8; j++)
+                    {
+                        Greduceapart[j] = dG[i, j];
+                        dG[i, j] = 0;
+                    }
+                    dG[i, 8] += Greduceapart * trigeV;
+                }
+
+
+                args.groundall = CopyMatrix(dG);
+                stations[stationID] = args;
+                return KT_RetCode.OK;
+            }
+            else return KT_RetCode.StationIDNotExist;
+
+        }
+
+
+        /// <summary>
+        /// 检验目标点是否超出限位值
+        /// </summary>
+        /// <param name="stationID">工件ID</param>
+        /// <param name="position">位置</param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static KT_RetCode CheckPathLimits(uint stationID, List<Pose6D> position)
+        {
+            KT_RetCode kt_RetCode;
+            kt_RetCode = Get_Axis_Limit(stationID, Axis.X, out double[] x_Limit);
+            if (kt_RetCode != KT_RetCode.OK)
+                return kt_RetCode;
+            kt_RetCode = Get_Axis_Limit(stationID, Axis.Y, out double[] y_Limit);
+            if (kt_RetCode != KT_RetCode.OK)
+                return kt_RetCode;
+            kt_RetCode = Get_Axis_Limit(stationID, Axis.Z, out double[] z_Limit);
+            if (kt_RetCode != KT_RetCode.OK)
+                return kt_RetCode;
+            kt_RetCode = Get_Axis_Limit(stationID, Axis.A, out double[] A_Limit);
+            if (kt_RetCode != KT_RetCode.OK)
+                return kt_RetCode;
+            kt_RetCode = Get_Axis_Limit(stationID, Axis.B, out double[] B_Limit);
+            if (kt_RetCode != KT_RetCode.OK)
+                return kt_RetCode;
+            kt_RetCode = Get_Axis_Limit(stationID, Axis.C, out double[] C_Limit);
+            if (kt_RetCode != KT_RetCode.OK)
+                return kt_RetCode;
+
+            foreach (var v in position)
+            {
+                if (v.X <=x_Limit[0] - 0.001 || v.X >= x_Limit[1] + 0.001)
+                {
+                    return KT_RetCode.ValuesExceedLimit_X;
+                }
+                else if (v.Y <= y_Limit[0] - 0.001 || v.Y >= y_Limit[1] + 0.001)
+                {
+                    return KT_RetCode.ValuesExceedLimit_Y;
+                }
+                else if (v.Z < z_Limit[0] - 0.001 || v.Z >= z_Limit[1] + 0.001)
+                {
+                    return KT_RetCode.ValuesExceedLimit_Z;
+                }
+                else if (v.A <= A_Limit[0] - 0.001 || v.A >= A_Limit[1] + 0.001)
+                {
+                    return KT_RetCode.ValuesExceedLimit_A;
+                }
+                else if (v.B <= B_Limit[0] - 0.001 || v.B >= B_Limit[1] + 0.001)
+                {
+                    return KT_RetCode.ValuesExceedLimit_B;
+                }
+                else if (v.C <= C_Limit[0] - 0.001 || v.C >= C_Limit[1] + 0.001)
+                {
+                    return KT_RetCode.ValuesExceedLimit_C;
+                }
+            }
+            return KT_RetCode.OK;
+        }
+
+        /// <summary>
+        /// 根据当前工装坐标系的Z轴方向矢量已知，求目标点，目标点为沿着工装坐标系Z轴正方向平移距离length后的点
+        /// </summary>
+        /// <param name="stationID">当前工件ID</param>
+        /// <param name="startp">当前点</param>
+        /// <param name="length">沿着Z轴正方向平移的距离</param>
+        /// <returns>目标点的坐标</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Pose6D AxisZ_Raise(uint stationID, Pose6D startp, double length)
+        {
+            var v = DirectionFromAngles(new double[] { startp.B, (startp.C % 360+270)%360 });
+            return startp + v * length;
+        }
+
+        /// <summary>
+        /// 根据当前工装坐标系的Z轴方向矢量已知，求目标点，目标点为沿着工装坐标系Z轴正方向平移距离距离coorZ后的点
+        /// </summary>
+        /// <param name="stationID">当前工件ID</param>
+        /// <param name="startp">当前点</param>
+        /// <param name="coorZ">与当前点对齐到目标点Z轴的坐标</param>
+        /// <returns>目标点的坐标</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Pose6D AxisZ_ArriveTo(uint stationID, Pose6D startp, double coorZ, bool isFun)
+        {
+            var Px = startp;
+            var V = DirectionFromAngles(new double[] { startp.B, (startp.C % 360 + 270) % 360 });
+
+            double length = 1.0;
+            double[] axis;
+            while (true)
+            {
+                startp = startp + V * length;
+                PosAngToAxis5Dot(stationID, startp.ToArray(), out axis, startp.C);
+                if (Math.Abs(axis[2] - coorZ) < length && Math.Abs(axis[2] - coorZ) < 0.0001)
+                {
+                    return startp;
+                }
+                else if (Math.Abs(axis[2] - coorZ) < length && Math.Abs(axis[2] - coorZ) >= 0.0001)
+                {
+                    if (axis[2] - coorZ < 0)
+                    {
+                        length *=-0.1;
+                    }
+                    else
+                    {
+                        length *= 0.1;
+                    }
+                }
+                else if (Math.Abs(axis[2] - coorZ) > 100 * length)
+                {
+                    break;
+                }
+            }
+            length = 0.1;
+            startp = Px + V * length;
+            PosAngToAxis5Dot(stationID, Px.ToArray(), out double[] axisA, startp.C);
+            PosAngToAxis5Dot(stationID, startp.ToArray(), out double[] axisB, startp.C);
+            startp = Px + V * (axisB[2] - coorZ) / (axisB[2] - axisA[2]);
+            return startp;
+        }
+
+        /// <summary>
+        /// 根据当前工装坐标系的Z轴方向矢量已知，求目标点，目标点为沿着工装坐标系Z轴正方向平移距离距离coorZ后的点
+        /// </summary>
+        /// <param name="stationID">当前工件ID</param>
+        /// <param name="startp">当前点</param>
+        /// <param name="coorZ">与当前点对齐到目标点Z轴的坐标</param>
+        /// <returns>目标点的坐标</returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Pose6D AxisZ_ArriveTo(uint stationID, Pose6D startp, double coorZ)
+        {
+            var v = AxisZ_Raise(stationID, startp, 1.0);
+            PosAngToAxis5Dot(stationID, startp.ToArray(), out double[] axisA_upd, startp.C);
+            PosAngToAxis5Dot(stationID, v.ToArray(), out double[] axisB_upd, v.C);
+            var mindicate = Math.Abs(axisA_upd[2] - axisB_upd[2]);
+            var minLength = Math.Abs(coorZ - axisA_upd[2]);
+            v = AxisZ_Raise(stationID, startp, minLength / mindicate);
+            return v;
+        }
+
+        /// <summary>
+        /// 经过五轴角度矫正后的Z轴方向矢量
+        /// </summary>
+        /// <param name="m5">B/C轴的角度信息</param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Pose6D DirectionFromAngles(double[] m5)//角度转弧度后的方向矢量
+        {
+            var x = Math.Sin(m5[0] * Math.PI / 180) * Math.Sin(m5[1] * Math.PI / 180);
+            var y = Math.Sin(m5[0] * Math.PI / 180) * Math.Cos(m5[1] * Math.PI / 180);
+            var z = Math.Cos(m5[0] * Math.PI / 180);
+            return new Pose6D(x, -y, z);
+        }
+        #endregion interfaces
+    }
+}
