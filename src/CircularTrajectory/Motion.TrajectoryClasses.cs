@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
-using PLCEx.Data;
 using Geometry;
 using static Garretor.Motion.TrajectoryPlanning;
 
@@ -142,9 +141,9 @@ namespace CircularTrajectory
 
             parameter = NewtonSolve(0, 1, input - accumulated, 0.000001, controlPoints, Tolerance);
 
-            output.X = EvaluateSpline(controlPoints[0, 0], controlPoints[1, 0], controlPoints[2, 0], controlPoints[3, 0], Tolerance, parameter);
-            output.Y = EvaluateSpline(controlPoints[0, 1], controlPoints[1, 1], controlPoints[2, 1], controlPoints[3, 1], Tolerance, parameter);
-            output.Z = EvaluateSpline(controlPoints[0, 2], controlPoints[1, 2], controlPoints[2, 2], controlPoints[3, 2], Tolerance, parameter);
+            output.X = HermiteBlend(controlPoints[0, 0], controlPoints[1, 0], controlPoints[2, 0], controlPoints[3, 0], Tolerance, parameter);
+            output.Y = HermiteBlend(controlPoints[0, 1], controlPoints[1, 1], controlPoints[2, 1], controlPoints[3, 1], Tolerance, parameter);
+            output.Z = HermiteBlend(controlPoints[0, 2], controlPoints[1, 2], controlPoints[2, 2], controlPoints[3, 2], Tolerance, parameter);
             PlannedPoints.Add(output);
 
             return segmentIndex;
@@ -157,7 +156,7 @@ namespace CircularTrajectory
             int count, i;
             double total;
             bool[] flags;
-            count = CountValidPoints(Waypoints.ToArray(), out flags);
+            count = CountDistinctPoints(Waypoints.ToArray(), out flags);
             total = 0;
             input = new double[count - 1];
 

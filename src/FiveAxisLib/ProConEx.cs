@@ -164,6 +164,52 @@ namespace FiveAxisLib
         /// The array object itself serves as the monitor in YKM_StopGroup.
         /// </summary>
         private static object[] Lock;
+        /// <summary>
+        /// 清空组队的队列，并在没有命令列表时创建它
+        /// </summary>
+        /// <param name="groupIndex">0开始的入参</param>
+        private static unsafe void InitData(uint groupIndex)
+        {
+            if (CommandList[groupIndex] == null)
+                CommandList[groupIndex] = new List<object>();
+            if (GroupExBase == null || GroupExBase.Bit_Base == null || groupIndex >= GroupExBase.Count)
+                return;
+            GroupEx_Base* group = GroupExBase.Bit_Base + groupIndex;
+            group->PositionReadCount = group->PositionWriteCount = 0;
+            group->PositionReadPosition = group->PositionWritePosition = 0;
+            group->CompareReadCount = group->CompareWriteCount = 0;
+            group->CompareReadPosition = group->CompareWritePosition = 0;
+            group->ACT_CompareReadCount = group->ACT_CompareWriteCount = 0;
+            group->ACT_CompareReadPosition = group->ACT_CompareWritePosition = 0;
+        }
+        /// <summary>
+        /// Run 的线程：把各组命令列表里排队的轨迹点和比较点依次交给 PositionEx 和 CompareEx
+        /// </summary>
+        private static void NoTimeWork()
+        {
+            while (true)
+            {
+                for (uint group = 0; CommandList != null && group < CommandList.Length; group++)
+                {
+                    if (CommandList[group] == null)
+                        continue;
+                    object[] commands;
+                    lock (Lock)
+                    {
+                        commands = CommandList[group].ToArray();
+                        CommandList[group].Clear();
+                    }
+                    foreach (var command in commands)
+                    {
+                        if (command is Garretor.Motion.TrajectoryPlanning.PositionStruct[] points)
+                            PositionEx(group, 0, points);
+                        else if (command is Garretor.Motion.TrajectoryPlanning.CompareStruct[] compares)
+                            CompareEx(group, 0, compares);
+                    }
+                }
+                Thread.Sleep(1);
+            }
+        }
         public static void Run()
         {
             // A Thread is foreground by default, so the process stays alive while NoTimeWork runs;
@@ -360,7 +406,7 @@ namespace FiveAxisLib
                         // ErrProcessEx throws on any code other than OK, so a planner refusal
                         // reaches the catch block below just like an exception from the insert
                         // itself.
-                        ErrProcessEx($"YKM_InsertGroupCompare{GroupCompare[Comparei].compareData}", Garretor.Motion.TrajectoryPlanning.Instance.InsertGroupCompare(groupIndex, ref GroupCompare[Comparei]), true);
+                        ErrProcessEx($"YKM_InsertGroupCompare{GroupCompare[Comparei].tick}", Garretor.Motion.TrajectoryPlanning.Instance.InsertGroupCompare(groupIndex, ref GroupCompare[Comparei]), true);
                     }
                     catch (Exception ex)
                     {
@@ -393,7 +439,7 @@ namespace FiveAxisLib
                 {
                     try
                     {
-                        ErrProcessEx($"YKM_InsertGroupPosition{GroupPosition[Positioni].mark}", Garretor.Motion.TrajectoryPlanning.Instance.InsertGroupPosition(groupIndex, ref GroupPosition[Positioni]), true);
+                        ErrProcessEx($"YKM_InsertGroupPosition{GroupPosition[Positioni].movMark}", Garretor.Motion.TrajectoryPlanning.Instance.InsertGroupPosition(groupIndex, ref GroupPosition[Positioni]), true);
                     }
                     catch (Exception ex)
                     {

@@ -1,7 +1,7 @@
 /*
  * Gives the planner small numeric helpers: angle-unit constants, tolerance-based comparisons
  * against a shared Epsilon, sums and means over MathNet vectors, in-place rounding of a matrix,
- * and 3D geometry on the planner's XYZ type. Sign, IsOne and IsEqual all reduce to IsZero, so a
+ * and 3D geometry on the planner's Position type. Sign, IsOne and IsEqual all reduce to IsZero, so a
  * change to Epsilon moves every overload that takes no threshold at once.
  */
 using System;
@@ -110,7 +110,7 @@ namespace Garretor.Motion
             return IsZero(a - b, threshold);
         }
 
-        internal static int PointInSegment(TrajectoryPlanning.XYZ p, TrajectoryPlanning.XYZ start, TrajectoryPlanning.XYZ end)
+        internal static int PointInSegment(TrajectoryPlanning.Position p, TrajectoryPlanning.Position start, TrajectoryPlanning.Position end)
         {
             // Classifies p by its projection onto the line from start to end using dot products
             // only. c = d·v is negative when p lies before start and exceeds d·d when it lies past
@@ -118,13 +118,13 @@ namespace Garretor.Motion
             // (3,1,0) give c 6 > 4, so the result is 1.
             var d = end - start;
             var v = p - start;
-            var c = TrajectoryPlanning.XYZ.DotProduct(d, v);
+            var c = TrajectoryPlanning.Position.DotProduct(d, v);
             if (c < 0)
             {
                 return -1;
             }
 
-            var c1 = TrajectoryPlanning.XYZ.DotProduct(d, d);
+            var c1 = TrajectoryPlanning.Position.DotProduct(d, d);
             if (c > c1)
             {
                 return 1;
@@ -161,11 +161,11 @@ namespace Garretor.Motion
             return n * roundTo;
         }
 
-        internal static double[] RotateWithAxis(TrajectoryPlanning.XYZ v, TrajectoryPlanning.XYZ axis, double angle)
+        internal static double[] RotateWithAxis(TrajectoryPlanning.Position v, TrajectoryPlanning.Position axis, double angle)
         {
-            TrajectoryPlanning.XYZ RotationMatrix;
+            TrajectoryPlanning.Position RotationMatrix;
 
-            RotationMatrix = new TrajectoryPlanning.XYZ();
+            RotationMatrix = new TrajectoryPlanning.Position();
 
             // Applies the axis-angle rotation matrix to v term by term. angle is in radians, as
             // Math.Cos and Math.Sin expect, and the formula assumes axis has unit length. Example:

@@ -7,7 +7,6 @@ using System.Diagnostics.Contracts;
 using System.Dynamic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.InteropServices.Expando;
 using System.Text;
 using System.Threading;
 using Vector = MathNet.Numerics.LinearAlgebra.Vector<double>;
@@ -300,6 +299,11 @@ namespace Garretor.Motion
                 this.B = array[4];
                 this.C = array[5];
             }
+            public Pose6D(double[] array, int axisNum)
+            {
+                if (axisNum != 5) { this = new(array); return; }
+                this = new(array[0], array[1], array[2], 0, array[3], array[4]);
+            }
             public Pose6D(double x, double y, double z, double a, double b, double c)
             {
                 this.X = x;
@@ -530,7 +534,7 @@ namespace Garretor.Motion
                 this.Segments = new MotionSegment[5];
                 this.Waypoints = new System.Collections.Generic.List<Pose6D>();
             }
-            internal uint Id;
+            internal uint StationId;
             internal System.Collections.Generic.List<Pose6D> Waypoints;
             internal ControlModes.YKE_CIRCULAR_PATH_CHOICE CircularPathChoice;
             internal TrajectoryPlanning.MotionKind Profile;

@@ -12,11 +12,37 @@ namespace Garretor.Motion
   using MathNet;
   using MathNet.Numerics.LinearAlgebra;
   using MathNet.Numerics.LinearAlgebra.Double;
-  using PLCEx.Data;
 
   public partial class TrajectoryPlanning
   {
     public enum Axis { X, Y, Z, A, B, C };
+    /// <summary>
+    /// 路径类型；不同版本对同一类型用了不同的名字，同义的名字取同一个值
+    /// </summary>
+    public enum MotionKind
+    {
+      /// <summary>
+      /// 经过给定点的路径：2点直线，3点圆弧，更多点样条
+      /// </summary>
+      None, Pulse = None, Line = None, MLT_LINE_TYPE = None, MoveLin = None, Linear = None,
+
+      /// <summary>
+      /// 经过各点的平滑圆弧
+      /// </summary>
+      Smooth, Circular = Smooth, Curve = Smooth, MLT_PTP_TYPE = Smooth,
+
+      /// <summary>
+      /// 圆弧
+      /// </summary>
+      Arc,
+
+      /// <summary>
+      /// 螺旋线一族：Helix、Circle、Spiral 各自不同，其余为其同义名
+      /// </summary>
+      Helix, Evolvent = Helix, Bezier = Helix, Composite = Helix, MLT_SPLINE_TYPE = Helix,
+      Circle, Arc1 = Circle, Arc2 = Circle, ArcAngle = Circle, MLT_CIRCULAR_TYPE = Circle,
+      Spiral, MLT_SPIRAL_TYPE = Spiral
+    }
     public enum OutType : byte
     {
       /// <summary>

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using MathNet.Numerics.Integration;
 using MathNet.Numerics.LinearAlgebra;
 using Geometry;
+using FiveAxisLib;
 
 namespace Garretor.Motion
 {
@@ -21,6 +22,75 @@ namespace Garretor.Motion
 		private static Dictionary<uint, StationData> stations;
 
 		private static List<Pose6D> PathBuffer;
+
+		internal static readonly TrajectoryPlanning Instance = new TrajectoryPlanning();
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static TrajectoryPlanning()
+		{
+			vectorBuilder = Vector<double>.Build;
+			matrixBuilder = Matrix<double>.Build;
+			CachedMatrixA = matrixBuilder.Dense(12, 12);
+			CachedMatrixB = matrixBuilder.Dense(12, 12);
+			stations = new Dictionary<uint, StationData>();
+			PathBuffer = new List<Pose6D>();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal unsafe KT_RetCode InsertGroupPosition(uint groupIndex, ref PositionStruct point)
+		{
+			ProConEx.GroupEx_Base* group = MappedGroup(groupIndex);
+			if (group == null)
+			{
+				return KT_RetCode.BufferNotExist;
+			}
+			lock (this)
+			{
+				return InsertIntoRing(group->PositionList, ref group->PositionWriteCount, group->PositionReadCount, ref group->PositionWritePosition, ProConEx.MaxPositionCount, ref point);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal unsafe KT_RetCode InsertGroupCompare(uint groupIndex, ref CompareStruct point)
+		{
+			ProConEx.GroupEx_Base* group = MappedGroup(groupIndex);
+			if (group == null)
+			{
+				return KT_RetCode.BufferNotExist;
+			}
+			lock (this)
+			{
+				return InsertIntoRing(group->CompareList, ref group->CompareWriteCount, group->CompareReadCount, ref group->CompareWritePosition, ProConEx.MaxCompareCount, ref point);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static unsafe ProConEx.GroupEx_Base* MappedGroup(uint groupIndex)
+		{
+			PlcBase<ProConEx.GroupEx_Base> block = ProConEx.GroupExBase;
+			if (block == null || block.Bit_Base == null || groupIndex >= block.Count)
+			{
+				return null;
+			}
+			return block.Bit_Base + groupIndex;
+		}
+
+		/// <summary>
+		/// Stores the point in the ring's slot at the write position (the ring's 102400 bytes split
+		/// into equal slots), then advances and wraps that position and counts the write.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static unsafe KT_RetCode InsertIntoRing<T>(byte* ring, ref ulong writeCount, ulong readCount, ref ushort writePosition, int slots, ref T point) where T : unmanaged
+		{
+			if (writeCount - readCount >= (ulong)slots)
+			{
+				return KT_RetCode.BufferOverflow;
+			}
+			*(T*)(ring + writePosition * (102400 / slots)) = point;
+			writePosition = (ushort)((writePosition + 1) % slots);
+			writeCount++;
+			return KT_RetCode.OK;
+		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int CountDistinctPositions(Pose6D[] poses, out bool[] duplicates)
@@ -592,11 +662,11 @@ namespace Garretor.Motion
 			{
 				return KT_RetCode.StructuralParamIsNull;
 			}
-			if (ReadStructParamFile(structParamFile) != 1)
+			if (LoadMatrixFile(structParamFile) != 1)
 			{
 				return KT_RetCode.ParameterFileReadError;
 			}
-			if (WriteStructParamFile(structParamFile, CachedMatrixA, CachedMatrixB, motorData, Axis5_Camera, Axis5_Tool, Axis5_Altimeter) != 1)
+			if (SaveMatrixFile(structParamFile, CachedMatrixA, CachedMatrixB, motorData, Axis5_Camera, Axis5_Tool, Axis5_Altimeter) != 1)
 			{
 				return KT_RetCode.ParameterFileWriteError;
 			}

@@ -43,7 +43,7 @@ namespace Garretor.Motion
             station.SampleCount = stationID;
             station.JacobianMatrix = CopyMatrix(CachedMatrixA);
             station.InverseMatrix = CopyMatrix(CachedMatrixB);
-            station.InitialInverseMatrix = CopyMatrix(CachedMatrixB);
+            station.TransformMatrix = CopyMatrix(CachedMatrixB);
 
             if (stations.TryGetValue(stationID, out StationData existing))
             {
@@ -110,7 +110,7 @@ namespace Garretor.Motion
                 station.SampleCount = stationID;
                 station.JacobianMatrix = CopyMatrix(jacobian);
                 station.InverseMatrix = CopyMatrix(inverse);
-                station.InitialInverseMatrix = CopyMatrix(inverse);
+                station.TransformMatrix = CopyMatrix(inverse);
                 station.Options = limits;
                 if (stations.TryGetValue(stationID, out StationData existing))
                 {
@@ -159,7 +159,7 @@ namespace Garretor.Motion
             station.SampleCount = stationID;
             station.JacobianMatrix = CopyMatrix(CachedMatrixA);
             station.InverseMatrix = CopyMatrix(CachedMatrixB);
-            station.InitialInverseMatrix = CopyMatrix(CachedMatrixB);
+            station.TransformMatrix = CopyMatrix(CachedMatrixB);
 
             if (stations.TryGetValue(stationID, out StationData existing))
             {

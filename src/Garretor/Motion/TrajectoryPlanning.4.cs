@@ -678,7 +678,7 @@ namespace Garretor.Motion
             }
             else if (current.Profile == MotionKind.MLT_SPLINE_TYPE || current.Profile == MotionKind.MLT_CIRCULAR_TYPE || current.Profile == MotionKind.MLT_SPIRAL_TYPE)
             {
-                double length = planner.GetCurveLength();
+                double length = planner.GetLength();
                 for (int i = 0; i < length / step; i++)
                 {
                     planner.GetPointAtDistance(step * (double)i, out P3);
@@ -742,7 +742,7 @@ namespace Garretor.Motion
             }
             else if (next.Profile == MotionKind.MLT_SPLINE_TYPE || next.Profile == MotionKind.MLT_CIRCULAR_TYPE || next.Profile == MotionKind.MLT_SPIRAL_TYPE)
             {
-                double length = planner.GetCurveLength();
+                double length = planner.GetLength();
                 for (int i = 0; i < length / step; i++)
                 {
                     planner.GetPointAtDistance(step * (double)i, out P2);
@@ -787,6 +787,50 @@ namespace Garretor.Motion
             Position P9 = (P - P8) * tangentLength;
             Position P10 = P9 / (P - P8).Norm(2.0) + P8;
             blendArc = new BlendArc(P3, P10, P2);
+        }
+
+        /// <summary>
+        /// ComputeOutputs 的比较阈值：运行值达到阈值时为真
+        /// </summary>
+        private sealed class CompareContext
+        {
+            internal double Threshold;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool ReachesThreshold(double v)
+            {
+                return v >= Threshold;
+            }
+        }
+
+        /// <summary>
+        /// ComputeOutputs 的间隔输出界限：运行值达到界限时为真
+        /// </summary>
+        private sealed class LimitCheck
+        {
+            internal double Limit;
+            internal Predicate<double> LimitPredicate;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool ReachesLimit(double v)
+            {
+                return v >= Limit;
+            }
+        }
+
+        /// <summary>
+        /// ComputeOutputs 的连续输出目标：运行值达到目标时为真
+        /// </summary>
+        private sealed class TargetCheck
+        {
+            internal double Target;
+            internal Predicate<double> TargetPredicate;
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            internal bool ReachesTarget(double v)
+            {
+                return v >= Target;
+            }
         }
 
         

@@ -57,7 +57,7 @@ namespace Garretor.Motion
                 }
                 else if (a.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = @as.GetArcLength();
+                    var xlcenter1 = @as.GetLength();
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
@@ -113,7 +113,7 @@ namespace Garretor.Motion
                 }
                 else if (b.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = xl.GetArcLength();
+                    var xlcenter1 = xl.GetLength();
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
@@ -202,7 +202,7 @@ namespace Garretor.Motion
                 }
                 else if (a.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = @as.GetArcLength();
+                    var xlcenter1 = @as.GetLength();
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
@@ -258,7 +258,7 @@ namespace Garretor.Motion
                 }
                 else if (b.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = xl.GetArcLength();
+                    var xlcenter1 = xl.GetLength();
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {

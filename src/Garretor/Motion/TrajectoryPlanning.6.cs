@@ -75,16 +75,16 @@ namespace Garretor.Motion
                 Position pI = new Position(offset);
                 if (pI != args.EndPoint)
                 {
-                    args.groundall = CopyMatrix(args.InverseMatrix);
+                    args.TransformMatrix = CopyMatrix(args.InverseMatrix);
                     for (int i = 0; i < 4 * 3; i++)
                     {
-                        args.groundall[0 * 4 + 3, i] +=
+                        args.TransformMatrix[0 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
                             new double[] { args.InverseMatrix[0, i] , args.InverseMatrix[1, i], args.InverseMatrix[2, i] }) * v;
-                        args.groundall[1 * 4 + 3, i] +=
+                        args.TransformMatrix[1 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
                             new double[] { args.InverseMatrix[4, i] , args.InverseMatrix[5, i] , args.InverseMatrix[6, i] })* v;
-                        args.groundall[2 * 4 + 3, i] +=
+                        args.TransformMatrix[2 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
                             new double[] { args.InverseMatrix[8, i] , args.InverseMatrix[9, i] , args.InverseMatrix[10, i] })* v;
                         args.EndPoint = pI;
@@ -113,13 +113,13 @@ namespace Garretor.Motion
             Vector<double> v = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(offset);
             if (stations.TryGetValue(stationID, out var args))
             {
-                args.groundall = CopyMatrix(args.InverseMatrix);
+                args.TransformMatrix = CopyMatrix(args.InverseMatrix);
                 Position pI = new Position(offset);
                 if (pI != args.StartPoint)
                 {
                     for (int i = 0; i < 3; i++)
                     {
-                        args.groundall[i * 4 + 3, 8] +=
+                        args.TransformMatrix[i * 4 + 3, 8] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
                             new double[] { args.InverseMatrix[i * 4 + 3, 9], args.InverseMatrix[i * 4 + 3, 10], args.InverseMatrix[i * 4 + 3, 11] }) * v;
                     }
@@ -196,7 +196,7 @@ namespace Garretor.Motion
             if (stations.TryGetValue(stationID, out var args))
             {
                 th_A = th_A * Math.PI / 180;
-                var dG = CopyMatrix(args.groundall);
+                var dG = CopyMatrix(args.TransformMatrix);
                 for (int i = 0; i < 4 * 3; i++)
                 {
                     dG[i, 2] += dG[i, 4] * Math.Sin(th_A) + dG[i, 6] * Math.Cos(th_A);
@@ -204,7 +204,7 @@ namespace Garretor.Motion
                     dG[i, 8] += dG[i, 0] * Math.Sin(th_A) + dG[i, 1] * Math.Cos(th_A);
                     dG[i, 0] = dG[i, 1] = dG[i, 4] = dG[i, 5] = dG[i, 6] = dG[i, 7] = 0;
                 }
-                args.groundall = CopyMatrix(dG);
+                args.TransformMatrix = CopyMatrix(dG);
                 stations[stationID] = args;
                 return KT_RetCode.OK;
             }
@@ -240,7 +240,7 @@ namespace Garretor.Motion
                 }
 
 
-                args.groundall = CopyMatrix(dG);
+                args.TransformMatrix = CopyMatrix(dG);
                 stations[stationID] = args;
                 return KT_RetCode.OK;
             }

@@ -39,7 +39,7 @@ namespace Garretor.Motion
             var qs = new List<Quaternion>();
 
             #region 两点直线或退化为两点插值
-            if (CountEffectivePoints(param.Waypoints.ToArray()) <= 1 &&
+            if (CountDistinctPoses(param.Waypoints.ToArray()) <= 1 &&
                 param.Profile != MotionKind.Spiral &&
                 param.Profile != MotionKind.Helix &&
                 param.Profile != MotionKind.Evolvent)
@@ -53,7 +53,7 @@ namespace Garretor.Motion
             }
             #endregion
 
-            num = CountEffectivePoints(param.Waypoints.ToArray());
+            num = CountDistinctPoses(param.Waypoints.ToArray());
             if (param.Profile == MotionKind.None && num == 2)
             {
                 planningResult.StartTime = operate.GetChordLength();

@@ -64,11 +64,11 @@ namespace Garretor.Motion
 			// Linear
 			else if (request.Profile == MotionKind.Linear)
 			{
-				result.StartTime = planner.GetCurveLength();
+				result.StartTime = planner.GetLength();
 			}
 			else if (request.Profile == MotionKind.Bezier || request.Profile == MotionKind.Composite)
 			{
-				result.StartTime = planner.GetCurveLength();
+				result.StartTime = planner.GetLength();
 			}
 			else if (request.Profile == MotionKind.Circular)
 			{
@@ -604,7 +604,7 @@ namespace Garretor.Motion
 			{
 				if (t == 0.0)
 				{
-					return quaternions[0];
+					return quaternions[index];
 				}
 				for (int i = 1; i < quaternions.Length; i++)
 				{

@@ -161,9 +161,9 @@ namespace Garretor.Motion
             internal List<Pose6D> PlanTrajectory(UInt32 movingPointsDistanceMicroMeter, MotionSegment[] profileArray, Pose6D pStart, Pose6D mid, Pose6D pEnd, UInt32 lmtVel, out List<Double> profileT)
             {
                 PlanResult circular;
-                TrajectoryPlanning.PlanCircularMove(new PlanRequest
+                TrajectoryPlanning.TrajectoryPlanningProc(new PlanRequest
                 {
-                    PointDistance = movingPointsDistanceMicroMeter,
+                    Feedrate = movingPointsDistanceMicroMeter,
                     Radius = 0.0,
                     Angle = 1.0,
                     TargetPose = pStart,
@@ -178,7 +178,6 @@ namespace Garretor.Motion
                         new Pose6D(this.throughPoint.X, this.throughPoint.Y, this.throughPoint.Z),
                         new Pose6D(this.BasisV.X, this.BasisV.Y, this.BasisV.Z, pEnd.A, pEnd.B, pEnd.C)
                     },
-                    Feedrate = lmtVel,
                     Segments = profileArray
                 }, out circular);
                 profileT = circular.Parameters;

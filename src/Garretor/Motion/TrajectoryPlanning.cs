@@ -111,7 +111,7 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Matrix<double> QuaternionToMatrix(Quaternion q)
         {
-            Matrix<double> mat = MatrixBuilder.Dense(3, 3);
+            Matrix<double> mat = matrixBuilder.Dense(3, 3);
             mat[0, 0] = 1 - 2 * Math.Pow(q.Y, 2) - 2 * Math.Pow(q.Z, 2);
             mat[0, 1] = 2 * q.X * q.Y - 2 * q.W * q.Z;
             mat[0, 2] = 2 * q.W * q.Y + 2 * q.X * q.Z;
@@ -574,7 +574,7 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static double[] FitPlaneFrame(Matrix<double> XYZ, int n, ref double[] v_Normalized)
         {
-            Vector<double> z = VectorBuilder2.Dense(n, (int i) => 1);
+            Vector<double> z = vectorBuilder.Dense(n, (int i) => 1);
             Vector<double> Sol;
             bool xy_Plane = true;
             bool yz_Plane = true;
@@ -606,15 +606,15 @@ namespace Garretor.Motion
             }
             if (xy_Plane)
             {
-                Sol = VectorBuilder2.DenseOfArray(new double[] { 0, 0, 1 });
+                Sol = vectorBuilder.DenseOfArray(new double[] { 0, 0, 1 });
             }
             else if (yz_Plane)
             {
-                Sol = VectorBuilder2.DenseOfArray(new double[] { 0, 1, 0 });
+                Sol = vectorBuilder.DenseOfArray(new double[] { 0, 1, 0 });
             }
             else if (zx_Plane)
             {
-                Sol = VectorBuilder2.DenseOfArray(new double[] { 1, 0, 0 });
+                Sol = vectorBuilder.DenseOfArray(new double[] { 1, 0, 0 });
             }
             else
             {
@@ -631,7 +631,7 @@ namespace Garretor.Motion
             // Each pair i < j gives one row: a centre c equidistant from both points satisfies (pj
             // - pi)·c = (|pj|² - |pi|²)/2. There are n(n-1)/2 pairs, so 4 points give 6 rows.
             Matrix<double> P = DenseMatrix.Create(((n - 1) * n / 2), 3, 0);
-            Vector<double> Ddh = VectorBuilder2.Dense((n - 1) * n / 2);
+            Vector<double> Ddh = vectorBuilder.Dense((n - 1) * n / 2);
             int nn = 0;
 
             for (int i = 0; i < n - 1; i++)
@@ -662,14 +662,14 @@ namespace Garretor.Motion
                 matA[k, 3] = Sol[k];
             }
             matA[3, 3] = 0;
-            Vector<double> Ssb = VectorBuilder2.Dense(4, 0);
+            Vector<double> Ssb = vectorBuilder.Dense(4, 0);
             Vector<double> Ssb1 = P.Transpose() * Ddh;          //dot
             for (int k = 0; k < 3; k++)
             {
                 Ssb[k] = Ssb1[k];
             }
             Ssb1 = matA.Inverse() * Ssb;
-            Vector<double> SS = VectorBuilder2.Dense(3);
+            Vector<double> SS = vectorBuilder.Dense(3);
             for (int i = 0; i < 3; i++)
             {
                 SS[i] = (Ssb1[i]);
@@ -689,7 +689,7 @@ namespace Garretor.Motion
             // V1 = Sol × (1, 0, 0) and V2 = Sol × V1 give two unit directions perpendicular to the
             // normal and to each other. Sol must not be parallel to (1, 0, 0), or the first cross
             // product is zero.
-            Vector<double> V1 = VectorBuilder2.DenseOfArray(new double[] { 1, 0, 0 });
+            Vector<double> V1 = vectorBuilder.DenseOfArray(new double[] { 1, 0, 0 });
             Sol = Sol.Normalize(2);
             V1 = CrossProduct2(Sol, V1, 3).Normalize(2);
             Vector<double> V2 = CrossProduct2(Sol, V1, 3).Normalize(2);
@@ -706,7 +706,7 @@ namespace Garretor.Motion
         internal static double[] FitSphere(Position[] XYZ, int n)
         {
             Matrix<double> P = DenseMatrix.Create(n, 4, 0);
-            Vector<double> Ddh = VectorBuilder2.Dense(n, 0);
+            Vector<double> Ddh = vectorBuilder.Dense(n, 0);
             Vector<double> Ssb;
             double a, b, c, r;
             for (int i = 0; i < n; i++)
@@ -732,7 +732,7 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Vector<double> CrossProduct2(Vector<double> Y, Vector<double> Z, int n = 3)
         {
-            Vector<double> T = VectorBuilder2.Dense(n);
+            Vector<double> T = vectorBuilder.Dense(n);
             T[0] = Y[1] * Z[2] - Y[2] * Z[1];
             T[1] = Z[0] * Y[2] - Z[2] * Y[0];
             T[2] = Y[0] * Z[1] - Y[1] * Z[0];
@@ -745,7 +745,7 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Vector<double> CrossProductOfArrays(double[] Y, double[] Z, int n = 3)
         {
-            Vector<double> T = VectorBuilder2.Dense(n);
+            Vector<double> T = vectorBuilder.Dense(n);
             T[0] = Y[1] * Z[2] - Y[2] * Z[1];
             T[1] = Z[0] * Y[2] - Z[2] * Y[0];
             T[2] = Y[0] * Z[1] - Y[1] * Z[0];
@@ -754,7 +754,7 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static Vector<double> CrossProductXyz(Position Y, Position Z)
         {
-            Vector<double> v = VectorBuilder2.Dense(3);
+            Vector<double> v = vectorBuilder.Dense(3);
             v[0] = Y.Y * Z.Z - Y.Z * Z.Y;
             v[1] = Z.X * Y.Z - Z.Z * Y.X;
             v[2] = Y.X * Z.Y - Y.Y * Z.X;
@@ -792,8 +792,8 @@ namespace Garretor.Motion
                 }
                 else
                 {
-                    Vector<double> v0 = VectorBuilder2.DenseOfArray(p[i].ToArray());
-                    Vector<double> v1 = VectorBuilder2.DenseOfArray(q.Last().ToArray());
+                    Vector<double> v0 = vectorBuilder.DenseOfArray(p[i].ToArray());
+                    Vector<double> v1 = vectorBuilder.DenseOfArray(q.Last().ToArray());
                     if ((v0 - v1).Norm(2) <= 1e-7)
                     {
                         flag[i] = true;
