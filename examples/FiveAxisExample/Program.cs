@@ -25,7 +25,7 @@ class Program
         for (int i = 0; i < 8; i++)
             motorData[i] = new Pose6D(10 * Math.Cos(i * Math.PI / 4), 10 * Math.Sin(i * Math.PI / 4), 0);
         const uint station = 1;
-        Console.WriteLine("SetStructData: " + SetStructData(station, file, motorData, Pose6D.Zero, Pose6D.Zero, new Pose6D(0, 0, 1)));
+        Console.WriteLine("SetStructData: " + SetStructData(station, file, motorData, Pose6D.Zero, Pose6D.Zero, new Pose6D(0, 0, 0)));
         Set_Axis_Limit(station, Axis.B, 120, -30);
         Set_Axis_Limit(station, Axis.C, 360, 0);
 

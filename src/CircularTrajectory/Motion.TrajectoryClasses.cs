@@ -247,8 +247,6 @@ namespace CircularTrajectory
 
             double angle = Math.Acos(-(firstToMiddle * middleToLast) / (firstToMiddle.Norm(2) * middleToLast.Norm(2)));
 
-            normal = normal.Normalize(2);
-
             if (normal.Norm(2) == 0)
             {//일직선
 
@@ -269,6 +267,7 @@ namespace CircularTrajectory
             }
             else
             {
+                normal = normal.Normalize(2);
                 Matrix<double> system = MatrixBuild.DenseOfRowVectors(normal, firstToMiddle, middleToLast);
                 Vector<double> rhs = VectorBuild.Dense(new double[]{ normal* first,
                         firstToMiddle * (first + middle) / 2,
@@ -331,7 +330,7 @@ namespace CircularTrajectory
 
             Vector<double> pathNormal = Garretor.Motion.TrajectoryPlanning.CrossProduct2(middle - first, last - middle, 3).Normalize(2);
 
-            if (normal[2] * pathNormal[2] < 0)
+            if (normal * pathNormal < 0)
             {
                 tangent = Garretor.Motion.TrajectoryPlanning.CrossProduct2(radial, normal, 3).Normalize(2);
             }
@@ -432,7 +431,7 @@ namespace CircularTrajectory
             {
                 fullCircle = true;
                 center.Z = start[2];
-                Radius = (start - centerVector).Norm(2);
+                Radius = (Waypoints[0] - center).Norm(2);
                 planeNormal = new double[] { 0, 0, 1 };
                 return 2 * Math.PI * Radius * (turns + 1);
             }
@@ -482,7 +481,7 @@ namespace CircularTrajectory
 
 
                 startAngle = 0;
-                endAngle = sweep + 2 * Math.PI;
+                endAngle = 2 * Math.PI;
                 if ((PathType == MotionKind.Helix) || (PathType == MotionKind.Spiral))
                 {
                     endAngle = endAngle + turns * 2 * Math.PI;
@@ -490,7 +489,7 @@ namespace CircularTrajectory
 
                 double radialPitch = Math.Abs(radialRate) * 2 * Math.PI;
                 double axialPitch = axialRate * 2 * Math.PI;
-                spiralLength = ArcLengthIntegral(radialPitch, axialPitch, sweep + 2 * Math.PI * (turns - 1));
+                spiralLength = ArcLengthIntegral(radialPitch, axialPitch, endAngle) - ArcLengthIntegral(radialPitch, axialPitch, startAngle);
             }
             else
             {
@@ -536,11 +535,13 @@ namespace CircularTrajectory
                 {
                     axisY *= -1;
                 }
-                radialRate = (endDistance - startRadius) / sweepAngle;
-                axialRate = (endFoot[2] - startFoot[2]) / sweepAngle;
+                // Start and end at the same distance from the axis make a circle or helix: its
+                // radius does not change, so its angles are counted from the start.
+                radialRate = Math.Abs(endDistance - startRadius) < GeometryHelper.Tolerance ? 0 : (endDistance - startRadius) / sweepAngle;
+                axialRate = height / sweepAngle;
 
 
-                startAngle = startRadius / radialRate;
+                startAngle = radialRate == 0 ? 0 : startRadius / radialRate;
                 endAngle = startAngle + sweepAngle;
                 double radialPitch = radialRate * 2 * Math.PI;
                 double axialPitch = axialRate * 2 * Math.PI;
@@ -548,7 +549,7 @@ namespace CircularTrajectory
                 {
                     radialPitch *= -1;
                 }
-                spiralLength = ArcLengthIntegral(radialPitch, axialPitch, endAngle) - ArcLengthIntegral(radialPitch, axialPitch, startAngle);
+                spiralLength = radialRate == 0 ? Math.Sqrt(startRadius * startRadius + axialRate * axialRate) * sweepAngle : ArcLengthIntegral(radialPitch, axialPitch, endAngle) - ArcLengthIntegral(radialPitch, axialPitch, startAngle);
             }
             center = new Garretor.Motion.TrajectoryPlanning.Position(centerVector);
             rotation = MatrixBuild.DenseOfColumnVectors(axisX, axisY, axisZ);
@@ -596,7 +597,7 @@ namespace CircularTrajectory
             }
 
             Vector<double> origin = VectorBuild.DenseOfArray(center.ToArray());
-            double spiralLength = ArcLengthIntegral(radialPitch, axialPitch, endAngle) - ArcLengthIntegral(radialPitch, axialPitch, startAngle);
+            double spiralLength = radialRate == 0 ? Math.Sqrt(startRadius * startRadius + axialRate * axialRate) * (endAngle - startAngle) : ArcLengthIntegral(radialPitch, axialPitch, endAngle) - ArcLengthIntegral(radialPitch, axialPitch, startAngle);
 
             /* Equation for Spiral => Polar coordinate*/
 
@@ -607,7 +608,7 @@ namespace CircularTrajectory
                 Func<double, double, double, double> lengthFunc = ArcLengthIntegral;
 
                 double target = input + ArcLengthIntegral(radialPitch, axialPitch, startAngle);
-                double angle = BisectSolve(startAngle, endAngle, target, 0.00001, radialPitch, axialPitch, lengthFunc) - startAngle;
+                double angle = radialRate == 0 ? input / Math.Sqrt(startRadius * startRadius + axialRate * axialRate) : BisectSolve(startAngle, endAngle, target, 0.00001, radialPitch, axialPitch, lengthFunc) - startAngle;
 
                 offset[0] = (startRadius + radialRate * angle) * Math.Cos(angle);
                 offset[1] = (startRadius + radialRate * angle) * Math.Sin(angle);

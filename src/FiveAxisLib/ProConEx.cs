@@ -5,7 +5,7 @@
  * all pass through ErrProcess or ErrProcessEx, which turn them into true or false, a console line
  * and, when asked, an ArgumentException. PositionEx and CompareEx push trajectory and compare
  * points to the planner in order on chained background tasks, and any failed insert stops the
- * group through YKM_StopGroup.
+ * group through YKM_StopGroup and ends its chain.
  */
 using NoLib;
 using System;
@@ -148,10 +148,10 @@ namespace FiveAxisLib
             if (!IsMaster)
             {
                 // Only this path creates Lock and CommandList, so YKM_StopGroup needs Init to have
-                // run with IsMaster false; each array gets a single slot whose element starts as
-                // null.
+                // run with IsMaster false; CommandList gets a slot for each group index 0 to 11 that
+                // YKM_StopGroup accepts, each starting as null.
                 Lock = new object[1];
-                CommandList = new List<object>[1];
+                CommandList = new List<object>[12];
             }
         }
         static Thread th;
@@ -410,10 +410,11 @@ namespace FiveAxisLib
                     }
                     catch (Exception ex)
                     {
-                        // A failed insert stops the group and logs the message, yet the chain
-                        // still goes on to the next index below.
-                        YKM_StopGroup(groupIndex);
+                        // A failed insert logs the message and stops the group, and the chain ends
+                        // there: no later compare point goes to the stopped group.
                         Console.WriteLine(ex.Message);
+                        YKM_StopGroup(groupIndex);
+                        return;
                     }
                     CompareEx(groupIndex, ++Comparei, GroupCompare);
                 });
@@ -443,10 +444,11 @@ namespace FiveAxisLib
                     }
                     catch (Exception ex)
                     {
-                        YKM_StopGroup(groupIndex);
-                        // The stack trace is logged as well; as with compares, the chain continues
-                        // after the group is stopped.
+                        // The stack trace is logged as well, before the group is stopped; as with
+                        // compares, the chain ends there.
                         Console.WriteLine(ex.Message + "" + ex.StackTrace);
+                        YKM_StopGroup(groupIndex);
+                        return;
                     }
                     PositionEx(groupIndex, ++Positioni, GroupPosition);
                 });

@@ -37,6 +37,8 @@ namespace FiveAxisLib.Tests
             Assert.Equal(RetCode.YKCAT2_RETCODE_I_LIB_NOT_EXIST, ProConEx.YKM_StopGroup(12));
             Assert.Equal(RetCode.YKCAT2_RETCODE_OK, ProConEx.YKM_StopGroup(0));
             Assert.Equal(0, ProConEx.GetCommandListCount(0));
+            Assert.Equal(RetCode.YKCAT2_RETCODE_OK, ProConEx.YKM_StopGroup(11));
+            Assert.Equal(0, ProConEx.GetCommandListCount(11));
 
             var view = new PlcBase<ProConEx.GroupEx_Base>(ProConEx.ShareMemoryType.notime, "GroupEx", 1, false);
             var point = new PositionStruct { movMark = 77, axisNum = 5 };

@@ -41,6 +41,11 @@ namespace FiveAxisLib.Tests
             AssertSame(new Quaternion(1, 0, 0, 0), q * q.Inverse());
             AssertSame(new Quaternion(1, 0, 0, 0), Quaternion.Graßmann(q, q.Conjugate()));
             Assert.Equal(1, q.Normalized().Norm(), 12);
+
+            var quarter = new Quaternion(90, AxisZ);
+            AssertSame(new Quaternion(0, 0, 0, Math.PI / 4), quarter.Log());
+            AssertSame(quarter, new Quaternion(0, 0, 0, Math.PI / 4).Exp());
+            AssertSame(new Quaternion(0, 0, 0, 0), new Quaternion(1, 0, 0, 0).Log());
         }
 
         // job 10
@@ -63,6 +68,8 @@ namespace FiveAxisLib.Tests
             var xy = new XY(3, 4);
             Assert.Equal(5, xy.Modulus());
             Assert.Equal(11, XY.DotProduct(xy, new XY(1, 2)));
+            string separator = System.Globalization.CultureInfo.CurrentCulture.TextInfo.ListSeparator;
+            Assert.Equal($"(3{separator} 4{separator} 1)", xy.ToString());
         }
     }
 }

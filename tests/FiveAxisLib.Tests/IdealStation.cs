@@ -18,7 +18,8 @@ namespace FiveAxisLib.Tests
     {
         private static int nextId = 1000;
 
-        internal static readonly Pose6D Altimeter = new Pose6D(0, 0, 1);
+        // In the plane z = 0 of the calibration poses, so the tool needs no correction along Z.
+        internal static readonly Pose6D Altimeter = new Pose6D(3, 4, 0);
 
         internal static double[,] Matrix()
         {

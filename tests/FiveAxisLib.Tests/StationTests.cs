@@ -39,7 +39,7 @@ namespace FiveAxisLib.Tests
                 Assert.Equal(motorData[i].X, values[144 + 6 * i]);
                 Assert.Equal(motorData[i].Y, values[144 + 6 * i + 1]);
             }
-            Assert.Equal(Altimeter.Z, values[144 + 48 + 12 + 2]);
+            Assert.Equal(Altimeter.X, values[144 + 48 + 12]);
 
             Assert.Equal(KT_RetCode.OK, Axis5ToPosAngDot(id, new Pose6D(1, 2, 3, 0, 0, 0), out Pose6D pose));
             AssertClose(new Pose6D(1, 2, 3, 0, 0, 0), pose);
@@ -80,6 +80,24 @@ namespace FiveAxisLib.Tests
             Assert.NotEqual(-1, SetStructDataAfterCameraChanged(id, file, rows));
             AssertClose(new Pose6D(-2, 8, 0, 0, 0, 180), Inverse(id, halfTurn));
 
+            // A circle in a plane whose normal leans towards -X: the fitted centre is still its centre.
+            var lean = Position.Zero;
+            double[] turns = { 200, 240, 280, 320 };
+            foreach (double c in turns)
+                lean += new Position(Math.Sin(Math.PI / 6) * Math.Sin(c * Math.PI / 180), -Math.Sin(Math.PI / 6) * Math.Cos(c * Math.PI / 180), Math.Cos(Math.PI / 6));
+            Position n = lean.Normalize();
+            var centre = new Position(1, 2, -(n.X + 2 * n.Y) / n.Z);
+            Position u = Position.CrossProduct(n, Position.UnitZ).Normalize();
+            Position w = Position.CrossProduct(n, u);
+            var tilted = new List<Pose6D> { new Pose6D(0, 0, 0, 0, 30, 0) };
+            for (int k = 0; k < 4; k++)
+            {
+                Position p = centre + 5 * Math.Cos(k * Math.PI / 2) * u + 5 * Math.Sin(k * Math.PI / 2) * w;
+                tilted.Add(new Pose6D(-p.X, -p.Y, 0, 0, 30, turns[k]));
+            }
+            Assert.Equal(KT_RetCode.OK, SetStructDataAfterCameraChanged(id, file, tilted, out _));
+            AssertClose(new Pose6D(-2, -4, 0, 0, 0, 180), Inverse(id, halfTurn));
+
             string missing = file + ".missing";
             Assert.Equal(KT_RetCode.ParameterFileReadError, SetStructDataAfterCameraChanged(id, missing, CirclePoses(2, 3), out _));
             Assert.Equal(-1, SetStructDataAfterCameraChanged(id, missing, rows));
@@ -101,6 +119,8 @@ namespace FiveAxisLib.Tests
 
                 Assert.Equal(KT_RetCode.OK, PosAngToAxis5Dot(id, pose.ToArray(), out double[] axes6, 0, 6));
                 Assert.Equal(axes, axes6);
+                Assert.Equal(KT_RetCode.OK, PosAngToAxis5Dot(id, pose.ToArrayXYZBC(), out double[] axes5, 0, 5));
+                Assert.Equal(new Pose6D(axes).ToArrayXYZBC(), axes5);
             }
         }
 
@@ -179,6 +199,11 @@ namespace FiveAxisLib.Tests
             axes = Inverse(id, pose);
             Assert.Equal(new double[] { 10, 20, 30 }, axes.ToArrayXYZ(), new PrecisionComparer(6));
 
+            uint shifted = SetUp();
+            WorkPiece_Offset(shifted, new double[] { 1, 2, 3 });
+            Assert.Equal(KT_RetCode.OK, Lock_RotAxis_AC(shifted, 0, 0));
+            Assert.Equal(new double[] { 11, 22, 33 }, Inverse(shifted, pose).ToArrayXYZ(), new PrecisionComparer(6));
+
             Assert.Equal(KT_RetCode.StationIDNotExist, Lock_RotAxis_A(NextId(), 0));
             Assert.Equal(KT_RetCode.StationIDNotExist, Lock_RotAxis_AC(NextId(), 0, 0));
         }
@@ -194,10 +219,14 @@ namespace FiveAxisLib.Tests
 
             Pose6D arrived = new TrajectoryPlanning().AxisZ_ArriveTo(id, start, 10);
             Assert.Equal(10, Inverse(id, arrived).Z, 6);
+            Pose6D lowered = new TrajectoryPlanning().AxisZ_ArriveTo(id, start, -4);
+            Assert.Equal(-4, Inverse(id, lowered).Z, 6);
 
             Pose6D upright = new Pose6D(1, 2, 3, 0, 0, 0);
             Pose6D found = AxisZ_ArriveTo(id, upright, 7, true);
             Assert.Equal(7, Inverse(id, found).Z, 4);
+            Pose6D between = AxisZ_ArriveTo(id, start, 7.5, true);
+            Assert.Equal(7.5, Inverse(id, between).Z, 4);
         }
 
         private sealed class PrecisionComparer : IEqualityComparer<double>

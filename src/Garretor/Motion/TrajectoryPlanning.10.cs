@@ -187,7 +187,7 @@ namespace Garretor.Motion
             }
             public override string ToString()
             {
-                return String.Format("({0}{2} {1}{2} 1)", xCoord, yCoord, 0, Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator);
+                return String.Format("({0}{3} {1}{3} 1)", xCoord, yCoord, 0, Thread.CurrentThread.CurrentCulture.TextInfo.ListSeparator);
             }
             public override bool Equals(object obj)
             {

@@ -132,6 +132,7 @@ namespace Garretor.Motion
 				}
 				Pose6D right = poses[i];
 				Pose6D left = list[list.Count - 1];
+				flag = false;
 				if ((right - left).Norm(2.0) <= GeometryHelper.Tolerance)
 				{
 					flag = true;
@@ -502,9 +503,9 @@ namespace Garretor.Motion
 				double num = Math.Sqrt(Math.Pow(delta.B, 2.0) + Math.Pow(delta.C, 2.0));
 				double num2 = Math.Abs(delta.B) / num * speed;
 				double num3 = Math.Abs(delta.C) / num * speed;
-				double num4 = num2 / Math.Abs(delta.B) * Math.Abs(delta.X);
-				double num5 = num2 / Math.Abs(delta.B) * Math.Abs(delta.Y);
-				double num6 = num2 / Math.Abs(delta.B) * Math.Abs(delta.Z);
+				double num4 = speed / num * Math.Abs(delta.X);
+				double num5 = speed / num * Math.Abs(delta.Y);
+				double num6 = speed / num * Math.Abs(delta.Z);
 				Pose6D previous = list.Last();
 				Pose6D velocity = new Pose6D(num4, num5, num6, 0.0, num2, num3);
 				Pose6D acceleration = (velocity - previous) / ts;
@@ -555,9 +556,9 @@ namespace Garretor.Motion
 				double num = Math.Sqrt(Math.Pow(delta.B, 2.0) + Math.Pow(delta.C, 2.0));
 				double num2 = Math.Abs(delta.B) / num * speed;
 				double num3 = Math.Abs(delta.C) / num * speed;
-				double num4 = num2 / Math.Abs(delta.B) * Math.Abs(delta.X);
-				double num5 = num2 / Math.Abs(delta.B) * Math.Abs(delta.Y);
-				double num6 = num2 / Math.Abs(delta.B) * Math.Abs(delta.Z);
+				double num4 = speed / num * Math.Abs(delta.X);
+				double num5 = speed / num * Math.Abs(delta.Y);
+				double num6 = speed / num * Math.Abs(delta.Z);
 				Pose6D previous = list.Last();
 				Pose6D velocity = new Pose6D(num4, num5, num6, 0.0, num2, num3);
 				Pose6D acceleration = (velocity - previous) / ts;

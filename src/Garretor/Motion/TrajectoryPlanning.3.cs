@@ -223,7 +223,7 @@ namespace Garretor.Motion
             }
             else
             {
-                offsetAngle_theta2 = Math.Asin(normal[1] / Math.Sqrt(Math.Pow(normal[0], 2) + Math.Pow(normal[1], 2)));
+                offsetAngle_theta2 = Math.Atan2(normal[1], normal[0]);
             }
 
             // 3. 原点平面上へ投影
@@ -336,6 +336,7 @@ namespace Garretor.Motion
 
                 avg += new Position(M[0, 3], M[1, 3], M[2, 3]);
             }
+            avg /= poses.Length;
             R_param[3, 8] -= avg.X;
             R_param[7, 8] -= avg.Y;
             R_param[11, 8] -= avg.Z;
@@ -537,7 +538,7 @@ namespace Garretor.Motion
         /// 点群に当てはまる平面 ax + by + cz - 1 = 0 の係数を最小二乗法で求める
         /// </summary>
         /// <param name="p">点群</param>
-        /// <returns>{ a, b, c, -1 }。求められない場合はnull</returns>
+        /// <returns>{ a, b, c, -1 }。点群が座標平面上にある場合は { a, b, c, 0 }。求められない場合はnull</returns>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static double[] FitPlaneCoefficients(Pose6D[] p)
         {
@@ -596,7 +597,7 @@ namespace Garretor.Motion
                 {
                     0, 0, 1, // x
                 });
-                return new double[] { result[0], result[1], result[2], -1 };
+                return new double[] { result[0], result[1], result[2], 0 };
             }
             else if (bool_All_y)
             {
@@ -604,7 +605,7 @@ namespace Garretor.Motion
                 {
                     0, 1, 0, // x
                 });
-                return new double[] { result[0], result[1], result[2], -1 };
+                return new double[] { result[0], result[1], result[2], 0 };
             }
             else if (bool_All_x)
             {
@@ -612,7 +613,7 @@ namespace Garretor.Motion
                 {
                    1, 0,0, // x
                 });
-                return new double[] { result[0], result[1], result[2], -1 };
+                return new double[] { result[0], result[1], result[2], 0 };
             }
 
 
@@ -694,7 +695,7 @@ namespace Garretor.Motion
                 return -1;
             }
 
-            var reader = new BinaryReader(new FileStream(paramFile, FileMode.Open));
+            var reader = new BinaryReader(new FileStream(paramFile, FileMode.Open, FileAccess.Read));
 
             try
             {

@@ -28,7 +28,7 @@ namespace Garretor.Motion
             }
             else
             {
-                BinaryReader binaryReader = new BinaryReader(new FileStream(path, FileMode.Open));
+                BinaryReader binaryReader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
                 double[] values = new double[144];
                 Matrix<double> matrix = matrixBuilder.Dense(12, 12);
 
@@ -51,6 +51,7 @@ namespace Garretor.Motion
                 catch
                 {
                     binaryReader.Close();
+                    return -1;
                 }
                 result = 1;
             }
@@ -226,7 +227,7 @@ namespace Garretor.Motion
                     }
                     else
                     {
-                        entry.tick = ((entry.tick >= 0U) ? (entry.tick + tickOffset) : entry.tick);
+                        entry.tick = ((entry.tick != uint.MaxValue) ? (entry.tick + tickOffset) : entry.tick);
                     }
                 }
                 else if (doConfig.cmp_mode == YKE_GROUP_COMPARE_MODE.END_TIME)
@@ -309,7 +310,7 @@ namespace Garretor.Motion
                         }
                         else
                         {
-                            entry.tick = ((entry.tick >= 0U) ? (entry.tick + tickOffset) : entry.tick);
+                            entry.tick = ((entry.tick != uint.MaxValue) ? (entry.tick + tickOffset) : entry.tick);
                         }
                         entry.DoConfig = doConfig;
                         if (i == 0U)
@@ -434,7 +435,7 @@ namespace Garretor.Motion
                             }
                             else
                             {
-                                entry.tick = ((entry.tick >= 0U) ? (entry.tick + tickOffset) : entry.tick);
+                                entry.tick = ((entry.tick != uint.MaxValue) ? (entry.tick + tickOffset) : entry.tick);
                             }
                             entry.DoConfig.value = doConfig.value;
                             entry.Type = OutType.DO;
@@ -463,7 +464,7 @@ namespace Garretor.Motion
                                 entry.tick = (uint)Math.Floor(elapsed / cycleTime);
                                 if (doConfig.cmp_src == YKE_AXIS_COMPARE_TYPE.AXIS_COMPARE_DISTANCE)
                                 {
-                                    entry.distance = ((entry.tick >= 0U) ? values[(int)entry.tick] : double.MaxValue);
+                                    entry.distance = ((entry.tick < (uint)values.Count) ? values[(int)entry.tick] : values.Last<double>());
                                 }
                                 else
                                 {
@@ -500,12 +501,12 @@ namespace Garretor.Motion
             {
                 span = 1U;
             }
-            if (span > results.Count)
+            if (startIndex - 1 + span > results.Count)
             {
-                span = (uint)results.Count;
+                span = (uint)Math.Max(0, results.Count - startIndex + 1);
             }
             double distance = 0.0;
-            for (int i = startIndex; i <= startIndex + span; i++)
+            for (int i = startIndex; i < startIndex + span; i++)
             {
                 normals.AddRange(results[i - 1].Normals);
                 points.AddRange(results[i - 1].Points);

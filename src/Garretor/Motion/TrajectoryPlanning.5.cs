@@ -55,14 +55,14 @@ namespace Garretor.Motion
                         }
                     }
                 }
-                else if (a.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
+                else if (a.Profile == MotionKind.Arc2 || a.Profile == MotionKind.Arc1 || a.Profile == MotionKind.ArcAngle)
                 {
                     var xlcenter1 = @as.GetLength();
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
-                        @as.GetPointAtDistance(w * j, out x);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                        @as.GetPointAtDistance(w * j, out y);
+                        if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
                     }
                 }
                 else if (a.Profile == MotionKind.Curve)
@@ -72,7 +72,7 @@ namespace Garretor.Motion
                     for (int j = 0; j < centerH22Steps; j++)
                     {
                         @as.InterpolateCircularArc(w * j, out y);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w || (x - t).Norm(2d) > z) { p = w * j / centerH22; break; }
+                        if (Math.Abs((y - t).Norm(2d) - z) < w || (y - t).Norm(2d) < z) { o = w * j / centerH22; break; }
                     }
                 }
                 var xl = new CircularPathPlanner(b);
@@ -127,7 +127,7 @@ namespace Garretor.Motion
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
-                        xl.InterpolateCircularArc(w * j, out y);
+                        xl.InterpolateCircularArc(w * j, out x);
                         if (Math.Abs((x - t).Norm(2d) - z) < w || (x - t).Norm(2d) > z) { p = w * j / xlcenter1; break; }
                     }
                 }
@@ -200,14 +200,14 @@ namespace Garretor.Motion
                         }
                     }
                 }
-                else if (a.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
+                else if (a.Profile == MotionKind.Arc2 || a.Profile == MotionKind.Arc1 || a.Profile == MotionKind.ArcAngle)
                 {
                     var xlcenter1 = @as.GetLength();
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
-                        @as.GetPointAtDistance(w * j, out x);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                        @as.GetPointAtDistance(w * j, out y);
+                        if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
                     }
                 }
                 else if (a.Profile == MotionKind.Curve)
@@ -217,7 +217,7 @@ namespace Garretor.Motion
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
                         @as.InterpolateCircularArc(w * j, out y);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w || (x - t).Norm(2d) > z) { p = w * j / xlcenter1; break; }
+                        if (Math.Abs((y - t).Norm(2d) - z) < w || (y - t).Norm(2d) < z) { o = w * j / xlcenter1; break; }
                     }
                 }
                 var xl = new CircularPathPlanner(b);
@@ -272,15 +272,17 @@ namespace Garretor.Motion
                     var xlcenter1Steps = xlcenter1 / w;
                     for (int j = 0; j < xlcenter1Steps; j++)
                     {
-                        xl.InterpolateCircularArc(w * j, out y);
+                        xl.InterpolateCircularArc(w * j, out x);
                         if (Math.Abs((x - t).Norm(2d) - z) < w || (x - t).Norm(2d) > z) { p = w * j / xlcenter1; break; }
                     }
                 }
                 if (o == 1 && p == 0)
                     return;
                 centerH = ComputeAngleAtVertex(y, t, x);
+                if (centerH == 0 || centerH >= Math.PI)
+                    return;
                 v = u / Math.Tan(centerH / 2);
-            } while (centerH <= 0 || !(Math.Abs(z - v) <= 0.00001));
+            } while (centerH <= 0 || z < v - w);
             var centerH11 = (x + y) / 2;
             if ((centerH11 - y).Norm(2d) <= 0.00001)
             {
@@ -291,7 +293,7 @@ namespace Garretor.Motion
             var centerH22 = ComputeAngleAtVertex(y, t, x) / 2;
             if (centerH22 == 0)
                 return;
-            var centerH3 = 90 - centerH22;
+            var centerH3 = Math.PI / 2 - centerH22;
             centerH12 = (centerH2.Norm(2d) + u * Math.Cos(centerH3)) / centerH2.Norm(2d) * centerH2 + t;
             c = new BlendArc(centerH12, u, centerH3 * 2, y, x);
         }
@@ -505,7 +507,7 @@ namespace Garretor.Motion
         public static KT_RetCode PosAngToAxis5Dot(uint stationID, double[] posAng, out double[] Axis5, double baseC, uint axisNum)
         {
             Axis5 = new double[axisNum];
-            var Axis4 = new Pose6D(posAng);
+            var Axis4 = new Pose6D(posAng, (int)axisNum);
             if (!stations.TryGetValue(stationID, out var homo))
             {
                 return KT_RetCode.StationIDNotExist;
@@ -548,7 +550,8 @@ namespace Garretor.Motion
             {
                 BC[1] += 360;
             }
-            Axis5 = new double[] { posAng5[0], posAng5[1], posAng5[2], 0, BC[0], BC[1] };
+            var result = new Pose6D(posAng5[0], posAng5[1], posAng5[2], 0, BC[0], BC[1]);
+            Axis5 = axisNum == 5 ? result.ToArrayXYZBC() : result.ToArray();
             return KT_RetCode.OK;
         }
         // 牛顿迭代法求解B,C轴运动关系

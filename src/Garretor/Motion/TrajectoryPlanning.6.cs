@@ -220,7 +220,7 @@ namespace Garretor.Motion
                 thetaA = thetaA * Math.PI / 180;
                 thetaC = thetaC * Math.PI / 180;
 
-                var dG = CopyMatrix(args.InverseMatrix);
+                var dG = CopyMatrix(args.TransformMatrix);
                 Vector<double> trigeV = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
                     new[] {Math.Sin(thetaA) , Math.Cos(thetaA) ,
                            Math.Sin(thetaC) , Math.Cos(thetaC) ,
@@ -341,11 +341,11 @@ namespace Garretor.Motion
             {
                 startp = startp + V * length;
                 PosAngToAxis5Dot(stationID, startp.ToArray(), out axis, startp.C);
-                if (Math.Abs(axis[2] - coorZ) < length && Math.Abs(axis[2] - coorZ) < 0.0001)
+                if (Math.Abs(axis[2] - coorZ) < Math.Abs(length) && Math.Abs(axis[2] - coorZ) < 0.0001)
                 {
                     return startp;
                 }
-                else if (Math.Abs(axis[2] - coorZ) < length && Math.Abs(axis[2] - coorZ) >= 0.0001)
+                else if (Math.Abs(axis[2] - coorZ) < Math.Abs(length) && Math.Abs(axis[2] - coorZ) >= 0.0001)
                 {
                     if (axis[2] - coorZ < 0)
                     {
@@ -356,7 +356,7 @@ namespace Garretor.Motion
                         length *= 0.1;
                     }
                 }
-                else if (Math.Abs(axis[2] - coorZ) > 100 * length)
+                else if (Math.Abs(axis[2] - coorZ) > 100 * Math.Abs(length))
                 {
                     break;
                 }
@@ -365,7 +365,7 @@ namespace Garretor.Motion
             startp = Px + V * length;
             PosAngToAxis5Dot(stationID, Px.ToArray(), out double[] axisA, startp.C);
             PosAngToAxis5Dot(stationID, startp.ToArray(), out double[] axisB, startp.C);
-            startp = Px + V * (axisB[2] - coorZ) / (axisB[2] - axisA[2]);
+            startp = Px + V * length * (coorZ - axisA[2]) / (axisB[2] - axisA[2]);
             return startp;
         }
 
@@ -382,8 +382,8 @@ namespace Garretor.Motion
             var v = AxisZ_Raise(stationID, startp, 1.0);
             PosAngToAxis5Dot(stationID, startp.ToArray(), out double[] axisA_upd, startp.C);
             PosAngToAxis5Dot(stationID, v.ToArray(), out double[] axisB_upd, v.C);
-            var mindicate = Math.Abs(axisA_upd[2] - axisB_upd[2]);
-            var minLength = Math.Abs(coorZ - axisA_upd[2]);
+            var mindicate = axisB_upd[2] - axisA_upd[2];
+            var minLength = coorZ - axisA_upd[2];
             v = AxisZ_Raise(stationID, startp, minLength / mindicate);
             return v;
         }

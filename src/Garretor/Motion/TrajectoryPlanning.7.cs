@@ -377,6 +377,8 @@ namespace Garretor.Motion
                     dot = -1;
                 }
                 var angle = Math.Acos(dot);
+                // Points planned before this segment stay when the segment is planned again.
+                int segmentStart = tempPositions.Count, retries = 0;
                 do
                 {
                     double S;
@@ -391,6 +393,8 @@ namespace Garretor.Motion
                     {
                         S = ComputeTrapezoidalDuration(param.Segment, angle, out coefficientsS, out coefficientsV);
                     }
+                    if (S <= 0)
+                        return KT_RetCode.VelparamError;
                     //固定插补周期，从S曲线开始规划
                     int planInterTimes = (int)Math.Ceiling(S * 1000000 / param.Feedrate);
 
@@ -406,13 +410,13 @@ namespace Garretor.Motion
                         if (param.Segment.CurveType == ControlModes.YKE_CURVE_TYPE.ACC_LINE)
                         {
                             SampleSmoothProfile(param.Segment, coefficientsS, coefficientsV,
-                            u,
+                            u * S,
                             out step, out actlVels);
                         }
                         else
                         {
                             SampleTrapezoidalProfile(param.Segment, coefficientsS,
-                            coefficientsV, u,
+                            coefficientsV, u * S,
                             out step, out actlVels);
                         }
                         var res = QuaternionToEuler(Quaternion.SquadInterp(qs.ToArray(), i, u)).Select(r => r * 180 / Math.PI).ToArray();
@@ -426,9 +430,11 @@ namespace Garretor.Motion
                         Pose6D tempJerk;
                         ResolveStationTarget(param.StationId, prePosition, tempLocation, out tempJerk, j);
 
+                        actlVels = actlVels <= 0 ? 1.0 : actlVels;
+
                         if (j > 0 && tempPositions.Count() > 0)
                         {
-                            PlanTrajectorySegment(new[]
+                            tempRet = PlanTrajectorySegment(new[]
                             {
                           wholePositions.Last(), tempLocation
                         }, new[]
@@ -440,6 +446,8 @@ namespace Garretor.Motion
                             preU, param,
                             ref tempJerks, ref tempPositions,
                             ref wholePositions, ref actlPoints, true);
+                            if (tempRet != KT_RetCode.OK)
+                                return tempRet;
                         }
                         else
                         {
@@ -459,15 +467,17 @@ namespace Garretor.Motion
                         if (actlVels > param.Segment.MaxSpeed)
                         {
                             param.Segment.MaxSpeed = actlVels;
-                            tempJerks.Clear();
-                            actlPoints.Clear();
-                            tempPositions.Clear();
-                            wholePositions.Clear();
+                            tempJerks.RemoveRange(segmentStart, tempJerks.Count - segmentStart);
+                            actlPoints.RemoveRange(segmentStart, actlPoints.Count - segmentStart);
+                            tempPositions.RemoveRange(segmentStart, tempPositions.Count - segmentStart);
+                            wholePositions.RemoveRange(segmentStart, wholePositions.Count - segmentStart);
+                            if (++retries > 30)
+                                return KT_RetCode.VelocityLoopError;
                             break;
                         }
                     }
 
-                } while (tempPositions.Count() <= 0);
+                } while (tempPositions.Count() <= segmentStart);
 
             }
             tempRet = CheckPathLimits(param.StationId,

@@ -454,8 +454,8 @@ namespace Garretor.Motion
             public Quaternion Log()
 			{
                 var quaternion = new Quaternion(0.0, this.X, this.Y, this.Z);
-				quaternion = quaternion.Normalized();
-				var angle = this.EquivalentAngle * 3.1415926535897931 / 180.0;
+				quaternion = quaternion / this.Norm();
+				var angle = this.EquivalentAngle;
 
                 if (angle < GeometryHelper.GetTolerance())
                     return quaternion;
@@ -473,14 +473,14 @@ namespace Garretor.Motion
                 if (this.W != 0)
                     return quaternion;
 
-                var angle = this.EquivalentAngle * 3.1415926535897931 / 180.0;
+                var angle = 2.0 * vectorBuilder.DenseOfArray(this.VectorComponents).Norm(2.0);
 
                 quaternion.W = Math.Cos(angle / 2.0);
                 var vector = vectorBuilder.DenseOfArray(this.VectorComponents) / (angle / 2.0);
 
                 if (angle < GeometryHelper.GetTolerance())
                 {
-                    quaternion.VectorComponents = (vector * (angle / 2.0)).ToArray<double>();
+                    quaternion.VectorComponents = this.VectorComponents.ToArray<double>();
                 }
                 else
                 {

@@ -40,22 +40,22 @@ namespace Garretor.Motion
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool operator ==(Quaternion left, Quaternion right)
             {
-                return left.Equals(right);
+                return left is null ? right is null : left.Equals((Object)right);
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool operator !=(Quaternion left, Quaternion right)
             {
-                return !left.Equals(right);
+                return !(left == right);
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool operator ==(Quaternion left, Object right)
             {
-                return left.Equals(right);
+                return left is null ? right is null : left.Equals(right);
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             public static bool operator !=(Quaternion left, Object right)
             {
-                return !left.Equals(right);
+                return !(left == right);
             }
             #endregion
             #region Methods
@@ -106,7 +106,7 @@ namespace Garretor.Motion
             [MethodImpl(MethodImplOptions.NoInlining)]
             public override Boolean Equals(Object obj)
             {
-                if (obj.GetType() != typeof(Quaternion))
+                if (obj is null || obj.GetType() != typeof(Quaternion))
                     return false;
 
                 return this.Equals((Quaternion)obj);
@@ -114,7 +114,7 @@ namespace Garretor.Motion
             [MethodImpl(MethodImplOptions.NoInlining)]
             public override int GetHashCode()
             {
-                return base.GetHashCode();
+                return W.GetHashCode() ^ X.GetHashCode() ^ Y.GetHashCode() ^ Z.GetHashCode();
             }
             #endregion
         }

@@ -115,7 +115,7 @@ namespace Garretor.Motion
             mat[0, 0] = 1 - 2 * Math.Pow(q.Y, 2) - 2 * Math.Pow(q.Z, 2);
             mat[0, 1] = 2 * q.X * q.Y - 2 * q.W * q.Z;
             mat[0, 2] = 2 * q.W * q.Y + 2 * q.X * q.Z;
-            mat[1, 0] = 2 * q.X * q.Z + 2 * q.W * q.Y;
+            mat[1, 0] = 2 * q.X * q.Y + 2 * q.W * q.Z;
             mat[1, 1] = 1 - 2 * Math.Pow(q.X, 2) - 2 * Math.Pow(q.Z, 2);
             mat[1, 2] = 2 * q.Y * q.Z - 2 * q.W * q.X;
             mat[2, 0] = 2 * q.X * q.Z - 2 * q.W * q.Y;
@@ -152,13 +152,17 @@ namespace Garretor.Motion
         internal static void SampleTrapezoidalProfile(MotionSegment s0, double[] Ts, double[] P, double t, out double position, out double speed)
         {
             //计算速度、位置
-            double v0 = s0.StartSpeed, a1 = s0.Acceleration, a2 = s0.Deceleration;
+            // ComputeTrapezoidalDuration folds a negative phase time into the sign of that phase's
+            // rate, so each rate takes the sign that its phase shows: P[0] against the distance at
+            // StartSpeed, and the cruise speed against EndSpeed.
+            double v0 = s0.StartSpeed, a1 = s0.Acceleration * Math.Sign(P[0] - s0.StartSpeed * Ts[0]), a2 = s0.Deceleration;
             // p[1] is the speed at the end of acceleration, which is also the cruise speed and the
             // speed at which deceleration begins; p[2] is the target end speed.
             double[] p = new double[3];
             p[0] = s0.StartSpeed + a1 * Ts[0];
             p[1] = p[0];
             p[2] = s0.EndSpeed;
+            a2 *= Math.Sign(p[1] - p[2]);
             if (t <= Ts[0])
             {
                 position = v0 * t + 0.5 * a1 * Math.Pow(t, 2);
@@ -378,6 +382,7 @@ namespace Garretor.Motion
                     // peaks that still allow full acceleration on each side, and the distances are
                     // recomputed and compared with S again.
                     v1 = Math.Max(s0.StartSpeed + s0.Acceleration * s0.Acceleration / Feedrate, s0.EndSpeed + s0.Deceleration * s0.Deceleration / Feedrate);
+                    s0.MaxSpeed = v1;
                     Ts = new double[] { t1, t2, t12, tc, t3, t22, t32 };
                     Ts[1] = Math.Max((v1 - s0.StartSpeed) / s0.Acceleration - t1, 0);
                     Ts[5] = Math.Max((v1 - s0.EndSpeed) / s0.Deceleration - t3, 0);
@@ -647,9 +652,10 @@ namespace Garretor.Motion
                     nn = nn + 1;
                 }
             }
-            // The bordered system [PᵀP Sol; Solᵀ 0] with right side [PᵀDdh; 0] is the Lagrange
-            // form of the least-squares fit of those rows under the constraint Sol·c = 0. Its
-            // first three unknowns are the centre SS.
+            // The bordered system [PᵀP Sol; Solᵀ 0] with right side [PᵀDdh; d] is the Lagrange
+            // form of the least-squares fit of those rows under the constraint Sol·c = d, the
+            // plane of the points: d = 0 for a coordinate plane and 1 for Sol·x = 1. Its first
+            // three unknowns are the centre SS.
             Matrix<double> matA = DenseMatrix.Create(4, 4, 0);
             Matrix<double> temp = P.Transpose() * P;
             for (int k = 0; k < 3; k++)
@@ -663,6 +669,10 @@ namespace Garretor.Motion
             }
             matA[3, 3] = 0;
             Vector<double> Ssb = vectorBuilder.Dense(4, 0);
+            if (!xy_Plane && !yz_Plane && !zx_Plane)
+            {
+                Ssb[3] = 1;
+            }
             Vector<double> Ssb1 = P.Transpose() * Ddh;          //dot
             for (int k = 0; k < 3; k++)
             {
@@ -687,10 +697,14 @@ namespace Garretor.Motion
             }
             Error = Error / n;
             // V1 = Sol × (1, 0, 0) and V2 = Sol × V1 give two unit directions perpendicular to the
-            // normal and to each other. Sol must not be parallel to (1, 0, 0), or the first cross
-            // product is zero.
+            // normal and to each other. When Sol is parallel to (1, 0, 0), (0, 1, 0) takes its
+            // place, since the first cross product would be zero.
             Vector<double> V1 = vectorBuilder.DenseOfArray(new double[] { 1, 0, 0 });
             Sol = Sol.Normalize(2);
+            if (Math.Abs(Sol[0]) == 1)
+            {
+                V1 = vectorBuilder.DenseOfArray(new double[] { 0, 1, 0 });
+            }
             V1 = CrossProduct2(Sol, V1, 3).Normalize(2);
             Vector<double> V2 = CrossProduct2(Sol, V1, 3).Normalize(2);
             v_Normalized = new double[] { Sol[0], Sol[1], Sol[2] };
