@@ -10,12 +10,9 @@
 using NoLib;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using System.Threading.Tasks;
-using YKCat2;
 
 namespace FiveAxisLib
 {

@@ -5,9 +5,7 @@
  * change to Epsilon moves every overload that takes no threshold at once.
  */
 using System;
-using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
-using MathNet.Numerics.LinearAlgebra.Double;
 
 namespace Garretor.Motion
 {

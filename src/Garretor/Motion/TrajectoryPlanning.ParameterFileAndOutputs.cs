@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
 using System.Linq;
-using MathNet.Numerics.IntegralTransforms;
 using MathNet.Numerics.LinearAlgebra;
-using MathNet.Numerics.LinearAlgebra.Double;
 using System.Runtime.CompilerServices;
-using MathNet.Numerics;
 using ControlModes;
 
 namespace Garretor.Motion

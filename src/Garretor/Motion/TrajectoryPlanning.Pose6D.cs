@@ -1,13 +1,6 @@
-using MathNet.Numerics.Integration;
-using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Contracts;
-using System.Dynamic;
-using System.Globalization;
-using System.Linq;
-using System.Text;
 using System.Threading;
 using Vector = MathNet.Numerics.LinearAlgebra.Vector<double>;
 
@@ -570,40 +563,6 @@ namespace Garretor.Motion
             public double EndTime;
             public System.Collections.Generic.List<TrajectoryPlanning.Position> Normals;
             internal uint SampleCount;
-        }
-
-
-        [Serializable]
-        private sealed partial class DelegateCache
-        {
-            public static readonly DelegateCache Instance = new DelegateCache();
-            public static Func<int, double> IndexScaleA;
-            public static Func<int, double> IndexScaleB;
-            public static Func<int, double> IndexScaleC;
-            public static Func<Pose6D, Position> ToXYZA;
-            public static Func<Pose6D, Position> ToXYZB;
-            public static Func<double, double> ScaleValue;
-            public static Func<Pose6D, Position> ToXYZC;
-            public static Func<Pose6D, Position> ToXYZD;
-            internal double WeightA(int index)
-            {
-                return 1.0;
-            }
-
-            internal double WeightB(int index)
-            {
-                return 1.0;
-            }
-
-            internal double WeightC(int index)
-            {
-                return 1.0;
-            }
-
-            internal Position PoseToXYZ(Pose6D a)
-            {
-                return a.ToXYZ();
-            }
         }
     }
 }

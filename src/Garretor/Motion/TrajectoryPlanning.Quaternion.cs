@@ -5,8 +5,6 @@ using System.Runtime.CompilerServices;
 using MathNet.Numerics.LinearAlgebra;
 using ControlModes;
 using Geometry;
-using static Garretor.Motion.TrajectoryPlanning;
-using System.Dynamic;
 
 namespace Garretor.Motion
 {

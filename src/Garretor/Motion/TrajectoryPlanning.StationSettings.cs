@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Runtime.CompilerServices;
 
 namespace Garretor.Motion

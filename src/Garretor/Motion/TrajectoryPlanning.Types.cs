@@ -1,17 +1,11 @@
 namespace Garretor.Motion
 {
   using System;
-  using System.CodeDom.Compiler;
   using System.Collections.Generic;
   using System.ComponentModel;
-  using System.Xml.Serialization;
   using System.Runtime.InteropServices;
-  using System.Runtime.CompilerServices;
   using ControlModes;
-  using System.Diagnostics.CodeAnalysis;
-  using MathNet;
   using MathNet.Numerics.LinearAlgebra;
-  using MathNet.Numerics.LinearAlgebra.Double;
 
   public partial class TrajectoryPlanning
   {

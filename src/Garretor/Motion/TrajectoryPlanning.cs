@@ -25,12 +25,6 @@ namespace Garretor.Motion
         /// by it, so it must be positive before ComputeSmoothDuration runs.
         /// </summary>
         internal static double Feedrate;
-        private static readonly VectorBuilder<double> VectorBuilder2;
-        private static readonly MatrixBuilder<double> MatrixBuilder;
-        private static Matrix<double> WorkMatrixA;
-        private static Matrix<double> WorkMatrixB;
-        private static Dictionary<uint, StationData> Stations;
-        private static List<Pose6D> Poses;
 
         #region 1 基本矩阵、向量函数
         /// <summary>
