@@ -35,14 +35,14 @@ namespace Garretor.Motion
             UpdateCalibrationTransform(calibrationPoses, couplerPose, leftBasePose, rightBasePose);
             var station = new StationData();
 
-            station.SampleCount = stationID;
-            station.JacobianMatrix = CopyMatrix(CachedMatrixA);
-            station.InverseMatrix = CopyMatrix(CachedMatrixB);
-            station.TransformMatrix = CopyMatrix(CachedMatrixB);
+            station.StationId = stationID;
+            station.ParameterMatrix = CopyMatrix(ParameterMatrix);
+            station.CorrectedMatrix = CopyMatrix(CorrectedMatrix);
+            station.TransformMatrix = CopyMatrix(CorrectedMatrix);
 
             if (stations.TryGetValue(stationID, out StationData existing))
             {
-                station.Options = existing.Options;
+                station.Limits = existing.Limits;
                 stations[stationID] = station;
             }
             else
@@ -60,8 +60,8 @@ namespace Garretor.Motion
 
             try
             {
-                var jacobian = matrixBuilder.Dense(12, 12);
-                var inverse = matrixBuilder.Dense(12, 12);
+                var parameterMatrix = matrixBuilder.Dense(12, 12);
+                var correctedMatrix = matrixBuilder.Dense(12, 12);
 
                 for (int i = 0; i < 12; i++)
                 {
@@ -70,7 +70,7 @@ namespace Garretor.Motion
 
                     for (int j = 0; j < 12; j++)
                     {
-                        jacobian[i, j] = Convert.ToDouble(dataArray[j]);
+                        parameterMatrix[i, j] = Convert.ToDouble(dataArray[j]);
                     }
                 }
 
@@ -81,35 +81,35 @@ namespace Garretor.Motion
 
                     for (int j = 0; j < 12; j++)
                     {
-                        inverse[i, j] = Convert.ToDouble(dataArray[j]);
+                        correctedMatrix[i, j] = Convert.ToDouble(dataArray[j]);
                     }
                 }
 
                 var limits = new AxisLimits();
-                limits.SetPosition(Axis.X, -100);
-                limits.SetPosition(Axis.Y, -100);
-                limits.SetPosition(Axis.Z, -100);
-                limits.SetPosition(Axis.A, -100);
-                limits.SetPosition(Axis.B, -100);
-                limits.SetPosition(Axis.C, -3000);
+                limits.SetMin(Axis.X, -100);
+                limits.SetMin(Axis.Y, -100);
+                limits.SetMin(Axis.Z, -100);
+                limits.SetMin(Axis.A, -100);
+                limits.SetMin(Axis.B, -100);
+                limits.SetMin(Axis.C, -3000);
 
-                limits.SetVelocity(Axis.X, 300);
-                limits.SetVelocity(Axis.Y, 300);
-                limits.SetVelocity(Axis.Z, 300);
-                limits.SetVelocity(Axis.A, 90);
-                limits.SetVelocity(Axis.B, 90);
-                limits.SetVelocity(Axis.C, 3000);
+                limits.SetMax(Axis.X, 300);
+                limits.SetMax(Axis.Y, 300);
+                limits.SetMax(Axis.Z, 300);
+                limits.SetMax(Axis.A, 90);
+                limits.SetMax(Axis.B, 90);
+                limits.SetMax(Axis.C, 3000);
 
                 var station = new StationData();
 
-                station.SampleCount = stationID;
-                station.JacobianMatrix = CopyMatrix(jacobian);
-                station.InverseMatrix = CopyMatrix(inverse);
-                station.TransformMatrix = CopyMatrix(inverse);
-                station.Options = limits;
+                station.StationId = stationID;
+                station.ParameterMatrix = CopyMatrix(parameterMatrix);
+                station.CorrectedMatrix = CopyMatrix(correctedMatrix);
+                station.TransformMatrix = CopyMatrix(correctedMatrix);
+                station.Limits = limits;
                 if (stations.TryGetValue(stationID, out StationData existing))
                 {
-                    station.Options = existing.Options;
+                    station.Limits = existing.Limits;
                     stations[stationID] = station;
                 }
                 else
@@ -151,14 +151,14 @@ namespace Garretor.Motion
             UpdateCalibrationTransform(calibrationPoses, couplerPose, leftBasePose, rightBasePose);
             var station = new StationData();
 
-            station.SampleCount = stationID;
-            station.JacobianMatrix = CopyMatrix(CachedMatrixA);
-            station.InverseMatrix = CopyMatrix(CachedMatrixB);
-            station.TransformMatrix = CopyMatrix(CachedMatrixB);
+            station.StationId = stationID;
+            station.ParameterMatrix = CopyMatrix(ParameterMatrix);
+            station.CorrectedMatrix = CopyMatrix(CorrectedMatrix);
+            station.TransformMatrix = CopyMatrix(CorrectedMatrix);
 
             if (stations.TryGetValue(stationID, out StationData existing))
             {
-                station.Options = existing.Options;
+                station.Limits = existing.Limits;
                 stations[stationID] = station;
             }
             else
@@ -172,7 +172,7 @@ namespace Garretor.Motion
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static double CalibrateRotationCenter(Pose6D[] poses)
         {
-            var R_param = CopyMatrix(CachedMatrixA);
+            var R_param = CopyMatrix(ParameterMatrix);
             int count = poses.Count();
 
             // 1. ロボット原点からtemp原点へのパラメータ Tb
@@ -255,7 +255,7 @@ namespace Garretor.Motion
             R_param[3, 8] -= Origin2d[0];
             R_param[7, 8] -= Origin2d[1];
 
-            CachedMatrixA = CopyMatrix(R_param);
+            ParameterMatrix = CopyMatrix(R_param);
 
             // yi = [2*xi*ti−1 2*yi*ti−1 2*zi*ti−1 1]
             var PPPP = matrixBuilder.Dense(poses.Count(), 4);
@@ -285,7 +285,7 @@ namespace Garretor.Motion
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static double CenterBaseOnAveragePosition(Pose6D[] poses)
         {
-            var R_param = CopyMatrix(CachedMatrixA);
+            var R_param = CopyMatrix(ParameterMatrix);
             int count = poses.Count();
 
             // 1. ロボット原点からtemp原点へのパラメータ Tb
@@ -323,7 +323,7 @@ namespace Garretor.Motion
         private static List<Pose6D> ComputeLocalPoses(Pose6D[] poses)
         {
             List<Pose6D> results = new List<Pose6D>();
-            var R_param = CopyMatrix(CachedMatrixA);
+            var R_param = CopyMatrix(ParameterMatrix);
             Position avg = Position.Zero;
             foreach (var item in poses)
             {
@@ -358,7 +358,7 @@ namespace Garretor.Motion
         private static void UpdateCalibrationTransform(
             Pose6D[] calibrationPoses, Pose6D couplerPose, Pose6D leftBasePose, Pose6D rightBasePose)
         {
-            var R_param = CopyMatrix(CachedMatrixA);
+            var R_param = CopyMatrix(ParameterMatrix);
 
             var doubledPoses = new Pose6D[16];
             for (int i = 0; i < 8; i++)
@@ -376,7 +376,7 @@ namespace Garretor.Motion
             var dot = SolvePlanarOffset(couplerPose, distance, R_param);
             var offset = ComputeOffsetVector(couplerPose, leftBasePose, dot, R_param);
 
-            CachedMatrixB = CopyMatrix(ApplyTransformCorrection(offset, dot, R_param));
+            CorrectedMatrix = CopyMatrix(ApplyTransformCorrection(offset, dot, R_param));
         }
 
         /// <summary>
@@ -745,7 +745,7 @@ namespace Garretor.Motion
                 leftBasePose = new Pose6D(leftValues[0], leftValues[1], leftValues[2], leftValues[3], leftValues[4], leftValues[5]);
                 rightBasePose = new Pose6D(rightValues[0], rightValues[1], rightValues[2], rightValues[3], rightValues[4], rightValues[5]);
 
-                CachedMatrixA = CopyMatrix(paramMatrix);
+                ParameterMatrix = CopyMatrix(paramMatrix);
             }
             catch
             {

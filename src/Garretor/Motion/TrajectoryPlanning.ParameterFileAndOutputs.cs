@@ -43,7 +43,7 @@ namespace Garretor.Motion
                             matrix[j, k] = values[k * 12 + j];
                         }
                     }
-					CachedMatrixA = CopyMatrix(matrix);
+					ParameterMatrix = CopyMatrix(matrix);
                 }
                 catch
                 {

@@ -230,107 +230,107 @@ namespace Garretor.Motion
         #region Struct
         private struct AxisLimits
         {
-            Double positionX;
-            Double velocityX;
-            Double positionY;
-            Double positionZ;
-            Double velocityY;
-            Double velocityZ;
-            Double positionA;
-            Double velocityA;
-            Double positionB;
-            Double velocityB;
-            Double positionC;
-            Double velocityC;
+            Double minX;
+            Double maxX;
+            Double minY;
+            Double minZ;
+            Double maxY;
+            Double maxZ;
+            Double minA;
+            Double maxA;
+            Double minB;
+            Double maxB;
+            Double minC;
+            Double maxC;
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public Double GetPosition(Axis axis)
+            public Double GetMin(Axis axis)
             {
                 switch (axis)
                 {
                     case Axis.X:
-                        return this.positionX;
+                        return this.minX;
                     case Axis.Y:
-                        return this.positionY;
+                        return this.minY;
                     case Axis.Z:
-                        return this.positionZ;
+                        return this.minZ;
                     case Axis.A:
-                        return this.positionA;
+                        return this.minA;
                     case Axis.B:
-                        return this.positionB;
+                        return this.minB;
                     case Axis.C:
-                        return this.positionC;
+                        return this.minC;
                 }
 
                 return 0;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public Double GetVelocity(Axis axis)
+            public Double GetMax(Axis axis)
             {
                 switch (axis)
                 {
                     case Axis.X:
-                        return this.velocityX;
+                        return this.maxX;
                     case Axis.Y:
-                        return this.velocityY;
+                        return this.maxY;
                     case Axis.Z:
-                        return this.velocityZ;
+                        return this.maxZ;
                     case Axis.A:
-                        return this.velocityA;
+                        return this.maxA;
                     case Axis.B:
-                        return this.velocityB;
+                        return this.maxB;
                     case Axis.C:
-                        return this.velocityC;
+                        return this.maxC;
                 }
 
                 return 0;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void SetPosition(Axis axis, Double value)
+            public void SetMin(Axis axis, Double value)
             {
                 switch (axis)
                 {
                     case Axis.X:
-                        positionX = value;
+                        minX = value;
                         break;
                     case Axis.Y:
-                        positionY = value;
+                        minY = value;
                         break;
                     case Axis.Z:
-                        positionZ = value;
+                        minZ = value;
                         break;
                     case Axis.A:
-                        positionA = value;
+                        minA = value;
                         break;
                     case Axis.B:
-                        positionB = value;
+                        minB = value;
                         break;
                     case Axis.C:
-                        positionC = value;
+                        minC = value;
                         break;
                 }
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void SetVelocity(Axis axis, Double value)
+            public void SetMax(Axis axis, Double value)
             {
                 switch (axis)
                 {
                     case Axis.X:
-                        velocityX = value;
+                        maxX = value;
                         break;
                     case Axis.Y:
-                        velocityY = value;
+                        maxY = value;
                         break;
                     case Axis.Z:
-                        velocityZ = value;
+                        maxZ = value;
                         break;
                     case Axis.A:
-                        velocityA = value;
+                        maxA = value;
                         break;
                     case Axis.B:
-                        velocityB = value;
+                        maxB = value;
                         break;
                     case Axis.C:
-                        velocityC = value;
+                        maxC = value;
                         break;
                 }
             }

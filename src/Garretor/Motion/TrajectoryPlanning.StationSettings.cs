@@ -70,21 +70,21 @@ namespace Garretor.Motion
             if (stations.TryGetValue(stationID, out var args))
             {
                 Position pI = new Position(offset);
-                if (pI != args.EndPoint)
+                if (pI != args.WorkPieceOffset)
                 {
-                    args.TransformMatrix = CopyMatrix(args.InverseMatrix);
+                    args.TransformMatrix = CopyMatrix(args.CorrectedMatrix);
                     for (int i = 0; i < 4 * 3; i++)
                     {
                         args.TransformMatrix[0 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.InverseMatrix[0, i] , args.InverseMatrix[1, i], args.InverseMatrix[2, i] }) * v;
+                            new double[] { args.CorrectedMatrix[0, i] , args.CorrectedMatrix[1, i], args.CorrectedMatrix[2, i] }) * v;
                         args.TransformMatrix[1 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.InverseMatrix[4, i] , args.InverseMatrix[5, i] , args.InverseMatrix[6, i] })* v;
+                            new double[] { args.CorrectedMatrix[4, i] , args.CorrectedMatrix[5, i] , args.CorrectedMatrix[6, i] })* v;
                         args.TransformMatrix[2 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.InverseMatrix[8, i] , args.InverseMatrix[9, i] , args.InverseMatrix[10, i] })* v;
-                        args.EndPoint = pI;
+                            new double[] { args.CorrectedMatrix[8, i] , args.CorrectedMatrix[9, i] , args.CorrectedMatrix[10, i] })* v;
+                        args.WorkPieceOffset = pI;
                         stations[stationID] = args;
                     }
                 }
@@ -110,17 +110,17 @@ namespace Garretor.Motion
             Vector<double> v = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(offset);
             if (stations.TryGetValue(stationID, out var args))
             {
-                args.TransformMatrix = CopyMatrix(args.InverseMatrix);
+                args.TransformMatrix = CopyMatrix(args.CorrectedMatrix);
                 Position pI = new Position(offset);
-                if (pI != args.StartPoint)
+                if (pI != args.ToolOffset)
                 {
                     for (int i = 0; i < 3; i++)
                     {
                         args.TransformMatrix[i * 4 + 3, 8] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.InverseMatrix[i * 4 + 3, 9], args.InverseMatrix[i * 4 + 3, 10], args.InverseMatrix[i * 4 + 3, 11] }) * v;
+                            new double[] { args.CorrectedMatrix[i * 4 + 3, 9], args.CorrectedMatrix[i * 4 + 3, 10], args.CorrectedMatrix[i * 4 + 3, 11] }) * v;
                     }
-                    args.StartPoint = pI;
+                    args.ToolOffset = pI;
                     stations[stationID] = args;
                 }
                 return KT_RetCode.OK;
@@ -142,15 +142,15 @@ namespace Garretor.Motion
         {
             if (stations.TryGetValue(stationID, out var args))
             {
-                args.Options.SetPosition(axis, min_pos);
-                args.Options.SetVelocity(axis, max_pos);
+                args.Limits.SetMin(axis, min_pos);
+                args.Limits.SetMax(axis, max_pos);
                 stations[stationID] = args;
             }
             else
             {
                 args = new StationData();
-                args.Options.SetPosition(axis, min_pos);
-                args.Options.SetVelocity(axis, max_pos);
+                args.Limits.SetMin(axis, min_pos);
+                args.Limits.SetMax(axis, max_pos);
                 stations.Add(stationID, args);
             }
 
@@ -171,7 +171,7 @@ namespace Garretor.Motion
             min_and_max_pos = new double[2];
             if (stations.TryGetValue(stationID, out var args))
             {
-                min_and_max_pos = new double[] { args.Options.GetPosition(axis), args.Options.GetVelocity(axis) };
+                min_and_max_pos = new double[] { args.Limits.GetMin(axis), args.Limits.GetMax(axis) };
                 if (min_and_max_pos[0] == min_and_max_pos[1])
                 {
                     return KT_RetCode.AxisLimitNotSet;

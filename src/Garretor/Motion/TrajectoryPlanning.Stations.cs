@@ -14,9 +14,9 @@ namespace Garretor.Motion
 
 		private static readonly MatrixBuilder<double> matrixBuilder;
 
-		private static Matrix<double> CachedMatrixA;
+		private static Matrix<double> ParameterMatrix;
 
-		private static Matrix<double> CachedMatrixB;
+		private static Matrix<double> CorrectedMatrix;
 
 		private static Dictionary<uint, StationData> stations;
 
@@ -29,8 +29,8 @@ namespace Garretor.Motion
 		{
 			vectorBuilder = Vector<double>.Build;
 			matrixBuilder = Matrix<double>.Build;
-			CachedMatrixA = matrixBuilder.Dense(12, 12);
-			CachedMatrixB = matrixBuilder.Dense(12, 12);
+			ParameterMatrix = matrixBuilder.Dense(12, 12);
+			CorrectedMatrix = matrixBuilder.Dense(12, 12);
 			stations = new Dictionary<uint, StationData>();
 			PathBuffer = new List<Pose6D>();
 		}
@@ -666,21 +666,21 @@ namespace Garretor.Motion
 			{
 				return KT_RetCode.ParameterFileReadError;
 			}
-			if (SaveMatrixFile(structParamFile, CachedMatrixA, CachedMatrixB, motorData, Axis5_Camera, Axis5_Tool, Axis5_Altimeter) != 1)
+			if (SaveMatrixFile(structParamFile, ParameterMatrix, CorrectedMatrix, motorData, Axis5_Camera, Axis5_Tool, Axis5_Altimeter) != 1)
 			{
 				return KT_RetCode.ParameterFileWriteError;
 			}
 			UpdateCalibrationTransform(motorData, Axis5_Camera, Axis5_Tool, Axis5_Altimeter);
 			StationData value = new StationData
 			{
-				SampleCount = stationID,
-				JacobianMatrix = CopyMatrix(CachedMatrixA),
-				InverseMatrix = CopyMatrix(CachedMatrixB),
-				TransformMatrix = CopyMatrix(CachedMatrixB)
+				StationId = stationID,
+				ParameterMatrix = CopyMatrix(ParameterMatrix),
+				CorrectedMatrix = CopyMatrix(CorrectedMatrix),
+				TransformMatrix = CopyMatrix(CorrectedMatrix)
 			};
 			if (stations.TryGetValue(stationID, out var value2))
 			{
-				value.Options = value2.Options;
+				value.Limits = value2.Limits;
 				stations[stationID] = value;
 			}
 			else

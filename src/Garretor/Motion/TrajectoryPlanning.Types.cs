@@ -501,13 +501,13 @@ namespace Garretor.Motion
 
     private struct StationData
     {
-      public uint SampleCount;
-      public Position StartPoint;
-      public Position EndPoint;
-      public Matrix<double> JacobianMatrix;
-      public Matrix<double> InverseMatrix;
+      public uint StationId;
+      public Position ToolOffset;
+      public Position WorkPieceOffset;
+      public Matrix<double> ParameterMatrix;
+      public Matrix<double> CorrectedMatrix;
       public Matrix<double> TransformMatrix;
-      public AxisLimits Options;
+      public AxisLimits Limits;
     }
   }
 }
