@@ -347,8 +347,8 @@ namespace Garretor.Motion
         }
 
         /// <summary>
-        /// <para>キャリブレーションデータと基本位置からCachedMatrixAを補正し、</para>
-        /// <para>その結果をCachedMatrixBに設定する</para>
+        /// <para>キャリブレーションデータと基本位置からParameterMatrixを補正し、</para>
+        /// <para>その結果をCorrectedMatrixに設定する</para>
         /// </summary>
         /// <param name="calibrationPoses">キャリブレーションデータ</param>
         /// <param name="couplerPose">補正前カプラー変換行列</param>
