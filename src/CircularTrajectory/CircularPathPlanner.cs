@@ -17,7 +17,7 @@ namespace CircularTrajectory
         internal List<Garretor.Motion.TrajectoryPlanning.Position> Waypoints = new List<Garretor.Motion.TrajectoryPlanning.Position>();
         internal List<Garretor.Motion.TrajectoryPlanning.Position> PlannedPoints = new List<Garretor.Motion.TrajectoryPlanning.Position>();
         bool spiralReady = false;
-        internal double Tolerance = 0.5;
+        internal double Tension = 0.5;
         internal Vector<double> CircleCenter;
         internal double Radius;
 
@@ -40,8 +40,8 @@ namespace CircularTrajectory
             PathType = request.Profile;
 
             Waypoints = request.Waypoints.Select(pose => pose.ToXYZ()).ToList();
-            turns = request.Index;
-            center = new Garretor.Motion.TrajectoryPlanning.Position(request.PlanePosition.X, request.PlanePosition.Y, 0);
+            turns = request.Turns;
+            center = new Garretor.Motion.TrajectoryPlanning.Position(request.Center.X, request.Center.Y, 0);
             pathChoice = request.CircularPathChoice;
             planeNormal = request.Normal.ToArray();
         }
@@ -123,7 +123,7 @@ namespace CircularTrajectory
                    };
                 }
 
-                segmentLengths[i] = GaussLegendreIntegral(0, 1, controlPoints, Tolerance);
+                segmentLengths[i] = GaussLegendreIntegral(0, 1, controlPoints, Tension);
 
                 if (accumulated <= input && segmentLengths.Sum() >= input)
                 {
@@ -138,11 +138,11 @@ namespace CircularTrajectory
 
             output = new Garretor.Motion.TrajectoryPlanning.Position();
 
-            parameter = NewtonSolve(0, 1, input - accumulated, 0.000001, controlPoints, Tolerance);
+            parameter = NewtonSolve(0, 1, input - accumulated, 0.000001, controlPoints, Tension);
 
-            output.X = HermiteBlend(controlPoints[0, 0], controlPoints[1, 0], controlPoints[2, 0], controlPoints[3, 0], Tolerance, parameter);
-            output.Y = HermiteBlend(controlPoints[0, 1], controlPoints[1, 1], controlPoints[2, 1], controlPoints[3, 1], Tolerance, parameter);
-            output.Z = HermiteBlend(controlPoints[0, 2], controlPoints[1, 2], controlPoints[2, 2], controlPoints[3, 2], Tolerance, parameter);
+            output.X = HermiteBlend(controlPoints[0, 0], controlPoints[1, 0], controlPoints[2, 0], controlPoints[3, 0], Tension, parameter);
+            output.Y = HermiteBlend(controlPoints[0, 1], controlPoints[1, 1], controlPoints[2, 1], controlPoints[3, 1], Tension, parameter);
+            output.Z = HermiteBlend(controlPoints[0, 2], controlPoints[1, 2], controlPoints[2, 2], controlPoints[3, 2], Tension, parameter);
             PlannedPoints.Add(output);
 
             return segmentIndex;
@@ -193,7 +193,7 @@ namespace CircularTrajectory
                    };
                 }
 
-                input[i] = GaussLegendreIntegral(0, 1, controlPoints, Tolerance);
+                input[i] = GaussLegendreIntegral(0, 1, controlPoints, Tension);
                 total = total + input[i];
             }
 

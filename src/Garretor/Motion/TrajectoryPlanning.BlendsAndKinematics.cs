@@ -12,7 +12,7 @@ namespace Garretor.Motion
         private static void SolveBlendArcForward(PlanRequest a, PlanRequest b, out BlendArc c, out double o, out double p)
         {
             var t = a.Waypoints.Last().ToXYZ();
-            var u = a.Duration;
+            var u = a.BlendRadius;
             c = null;
             var w = 0.02;
             var x = new Position();
@@ -155,7 +155,7 @@ namespace Garretor.Motion
         private static void SolveBlendArcIterative(PlanRequest a, PlanRequest b, out BlendArc c, out double o, out double p)
         {
             var t = a.Waypoints.Last().ToXYZ();
-            var u = a.Duration;
+            var u = a.BlendRadius;
             c = null;
             var v = 0.0;
             var w = 0.02;

@@ -488,12 +488,12 @@ namespace Garretor.Motion
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void CollectSegments([In] int startIndex, [In] uint span, [In] List<PlanResult> results, out List<Position> normals, out List<Pose6D> points, out double totalTime, out List<double> distances)
+        private static void CollectSegments([In] int startIndex, [In] uint span, [In] List<PlanResult> results, out List<Position> pathPoints, out List<Pose6D> points, out double totalLength, out List<double> distances)
         {
-            normals = new List<Position>();
+            pathPoints = new List<Position>();
             points = new List<Pose6D>();
             distances = new List<double>();
-            totalTime = 0.0;
+            totalLength = 0.0;
             if (span <= 0U)
             {
                 span = 1U;
@@ -505,14 +505,14 @@ namespace Garretor.Motion
             double distance = 0.0;
             for (int i = startIndex; i < startIndex + span; i++)
             {
-                normals.AddRange(results[i - 1].Normals);
+                pathPoints.AddRange(results[i - 1].PathPoints);
                 points.AddRange(results[i - 1].Points);
                 for (int j = 1; j < results[i - 1].Points.Count; j++)
                 {
                     distance += (results[i - 1].Points[j] - results[i - 1].Points[j - 1]).Norm(2.0);
                     distances.Add(distance);
                 }
-                totalTime += results[i - 1].StartTime;
+                totalLength += results[i - 1].Length;
             }
         }
 
@@ -629,7 +629,7 @@ namespace Garretor.Motion
         {
             Pose6D tool = current.Waypoints.Last<Pose6D>();
             Position P = tool.ToXYZ();
-            double R = current.Duration;
+            double R = current.BlendRadius;
             exitRatio = 1.0;
             entryRatio = 0.0;
             blendArc = null;

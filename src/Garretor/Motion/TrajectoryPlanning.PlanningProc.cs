@@ -21,8 +21,8 @@ namespace Garretor.Motion
         /// <returns></returns>
         private static KT_RetCode TrajectoryPlanningProc(PlanRequest param, out PlanResult planningResult)
         {
-            if (param.Segment.BlendRadius > 0)
-                Feedrate = param.Segment.BlendRadius;
+            if (param.Segment.Jerk > 0)
+                Jerk = param.Segment.Jerk;
             planningResult = new PlanResult();
             CircularPathPlanner operate = new CircularPathPlanner(param);
 
@@ -43,11 +43,11 @@ namespace Garretor.Motion
                 param.Profile != MotionKind.Helix &&
                 param.Profile != MotionKind.Evolvent)
             {
-                planningResult.StartTime = 0;
+                planningResult.Length = 0;
                 planningResult.Parameters = new List<double>();
                 planningResult.Points = new List<Pose6D>();
                 planningResult.Tangents = new List<Position>();
-                planningResult.Normals = new List<Position>();
+                planningResult.PathPoints = new List<Position>();
                 return KT_RetCode.OK;
             }
             #endregion
@@ -55,24 +55,24 @@ namespace Garretor.Motion
             num = CountDistinctPoses(param.Waypoints.ToArray());
             if (param.Profile == MotionKind.None && num == 2)
             {
-                planningResult.StartTime = operate.GetChordLength();
+                planningResult.Length = operate.GetChordLength();
             }
             else if (param.Profile == MotionKind.None && num == 3)
             {
                 if (param.AuxMode == ControlModes.YKE_CIRCULAR_AUX_MODE.ADDITIONAL)
                 {
                     //追加圆弧
-                    planningResult.StartTime = operate.GetCircularArcLength();
+                    planningResult.Length = operate.GetCircularArcLength();
                 }
                 else
                 {
                     //狭窄圆弧
-                    planningResult.StartTime = operate.GetShortArcLength();
+                    planningResult.Length = operate.GetShortArcLength();
                 }
             }
             else if (param.Profile == MotionKind.None && num > 3)
             {
-                planningResult.StartTime = operate.ComputeSegmentLengths(out sDistances);
+                planningResult.Length = operate.ComputeSegmentLengths(out sDistances);
 
                 //增加四元数姿态插值
                 foreach (var p in param.Waypoints)
@@ -83,24 +83,24 @@ namespace Garretor.Motion
             }
             else if (param.Profile == MotionKind.Spiral)
             {
-                planningResult.StartTime = operate.GetSpiralLength();
+                planningResult.Length = operate.GetSpiralLength();
             }
             else if (param.Profile == MotionKind.Helix ||
                      param.Profile == MotionKind.Evolvent)
             {
-                planningResult.StartTime = operate.GetSpiralLength();
+                planningResult.Length = operate.GetSpiralLength();
             }
             else if (param.Profile == MotionKind.Smooth)
             {
-                planningResult.StartTime = operate.SmoothWaypoints();
+                planningResult.Length = operate.SmoothWaypoints();
             }
 
-            if (planningResult.StartTime <= 0 && num >= 2)
+            if (planningResult.Length <= 0 && num >= 2)
             {
                 return PlanBySquad(param, ref planningResult);
             }
 
-            if (planningResult.StartTime <= 0)
+            if (planningResult.Length <= 0)
                 return KT_RetCode.CurveParameterInvalid;
             #endregion
 
@@ -124,12 +124,12 @@ namespace Garretor.Motion
                 double[] coefficientsS, coefficientsV;
                 if (param.Segment.CurveType == ControlModes.YKE_CURVE_TYPE.ACC_LINE)
                 {
-                    S = ComputeSmoothDuration(param.Segment, planningResult.StartTime,
+                    S = ComputeSmoothDuration(param.Segment, planningResult.Length,
                         out coefficientsS, out coefficientsV);
                 }
                 else
                 {
-                    S = ComputeTrapezoidalDuration(param.Segment, planningResult.StartTime,
+                    S = ComputeTrapezoidalDuration(param.Segment, planningResult.Length,
                         out coefficientsS, out coefficientsV);
                 }
 
@@ -138,14 +138,14 @@ namespace Garretor.Motion
                 #endregion
 
                 //固定插补周期，从S曲线开始规划
-                int planInterTimes = (int)Math.Ceiling(S * 1000000 / param.Feedrate);
+                int planInterTimes = (int)Math.Ceiling(S * 1000000 / param.CycleTime);
 
                 double actlVels = 0;
                 double step = 0;
-                double xiangZhanBi = planningResult.StartTime * param.Radius;
+                double startDistance = planningResult.Length * param.StartRatio;
                 for (int j = 0; j <= planInterTimes; j++)
                 {
-                    double timeStamp = j * param.Feedrate * 0.000001;
+                    double timeStamp = j * param.CycleTime * 0.000001;
                     if (j == planInterTimes)       //解决最后一个点出现插补时刻STEP越界情况
                     {
                         timeStamp = S;
@@ -160,8 +160,8 @@ namespace Garretor.Motion
                         SampleTrapezoidalProfile(param.Segment, coefficientsS,
                            coefficientsV, timeStamp, out step, out actlVels);
                     }
-                    double judgeStep = step / planningResult.StartTime;
-                    if (judgeStep < param.Radius || judgeStep > param.Angle)
+                    double fraction = step / planningResult.Length;
+                    if (fraction < param.StartRatio || fraction > param.EndRatio)
                     {
                         continue;
                     }
@@ -210,7 +210,7 @@ namespace Garretor.Motion
 
                     var xyzAbc = param.Waypoints.First();
                     var xyzAbc2 = param.Waypoints.Last();
-                    var rate = step / planningResult.StartTime;
+                    var rate = step / planningResult.Length;
                     if (param.Profile == MotionKind.None && num > 3)
                     {
                         var sRecord = sDistances.Take(m).Sum();
@@ -234,15 +234,15 @@ namespace Garretor.Motion
                     {
                         rad[2] = 0;
                         rad[1] = param.Waypoints[0].B / 180 * Math.PI;
-                        double midsing = -1.0;
+                        double turnSign = -1.0;
                         if (param.CircularPathChoice == ControlModes.YKE_CIRCULAR_PATH_CHOICE.CENTRAL_ARC)
-                            midsing = 1.0;
-                        rad[0] = midsing * (step / planningResult.StartTime) * 360 * ((param.Index + 1)) + param.Waypoints[0].C;
+                            turnSign = 1.0;
+                        rad[0] = turnSign * (step / planningResult.Length) * 360 * ((param.Turns + 1)) + param.Waypoints[0].C;
                         rad[0] %= 360;
                         rad[0] = rad[0] / 180 * Math.PI;
                     }
                     var tempE = new Pose6D(positionLimitValue.X, positionLimitValue.Y, positionLimitValue.Z, rad[2] * 180 / Math.PI, rad[1] * 180 / Math.PI, rad[0] * 180 / Math.PI);
-                    var prePosition = j == 0 || tempAcc.Count == 0 ? param.TargetPose : tempAcc.Last();
+                    var prePosition = j == 0 || tempAcc.Count == 0 ? param.StartAxes : tempAcc.Last();
                     Pose6D tempJerk;
                     ResolveStationTarget(param.StationId, prePosition, tempE, out tempJerk, j);
 
@@ -280,7 +280,7 @@ namespace Garretor.Motion
                     //保存前一个点的速度
                     preActVel = actlVels;
 
-                    planningResult.Parameters.Add(step - xiangZhanBi);
+                    planningResult.Parameters.Add(step - startDistance);
 
                     if (actlVels > param.Segment.MaxSpeed)
                     {
@@ -318,21 +318,21 @@ namespace Garretor.Motion
 
             if (planningResult.Parameters.Count == 0)
             {
-                planningResult.Parameters.Add(planningResult.StartTime);
+                planningResult.Parameters.Add(planningResult.Length);
             }
-            planningResult.EndTime = resultS.Last().ThirdValue;
-            planningResult.StartTime *= param.Angle - param.Radius;
-            planningResult.Normals = resultPosition.Select(a => a.ToXYZ()).ToList();
+            planningResult.EndTime = resultS.Last().Time;
+            planningResult.Length *= param.EndRatio - param.StartRatio;
+            planningResult.PathPoints = resultPosition.Select(a => a.ToXYZ()).ToList();
             planningResult.Points = tempAcc.ToList();
             planningResult.SampleCount = param.Flags;
             //如果需要延时，则在规划结果的末尾继续添加延时周期
             var finalLocation = tempAcc.Last();
-            if (param.RepeatCount > 0)
+            if (param.DwellTime > 0)
             {
-                for (int a = 0; a < Math.Ceiling(param.RepeatCount / param.Feedrate); a++)
+                for (int a = 0; a < Math.Ceiling(param.DwellTime / param.CycleTime); a++)
                 {
                     planningResult.Points.Add(finalLocation);
-                    planningResult.Parameters.Add(planningResult.StartTime);
+                    planningResult.Parameters.Add(planningResult.Length);
                 }
             }
             return KT_RetCode.OK;
@@ -395,7 +395,7 @@ namespace Garretor.Motion
                     if (S <= 0)
                         return KT_RetCode.VelparamError;
                     //固定插补周期，从S曲线开始规划
-                    int planInterTimes = (int)Math.Ceiling(S * 1000000 / param.Feedrate);
+                    int planInterTimes = (int)Math.Ceiling(S * 1000000 / param.CycleTime);
 
                     double actlVels = 0;
                     double step = 0;
@@ -424,7 +424,7 @@ namespace Garretor.Motion
                                       res[1],
                                       res[0]);
 
-                        Pose6D prePosition = j == 0 ? param.TargetPose : tempPositions.Last();
+                        Pose6D prePosition = j == 0 ? param.StartAxes : tempPositions.Last();
 
                         Pose6D tempJerk;
                         ResolveStationTarget(param.StationId, prePosition, tempLocation, out tempJerk, j);
@@ -495,9 +495,9 @@ namespace Garretor.Motion
             {
                 planningResult.Parameters.Add(0);
             }
-            planningResult.EndTime = actlPoints.Last().ThirdValue;
-            planningResult.StartTime = 0;
-            planningResult.Normals = wholePositions.Select(a => a.ToXYZ()).ToList();
+            planningResult.EndTime = actlPoints.Last().Time;
+            planningResult.Length = 0;
+            planningResult.PathPoints = wholePositions.Select(a => a.ToXYZ()).ToList();
             planningResult.Points = tempPositions.ToList();
             return KT_RetCode.OK;
         }

@@ -198,55 +198,55 @@ namespace Garretor.Motion
 
         internal struct MotionSegment
         {
-            public MotionSegment(double a, double b, double c, double o, double p, ControlModes.YKE_CURVE_TYPE t = ControlModes.YKE_CURVE_TYPE.YK_CURVE_SCARA_ACCEL, TrajectoryPlanning.Axis u = TrajectoryPlanning.Axis.X, double v = 20)
+            public MotionSegment(double startSpeed, double maxSpeed, double endSpeed, double acceleration, double deceleration, ControlModes.YKE_CURVE_TYPE curveType = ControlModes.YKE_CURVE_TYPE.YK_CURVE_SCARA_ACCEL, TrajectoryPlanning.Axis axis = TrajectoryPlanning.Axis.X, double jerk = 20)
             {
-                if (a < 0)
+                if (startSpeed < 0)
                 {
-                    a = 0;
+                    startSpeed = 0;
                 }
-                this.StartSpeed = a;
-                if (b <= 0)
+                this.StartSpeed = startSpeed;
+                if (maxSpeed <= 0)
                 {
-                    b = 10;
+                    maxSpeed = 10;
                 }
-                this.MaxSpeed = b;
-                if (c < 0)
+                this.MaxSpeed = maxSpeed;
+                if (endSpeed < 0)
                 {
-                    c = 0;
+                    endSpeed = 0;
                 }
-                this.EndSpeed = c;
-                this.Acceleration = Math.Abs(o);
-                this.Deceleration = Math.Abs(p);
-                this.CurveType = t;
-                this.Axis2 = u;
-                this.BlendRadius = 0;
-                if (t == ControlModes.YKE_CURVE_TYPE.YK_CURVE_SCARA_ACCEL)
+                this.EndSpeed = endSpeed;
+                this.Acceleration = Math.Abs(acceleration);
+                this.Deceleration = Math.Abs(deceleration);
+                this.CurveType = curveType;
+                this.Axis = axis;
+                this.Jerk = 0;
+                if (curveType == ControlModes.YKE_CURVE_TYPE.YK_CURVE_SCARA_ACCEL)
                 {
-                    this.BlendRadius = v;
+                    this.Jerk = jerk;
                 }
             }
-            public MotionSegment(double a, double b, double c, double o, double p, double t)
+            public MotionSegment(double startSpeed, double maxSpeed, double endSpeed, double acceleration, double deceleration, double jerk)
             {
-                if (a < 0)
+                if (startSpeed < 0)
                 {
-                    a = 0;
+                    startSpeed = 0;
                 }
-                this.StartSpeed = a;
-                if (b <= 0)
+                this.StartSpeed = startSpeed;
+                if (maxSpeed <= 0)
                 {
-                    b = 10;
+                    maxSpeed = 10;
                 }
-                this.MaxSpeed = b;
-                if (c < 0)
+                this.MaxSpeed = maxSpeed;
+                if (endSpeed < 0)
                 {
-                    c = 0;
+                    endSpeed = 0;
                 }
-                this.EndSpeed = c;
-                this.Acceleration = Math.Abs(o);
-                this.Deceleration = Math.Abs(p);
+                this.EndSpeed = endSpeed;
+                this.Acceleration = Math.Abs(acceleration);
+                this.Deceleration = Math.Abs(deceleration);
                 this.CurveType = ControlModes.YKE_CURVE_TYPE.YK_CURVE_SCARA_ACCEL;
-                this.Axis2 = TrajectoryPlanning.Axis.X;
-                this.BlendRadius = t;
+                this.Axis = TrajectoryPlanning.Axis.X;
+                this.Jerk = jerk;
             }
 
             public static MotionSegment CreateConstantSpeed(Axis _axis, double _speed, double _accel)
@@ -274,9 +274,9 @@ namespace Garretor.Motion
             public double EndSpeed;
             public double Acceleration;
             public double Deceleration;
-            public double BlendRadius;
+            public double Jerk;
             public ControlModes.YKE_CURVE_TYPE CurveType;
-            public TrajectoryPlanning.Axis Axis2;
+            public TrajectoryPlanning.Axis Axis;
 
         }
 
@@ -486,20 +486,20 @@ namespace Garretor.Motion
 
         internal struct SamplePoint
         {
-            public SamplePoint(double a, double b, double c)
+            public SamplePoint(double distance, double speed, double time)
             {
-                if (a < 0 || b < 0 || c < 0)
+                if (distance < 0 || speed < 0 || time < 0)
                 {
-                    a = 0; b = 0; c = 0;
+                    distance = 0; speed = 0; time = 0;
                 }
-                this.FirstValue = a;
-                this.SecondValue = b;
-                this.ThirdValue = c;
+                this.Distance = distance;
+                this.Speed = speed;
+                this.Time = time;
             }
 
             public static bool operator ==(SamplePoint a, SamplePoint b)
             {
-                if (a.FirstValue == b.FirstValue && a.SecondValue == b.SecondValue && a.ThirdValue == b.ThirdValue)
+                if (a.Distance == b.Distance && a.Speed == b.Speed && a.Time == b.Time)
                 {
                     return true;
                 }
@@ -507,22 +507,22 @@ namespace Garretor.Motion
             }
             public static bool operator !=(SamplePoint a, SamplePoint b)
             {
-                if (a.FirstValue != b.FirstValue || a.SecondValue != b.SecondValue || a.ThirdValue != b.ThirdValue)
+                if (a.Distance != b.Distance || a.Speed != b.Speed || a.Time != b.Time)
                 {
                     return true;
                 }
                 return false;
             }
-            public double FirstValue;
-            public double SecondValue;
-            public double ThirdValue;
+            public double Distance;
+            public double Speed;
+            public double Time;
         }
         internal class PlanRequest
         {
             public PlanRequest()
             {
                 this.Waypoints = new List<Pose6D>();
-                this.PlanePosition = TrajectoryPlanning.XY.Zero;
+                this.Center = TrajectoryPlanning.XY.Zero;
                 this.Normal = TrajectoryPlanning.Position.UnitZ;
                 this.Segments = new MotionSegment[5];
                 this.Waypoints = new System.Collections.Generic.List<Pose6D>();
@@ -532,23 +532,23 @@ namespace Garretor.Motion
             internal ControlModes.YKE_CIRCULAR_PATH_CHOICE CircularPathChoice;
             internal TrajectoryPlanning.MotionKind Profile;
             internal MotionSegment Segment;
-            internal int Index;
-            internal TrajectoryPlanning.XY PlanePosition;
+            internal int Turns;
+            internal TrajectoryPlanning.XY Center;
             internal TrajectoryPlanning.Position Normal;
-            internal double Feedrate;
-            internal TrajectoryPlanning.Pose6D TargetPose;
+            internal double CycleTime;
+            internal TrajectoryPlanning.Pose6D StartAxes;
             internal TrajectoryPlanning.MotionSegment[] Segments;
             internal ControlModes.YKE_BUFFER_MODE BufferMode;
             internal ControlModes.YKE_TRANSITION_MODE TransitionMode;
-            internal double Duration;
-            internal uint RepeatCount;
+            internal double BlendRadius;
+            internal uint DwellTime;
             internal bool IsEnabled;
             internal ControlModes.YKS_GroupDigitalInputConfig DigitalInputConfig;
             internal uint[] Indices;
             internal ControlModes.YKE_CIRCULAR_AUX_MODE AuxMode;
             internal uint Flags;
-            internal double Radius;
-            internal double Angle;
+            internal double StartRatio;
+            internal double EndRatio;
         }
 
         internal class PlanResult
@@ -559,9 +559,9 @@ namespace Garretor.Motion
             public System.Collections.Generic.List<Pose6D> Points;
             public System.Collections.Generic.List<double> Parameters;
             public System.Collections.Generic.List<Position> Tangents;
-            public double StartTime;
+            public double Length;
             public double EndTime;
-            public System.Collections.Generic.List<TrajectoryPlanning.Position> Normals;
+            public System.Collections.Generic.List<TrajectoryPlanning.Position> PathPoints;
             internal uint SampleCount;
         }
     }

@@ -15,7 +15,7 @@ namespace Garretor.Motion
             static Quaternion()
             {
                 Identity = new Quaternion(1, 0, 0, 0);
-                Instances = new List<Quaternion>();
+                SquadControlPoints = new List<Quaternion>();
             }
 
             #region operator
@@ -163,10 +163,10 @@ namespace Garretor.Motion
                 PlanResult circular;
                 TrajectoryPlanning.TrajectoryPlanningProc(new PlanRequest
                 {
-                    Feedrate = movingPointsDistanceMicroMeter,
-                    Radius = 0.0,
-                    Angle = 1.0,
-                    TargetPose = pStart,
+                    CycleTime = movingPointsDistanceMicroMeter,
+                    StartRatio = 0.0,
+                    EndRatio = 1.0,
+                    StartAxes = pStart,
                     BufferMode = ControlModes.YKE_BUFFER_MODE.YKE_BUFFER_MODE_BUFFERED,
                     TransitionMode = ControlModes.YKE_TRANSITION_MODE.YKE_TRANSITION_MODE_NONE,
                     Profile = MotionKind.MoveLin,

@@ -26,9 +26,9 @@ namespace Garretor.Motion
 			double[] profileTimes;
 			double[] profileValues;
 
-            if (request.Segment.BlendRadius > 0.0)
+            if (request.Segment.Jerk > 0.0)
             {
-                Feedrate = request.Segment.BlendRadius;
+                Jerk = request.Segment.Jerk;
             } 
 
 			result = new PlanResult();
@@ -40,40 +40,40 @@ namespace Garretor.Motion
 			// Pulse
 			if (request.Profile == MotionKind.Pulse && pointCount == 2)
 			{
-				result.StartTime = planner.GetChordLength();
+				result.Length = planner.GetChordLength();
 			} 
 			else if (request.Profile == MotionKind.Pulse && pointCount == 3)
             {
                 // XY Circular Pulse
                 if (request.AuxMode == YKE_CIRCULAR_AUX_MODE.YKP_CIRC_AUX_XY)
                 {
-                    result.StartTime = planner.GetCircularArcLength();
+                    result.Length = planner.GetCircularArcLength();
                 } 
 				else
                 {
-                    result.StartTime = planner.GetShortArcLength();
+                    result.Length = planner.GetShortArcLength();
                 }
             } 
 			else if (request.Profile == MotionKind.Pulse && pointCount > 3)
 			{
-				result.StartTime = planner.ComputeSegmentLengths(out segmentLengths);
+				result.Length = planner.ComputeSegmentLengths(out segmentLengths);
 			}
 
 			// Linear
 			else if (request.Profile == MotionKind.Linear)
 			{
-				result.StartTime = planner.GetLength();
+				result.Length = planner.GetLength();
 			}
 			else if (request.Profile == MotionKind.Bezier || request.Profile == MotionKind.Composite)
 			{
-				result.StartTime = planner.GetLength();
+				result.Length = planner.GetLength();
 			}
 			else if (request.Profile == MotionKind.Circular)
 			{
-				result.StartTime = planner.SmoothWaypoints();
+				result.Length = planner.SmoothWaypoints();
 			}
 
-			if (result.StartTime <= 0.0)
+			if (result.Length <= 0.0)
 			{
 				return KT_RetCode.CurveParameterInvalid;
 			}
@@ -93,18 +93,18 @@ namespace Garretor.Motion
 				double duration;
 				if (request.Segment.CurveType == YKE_CURVE_TYPE.YKE_CURVE_TRAPEZIOD)
 				{
-					duration = TrajectoryPlanning.ComputeSmoothDuration(request.Segment, result.StartTime, out profileTimes, out profileValues);
+					duration = TrajectoryPlanning.ComputeSmoothDuration(request.Segment, result.Length, out profileTimes, out profileValues);
 				}
 				else
 				{
-					duration = TrajectoryPlanning.ComputeTrapezoidalDuration(request.Segment, result.StartTime, out profileTimes, out profileValues);
+					duration = TrajectoryPlanning.ComputeTrapezoidalDuration(request.Segment, result.Length, out profileTimes, out profileValues);
 				}
-				int stepCount = (int)System.Math.Ceiling(duration * 1E+06 / (double)request.Feedrate);
+				int stepCount = (int)System.Math.Ceiling(duration * 1E+06 / (double)request.CycleTime);
 				double distance;
 				double speed = 0.0;
 				for (int step = 0; step <= stepCount; step++)
 				{
-					double time = (double)(request.Feedrate * (uint)step) * 0.000001;
+					double time = (double)(request.CycleTime * (uint)step) * 0.000001;
 					if (step == stepCount)
 					{
 						time = duration;
@@ -117,8 +117,8 @@ namespace Garretor.Motion
 					{
 						TrajectoryPlanning.SampleTrapezoidalProfile(request.Segment, profileTimes, profileValues, time, out distance, out speed);
 					}
-					double fraction = distance / result.StartTime;
-					if (fraction >= (double)request.Radius && fraction < (double)request.Angle)
+					double fraction = distance / result.Length;
+					if (fraction >= (double)request.StartRatio && fraction < (double)request.EndRatio)
 					{
 						if (request.Profile == MotionKind.Pulse)
 						{
@@ -158,7 +158,7 @@ namespace Garretor.Motion
 
 						Pose6D startPose = request.Waypoints.First<Pose6D>();
 						Pose6D endPose = request.Waypoints.Last<Pose6D>();
-						double ratio = distance / result.StartTime;
+						double ratio = distance / result.Length;
 						if (request.Profile == MotionKind.Pulse && pointCount > 3)
 						{
 							if (segmentIndex >= 1)
@@ -181,7 +181,7 @@ namespace Garretor.Motion
 						Pose6D target;
 						if (step == 0 || targets.Count == 0)
 						{
-							previousTarget = request.TargetPose;
+							previousTarget = request.StartAxes;
 						}
 						else
 						{
@@ -247,13 +247,13 @@ namespace Garretor.Motion
 				return limitCode;
 			}
 
-			result.EndTime = samples.Last<SamplePoint>().ThirdValue;
-			result.StartTime *= request.Angle - request.Radius;
-			result.Normals = poses.Select((Pose6D item) => item.ToXYZ()).ToList<Position>();
+			result.EndTime = samples.Last<SamplePoint>().Time;
+			result.Length *= request.EndRatio - request.StartRatio;
+			result.PathPoints = poses.Select((Pose6D item) => item.ToXYZ()).ToList<Position>();
 			result.Points = targets;
-			if (request.RepeatCount > 0U)
+			if (request.DwellTime > 0U)
 			{
-				for (int i = 0; i < System.Math.Ceiling((double)request.RepeatCount / Convert.ToDouble((int)request.Feedrate)); i++)
+				for (int i = 0; i < System.Math.Ceiling((double)request.DwellTime / Convert.ToDouble((int)request.CycleTime)); i++)
 				{
 					result.Points.Add(targets.Last<Pose6D>());
 				}
@@ -273,7 +273,7 @@ namespace Garretor.Motion
 			private double[] vectorArray;
 
 			private static Quaternion Identity;
-			private static List<Quaternion> Instances;
+			private static List<Quaternion> SquadControlPoints;
 
 			public double W
 			{
@@ -582,8 +582,8 @@ namespace Garretor.Motion
 				{
 					Quaternion start = quaternions[i].Normalized();
 					Quaternion end = quaternions[i + 1].Normalized();
-					Quaternion control1 = Instances[i];
-					Quaternion control2 = Instances[i + 1];
+					Quaternion control1 = SquadControlPoints[i];
+					Quaternion control2 = SquadControlPoints[i + 1];
 					for (int j = 0; j < numOfInterp[i]; j++)
 					{
 						double ratio = (double)j * 1.0 / (double)numOfInterp[i];
@@ -613,8 +613,8 @@ namespace Garretor.Motion
 				}
 				Quaternion start = quaternions[index].Normalized();
 				Quaternion end = quaternions[index + 1].Normalized();
-				Quaternion control1 = Instances[index];
-				Quaternion control2 = Instances[index + 1];
+				Quaternion control1 = SquadControlPoints[index];
+				Quaternion control2 = SquadControlPoints[index + 1];
 				Quaternion slerpMain = Quaternion.Slerp(start, end, t);
 				Quaternion slerpControl = Quaternion.Slerp(control1, control2, t);
 				return Quaternion.Slerp(slerpMain, slerpControl, 2.0 * t * (1.0 - t));
@@ -652,7 +652,7 @@ namespace Garretor.Motion
 						}
 					}
 				}
-				TrajectoryPlanning.Quaternion.Instances = controlPoints.ToList<Quaternion>();
+				TrajectoryPlanning.Quaternion.SquadControlPoints = controlPoints.ToList<Quaternion>();
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]

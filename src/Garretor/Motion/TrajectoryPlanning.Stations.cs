@@ -617,7 +617,7 @@ namespace Garretor.Motion
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static KT_RetCode PlanTrajectorySegment(Pose6D[] positions, Pose6D[] axes, ref double maxSpeed, ref double speed, double ts, PlanRequest request, ref List<Pose6D> list, ref List<Pose6D> list1, ref List<Pose6D> list2, ref List<SamplePoint> list3, bool rotationOnly = false)
 		{
-			int num = TryAppendWaypoint(positions, axes, request.Segments, speed, request.Feedrate, ref list, rotationOnly);
+			int num = TryAppendWaypoint(positions, axes, request.Segments, speed, request.CycleTime, ref list, rotationOnly);
 			int num2 = 0;
 			while (num != 1)
 			{
@@ -637,7 +637,7 @@ namespace Garretor.Motion
 				{
 					axes[0],
 					new Pose6D(value)
-				}, request.Segments, speed, request.Feedrate, ref list, rotationOnly);
+				}, request.Segments, speed, request.CycleTime, ref list, rotationOnly);
 				num2++;
 				if (num2 > 10)
 				{
@@ -648,9 +648,9 @@ namespace Garretor.Motion
 			{
 				list1.Add(axes[1]);
 				list2.Add(positions[1]);
-				double thirdValue = list3.Last().ThirdValue;
-				double firstValue = list3.Last().FirstValue;
-				list3.Add(new SamplePoint((positions[1] - positions[0]).ToXYZ().Norm(2.0) + firstValue, speed, request.Feedrate + thirdValue));
+				double lastTime = list3.Last().Time;
+				double lastDistance = list3.Last().Distance;
+				list3.Add(new SamplePoint((positions[1] - positions[0]).ToXYZ().Norm(2.0) + lastDistance, speed, request.CycleTime + lastTime));
 			}
 			return KT_RetCode.OK;
 		}

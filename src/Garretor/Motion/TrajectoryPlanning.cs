@@ -3,7 +3,7 @@
  * ComputeTrapezoidalDuration and ComputeSmoothDuration turn a MotionSegment and a distance into
  * per-phase durations Ts and per-phase distances. The matching Sample method reads those same
  * arrays back to give distance travelled and speed at a time t, so each Sample call needs the
- * arrays from its own Compute call. All S-curve methods share the static Feedrate as the jerk,
+ * arrays from its own Compute call. All S-curve methods share the static Jerk,
  * which SetJerkLimit sets before planning. The remaining methods convert between Euler angles,
  * quaternions and matrices, fit a plane frame and a sphere by least squares, and count points
  * after dropping consecutive repeats.
@@ -24,7 +24,7 @@ namespace Garretor.Motion
         /// Jerk J for every S-curve method, set through SetJerkLimit; the duration routine divides
         /// by it, so it must be positive before ComputeSmoothDuration runs.
         /// </summary>
-        internal static double Feedrate;
+        internal static double Jerk;
 
         #region 1 基本矩阵、向量函数
         /// <summary>
@@ -242,7 +242,7 @@ namespace Garretor.Motion
             {
                 return;
             }
-            Feedrate = value;
+            Jerk = value;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace Garretor.Motion
         internal static void SampleSmoothProfile(MotionSegment s0, double[] Ts, double[] P, double t, out double tt, out double speed)
         {
             //计算速度、位置
-            double J = Feedrate;
+            double J = Jerk;
             // a_max is the acceleration reached after jerk J acts for Ts[0], and a1 is the
             // deceleration reached over Ts[6].
             double a_max = J * Ts[0], a1 = J * Ts[6];
@@ -340,16 +340,16 @@ namespace Garretor.Motion
             double t1 = 0, t3 = 0, t12 = 0, t32 = 0, t2 = 0, t22 = 0, tc = 0;
             p = new double[7];
             double p2, p4, p5, p6, p7, p8, dz, v1 = s0.MaxSpeed;
-            if (v1 - s0.StartSpeed >= Math.Pow(s0.Acceleration, 2) / Feedrate && v1 - s0.EndSpeed >= Math.Pow(s0.Deceleration, 2) / Feedrate)
+            if (v1 - s0.StartSpeed >= Math.Pow(s0.Acceleration, 2) / Jerk && v1 - s0.EndSpeed >= Math.Pow(s0.Deceleration, 2) / Jerk)
             {
                 // In the full-acceleration case each jerk ramp lasts a/J, and the
                 // constant-acceleration time fills the rest of the speed change. Example: v0 = 0,
                 // MaxSpeed = 4, a = 2, J = 4 gives t1 = 0.5 and t2 = 4/2 - 0.5 = 1.5, so the speed
                 // gained is a·(t1 + t2) = 4.
-                t1 = s0.Acceleration / Feedrate;
+                t1 = s0.Acceleration / Jerk;
                 t2 = Math.Max((s0.MaxSpeed - s0.StartSpeed) / s0.Acceleration - t1, 0);
                 t12 = t1;
-                t3 = s0.Deceleration / Feedrate;
+                t3 = s0.Deceleration / Jerk;
                 t22 = Math.Max((s0.MaxSpeed - s0.EndSpeed) / s0.Deceleration - t3, 0);
                 t32 = t3;
                 Ts = new double[] { t1, t2, t12, 0, t3, t22, t32 };
@@ -375,7 +375,7 @@ namespace Garretor.Motion
                     // Otherwise the peak is lowered. It starts from the larger of the two smallest
                     // peaks that still allow full acceleration on each side, and the distances are
                     // recomputed and compared with S again.
-                    v1 = Math.Max(s0.StartSpeed + s0.Acceleration * s0.Acceleration / Feedrate, s0.EndSpeed + s0.Deceleration * s0.Deceleration / Feedrate);
+                    v1 = Math.Max(s0.StartSpeed + s0.Acceleration * s0.Acceleration / Jerk, s0.EndSpeed + s0.Deceleration * s0.Deceleration / Jerk);
                     s0.MaxSpeed = v1;
                     Ts = new double[] { t1, t2, t12, tc, t3, t22, t32 };
                     Ts[1] = Math.Max((v1 - s0.StartSpeed) / s0.Acceleration - t1, 0);
@@ -405,11 +405,11 @@ namespace Garretor.Motion
                         // ramps of sqrt(Δv/J). Any leftover distance, floored at zero, becomes
                         // cruise at that peak. When the sum equals S exactly, neither branch runs
                         // and the arrays from above stand.
-                        v1 = Math.Min(s0.StartSpeed + s0.Acceleration * s0.Acceleration / Feedrate, s0.EndSpeed + s0.Deceleration * s0.Deceleration / Feedrate);
+                        v1 = Math.Min(s0.StartSpeed + s0.Acceleration * s0.Acceleration / Jerk, s0.EndSpeed + s0.Deceleration * s0.Deceleration / Jerk);
                         s0.MaxSpeed = v1;
-                        Ts[0] = Math.Sqrt((v1 - s0.StartSpeed) / Feedrate);
+                        Ts[0] = Math.Sqrt((v1 - s0.StartSpeed) / Jerk);
                         Ts[2] = Ts[0];
-                        Ts[4] = Math.Sqrt((v1 - s0.EndSpeed) / Feedrate);
+                        Ts[4] = Math.Sqrt((v1 - s0.EndSpeed) / Jerk);
                         Ts[6] = Ts[4];
                         Ts[1] = 0;
                         Ts[5] = 0;
@@ -451,14 +451,14 @@ namespace Garretor.Motion
                 // v0)/J) each, gaining J·t²/2 per ramp; v0 = 0, MaxSpeed = 1, J = 4 gives t1 =
                 // 0.5. The two ramps cover (v0 + MaxSpeed)·t1, and deceleration works the same
                 // way.
-                t1 = Math.Sqrt((v1 - s0.StartSpeed) / Feedrate);
+                t1 = Math.Sqrt((v1 - s0.StartSpeed) / Jerk);
                 t12 = t1;
-                t3 = Math.Sqrt((v1 - s0.EndSpeed) / Feedrate);
+                t3 = Math.Sqrt((v1 - s0.EndSpeed) / Jerk);
                 t32 = t3;
-                p2 = s0.StartSpeed * t1 + 1.0 / 6 * Feedrate * Math.Pow(t1, 3);
-                p5 = s0.MaxSpeed * t12 - 1.0 / 6 * Feedrate * Math.Pow(t12, 3);
-                p6 = s0.EndSpeed * t3 + 1.0 / 6 * Feedrate * Math.Pow(t3, 3);
-                p8 = s0.MaxSpeed * t32 - 1.0 / 6 * Feedrate * Math.Pow(t32, 3);
+                p2 = s0.StartSpeed * t1 + 1.0 / 6 * Jerk * Math.Pow(t1, 3);
+                p5 = s0.MaxSpeed * t12 - 1.0 / 6 * Jerk * Math.Pow(t12, 3);
+                p6 = s0.EndSpeed * t3 + 1.0 / 6 * Jerk * Math.Pow(t3, 3);
+                p8 = s0.MaxSpeed * t32 - 1.0 / 6 * Jerk * Math.Pow(t32, 3);
                 // When those ramps fit inside S, the rest is cruised at MaxSpeed and the per-phase
                 // distances are recomputed to match.
                 if (p2 + p5 + p6 + p8 < S)
@@ -487,7 +487,7 @@ namespace Garretor.Motion
                     do
                     {
                         v1 = (a + b) / 2;
-                        double dw = (v1 + s0.StartSpeed) * Math.Sqrt((v1 - s0.StartSpeed) / Feedrate) + (v1 + s0.EndSpeed) * Math.Sqrt((v1 - s0.EndSpeed) / Feedrate);
+                        double dw = (v1 + s0.StartSpeed) * Math.Sqrt((v1 - s0.StartSpeed) / Jerk) + (v1 + s0.EndSpeed) * Math.Sqrt((v1 - s0.EndSpeed) / Jerk);
                         if (dw < S)
                         {
                             b = v1;
@@ -511,9 +511,9 @@ namespace Garretor.Motion
                         return -1;
                     }
 
-                    t1 = Math.Sqrt((v1 - s0.StartSpeed) / Feedrate);
+                    t1 = Math.Sqrt((v1 - s0.StartSpeed) / Jerk);
                     t12 = t1;
-                    t3 = Math.Sqrt((v1 - s0.EndSpeed) / Feedrate);
+                    t3 = Math.Sqrt((v1 - s0.EndSpeed) / Jerk);
                     t32 = t3;
                     Ts = new double[] { t1, t2, t12, tc, t3, t22, t32 };
                     // The found peak goes into s0.MaxSpeed so that ComputeSegmentDistances starts
@@ -545,20 +545,20 @@ namespace Garretor.Motion
         {
             p = new double[7];
             double[] t = new double[7];
-            p[0] = s0.StartSpeed * Ts[0] + 1.0 / 6 * Feedrate * Math.Pow(Ts[0], 3);
-            t[0] = s0.StartSpeed + 0.5 * Feedrate * Ts[0] * Ts[0];
-            p[1] = t[0] * Ts[1] + 0.5 * Feedrate * Ts[0] * Ts[1] * Ts[1];
-            t[1] = t[0] + Feedrate * Ts[0] * Ts[1];
-            p[2] = t[1] * Ts[0] + 1.0 / 3 * Feedrate * Ts[0] * Ts[0] * Ts[0];
-            t[2] = t[1] + 0.5 * Feedrate * Ts[0] * Ts[0];
+            p[0] = s0.StartSpeed * Ts[0] + 1.0 / 6 * Jerk * Math.Pow(Ts[0], 3);
+            t[0] = s0.StartSpeed + 0.5 * Jerk * Ts[0] * Ts[0];
+            p[1] = t[0] * Ts[1] + 0.5 * Jerk * Ts[0] * Ts[1] * Ts[1];
+            t[1] = t[0] + Jerk * Ts[0] * Ts[1];
+            p[2] = t[1] * Ts[0] + 1.0 / 3 * Jerk * Ts[0] * Ts[0] * Ts[0];
+            t[2] = t[1] + 0.5 * Jerk * Ts[0] * Ts[0];
             // Cruise distance uses the speed reached at the end of acceleration.
             p[3] = t[2] * Ts[3];
             t[3] = s0.MaxSpeed;
-            p[4] = t[3] * Ts[4] - 1.0 / 6 * Feedrate * Math.Pow(Ts[4], 3);
-            t[4] = t[3] - 0.5 * Feedrate * Ts[4] * Ts[4];
-            p[5] = t[4] * Ts[5] - 0.5 * Feedrate * Ts[4] * Ts[5] * Ts[5];
-            t[5] = t[4] - Feedrate * Ts[4] * Ts[5];
-            p[6] = t[5] * Ts[6] - 1.0 / 3 * Feedrate * Math.Pow(Ts[6], 3);
+            p[4] = t[3] * Ts[4] - 1.0 / 6 * Jerk * Math.Pow(Ts[4], 3);
+            t[4] = t[3] - 0.5 * Jerk * Ts[4] * Ts[4];
+            p[5] = t[4] * Ts[5] - 0.5 * Jerk * Ts[4] * Ts[5] * Ts[5];
+            t[5] = t[4] - Jerk * Ts[4] * Ts[5];
+            p[6] = t[5] * Ts[6] - 1.0 / 3 * Jerk * Math.Pow(Ts[6], 3);
         }
         #endregion
 
