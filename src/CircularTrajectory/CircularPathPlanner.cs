@@ -149,7 +149,7 @@ namespace CircularTrajectory
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal double ComputeSegmentLengths(out double[] input)
+        internal double ComputeSegmentLengths(out double[] segmentLengths)
         {
             double[,] controlPoints;
             int count, i;
@@ -157,7 +157,7 @@ namespace CircularTrajectory
             bool[] flags;
             count = CountDistinctPoints(Waypoints.ToArray(), out flags);
             total = 0;
-            input = new double[count - 1];
+            segmentLengths = new double[count - 1];
 
             for (i = 0; i < Waypoints.Count - 1; i++)
             {
@@ -193,8 +193,8 @@ namespace CircularTrajectory
                    };
                 }
 
-                input[i] = GaussLegendreIntegral(0, 1, controlPoints, Tension);
-                total = total + input[i];
+                segmentLengths[i] = GaussLegendreIntegral(0, 1, controlPoints, Tension);
+                total = total + segmentLengths[i];
             }
 
 
@@ -345,11 +345,11 @@ namespace CircularTrajectory
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal double SmoothWaypoints()
         {
-            int input = Waypoints.Count;
+            int count = Waypoints.Count;
 
-            Garretor.Motion.TrajectoryPlanning.Position[] midpoints = new Garretor.Motion.TrajectoryPlanning.Position[input - 2];
+            Garretor.Motion.TrajectoryPlanning.Position[] midpoints = new Garretor.Motion.TrajectoryPlanning.Position[count - 2];
             Garretor.Motion.TrajectoryPlanning.Position start = Waypoints[0];
-            Garretor.Motion.TrajectoryPlanning.Position end = Waypoints[input - 1];
+            Garretor.Motion.TrajectoryPlanning.Position end = Waypoints[count - 1];
             Vector<double> circleCenter;
             Vector<double> normal;
             Vector<double> rhs;
@@ -359,7 +359,7 @@ namespace CircularTrajectory
 
             Garretor.Motion.TrajectoryPlanning.Position average;
 
-            for (int i = 1; i < input - 1; i++)
+            for (int i = 1; i < count - 1; i++)
             {
                 Garretor.Motion.TrajectoryPlanning.Position current = Waypoints[i];
 
@@ -621,28 +621,28 @@ namespace CircularTrajectory
             {
                 center.Z = Waypoints.Last().Z;
 
-                Vector<double> _nml_n_tmp = VectorBuild.DenseOfArray((Waypoints.Last() - center).ToArray());
-                double _dummy_l = _nml_n_tmp.Norm(2);
+                Vector<double> radial = VectorBuild.DenseOfArray((Waypoints.Last() - center).ToArray());
+                double endRadius = radial.Norm(2);
 
-                _nml_n_tmp = _nml_n_tmp.Normalize(2);
+                radial = radial.Normalize(2);
 
-                Vector<double> _unit_z = VectorBuild.DenseOfArray(new double[] { 0, 0, 1 });
-                Vector<double> _nml_n2n_tmp = Garretor.Motion.TrajectoryPlanning.CrossProduct2(_nml_n_tmp, _unit_z, 3).Normalize(2);
+                Vector<double> unitZ = VectorBuild.DenseOfArray(new double[] { 0, 0, 1 });
+                Vector<double> tangent = Garretor.Motion.TrajectoryPlanning.CrossProduct2(radial, unitZ, 3).Normalize(2);
 
-                double dieta_out = input - spiralLength;
+                double extraLength = input - spiralLength;
 
                 if (pathChoice == ControlModes.YKE_CIRCULAR_PATH_CHOICE.YKE_CIRCULAR_PATH_CLOCKWISE)
                 {
-                    dieta_out *= -1;
+                    extraLength *= -1;
                 }
 
-                double old_theta = dieta_out / _dummy_l;
+                double extraAngle = extraLength / endRadius;
 
-                _unit_z = _dummy_l * Math.Cos(old_theta) * _nml_n_tmp + _dummy_l * Math.Sin(old_theta) * _nml_n2n_tmp;
+                unitZ = endRadius * Math.Cos(extraAngle) * radial + endRadius * Math.Sin(extraAngle) * tangent;
 
-                output = new Garretor.Motion.TrajectoryPlanning.Position(_unit_z[0] + center.X, _unit_z[1] + center.Y, _unit_z[2] + center.Z);
+                output = new Garretor.Motion.TrajectoryPlanning.Position(unitZ[0] + center.X, unitZ[1] + center.Y, unitZ[2] + center.Z);
 
-                PlannedPoints.Add(new Garretor.Motion.TrajectoryPlanning.Position(_unit_z[0] + center.X, _unit_z[1] + center.Y, _unit_z[2] + center.Z));
+                PlannedPoints.Add(new Garretor.Motion.TrajectoryPlanning.Position(unitZ[0] + center.X, unitZ[1] + center.Y, unitZ[2] + center.Z));
             }
             return 1;
         }
