@@ -9,293 +9,293 @@ namespace Garretor.Motion
     public partial class TrajectoryPlanning
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SolveBlendArcForward(PlanRequest a, PlanRequest b, out BlendArc c, out double o, out double p)
+        private static void SolveBlendArcForward(PlanRequest current, PlanRequest next, out BlendArc blendArc, out double exitRatio, out double entryRatio)
         {
-            var t = a.Waypoints.Last().ToXYZ();
-            var u = a.BlendRadius;
-            c = null;
-            var w = 0.02;
-            var x = new Position();
-            var y = new Position();
-            int bc = 1;
-            double z;
+            var corner = current.Waypoints.Last().ToXYZ();
+            var radius = current.BlendRadius;
+            blendArc = null;
+            var step = 0.02;
+            var entryPoint = new Position();
+            var exitPoint = new Position();
+            int iteration = 1;
+            double distance;
             do
             {
-                o = 1;
-                p = 0;
-                z = u + w * bc;
-                bc++;
-                var @as = new CircularPathPlanner(a);
-                if (a.Profile == MotionKind.Line)
+                exitRatio = 1;
+                entryRatio = 0;
+                distance = radius + step * iteration;
+                iteration++;
+                var planner = new CircularPathPlanner(current);
+                if (current.Profile == MotionKind.Line)
                 {
-                    if (a.Waypoints.Count == 2)
+                    if (current.Waypoints.Count == 2)
                     {
-                        var first = (a.Waypoints[0] - a.Waypoints[1]).ToXYZ();
-                        y = t + z / first.Norm(2d) * first;
-                        o = 1 - (y - t).Norm(2d) / @as.GetChordLength();
+                        var direction = (current.Waypoints[0] - current.Waypoints[1]).ToXYZ();
+                        exitPoint = corner + distance / direction.Norm(2d) * direction;
+                        exitRatio = 1 - (exitPoint - corner).Norm(2d) / planner.GetChordLength();
                     }
-                    else if (a.Waypoints.Count == 3)
+                    else if (current.Waypoints.Count == 3)
                     {
-                        var xlcenter1 = @as.GetCircularArcLength();
-                        var xlcenter1Steps = xlcenter1 / w;
-                        for (int j = 0; j < xlcenter1Steps; j++)
+                        var length = planner.GetCircularArcLength();
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            @as.InterpolateCircularArc(w * j, out y);
-                            if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                            planner.InterpolateCircularArc(step * j, out exitPoint);
+                            if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step) { exitRatio = step * j / length; break; }
                         }
                     }
                     else
                     {
-                        var xlcenter1 = @as.ComputeSegmentLengths(out var xlarcangle1);
-                        var xlcenter1Steps = xlcenter1 / w;
-                        for (int j = 0; j < xlcenter1Steps; j++)
+                        var length = planner.ComputeSegmentLengths(out var segmentLengths);
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            @as.GetPointByArcLength(w * j, out y);
-                            if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                            planner.GetPointByArcLength(step * j, out exitPoint);
+                            if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step) { exitRatio = step * j / length; break; }
                         }
                     }
                 }
-                else if (a.Profile == MotionKind.Arc2 || a.Profile == MotionKind.Arc1 || a.Profile == MotionKind.ArcAngle)
+                else if (current.Profile == MotionKind.Arc2 || current.Profile == MotionKind.Arc1 || current.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = @as.GetLength();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = planner.GetLength();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        @as.GetPointAtDistance(w * j, out y);
-                        if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                        planner.GetPointAtDistance(step * j, out exitPoint);
+                        if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step) { exitRatio = step * j / length; break; }
                     }
                 }
-                else if (a.Profile == MotionKind.Curve)
+                else if (current.Profile == MotionKind.Curve)
                 {
-                    var centerH22 = @as.SmoothWaypoints();
-                    var centerH22Steps = centerH22 / w;
-                    for (int j = 0; j < centerH22Steps; j++)
+                    var length = planner.SmoothWaypoints();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        @as.InterpolateCircularArc(w * j, out y);
-                        if (Math.Abs((y - t).Norm(2d) - z) < w || (y - t).Norm(2d) < z) { o = w * j / centerH22; break; }
+                        planner.InterpolateCircularArc(step * j, out exitPoint);
+                        if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step || (exitPoint - corner).Norm(2d) < distance) { exitRatio = step * j / length; break; }
                     }
                 }
-                var xl = new CircularPathPlanner(b);
-                if (b.Profile == MotionKind.Line)
+                var nextPlanner = new CircularPathPlanner(next);
+                if (next.Profile == MotionKind.Line)
                 {
-                    if (b.Waypoints.Count == 2)
+                    if (next.Waypoints.Count == 2)
                     {
-                        var first = (b.Waypoints[1] - b.Waypoints[0]).ToXYZ();
-                        x = t + z / first.Norm(2d) * first;
-                        p = (x - t).Norm(2d) / xl.GetChordLength();
+                        var direction = (next.Waypoints[1] - next.Waypoints[0]).ToXYZ();
+                        entryPoint = corner + distance / direction.Norm(2d) * direction;
+                        entryRatio = (entryPoint - corner).Norm(2d) / nextPlanner.GetChordLength();
                     }
-                    else if (b.Waypoints.Count == 3)
+                    else if (next.Waypoints.Count == 3)
                     {
-                        var xlcenter11 = xl.GetCircularArcLength();
-                        var xlcenter11Steps = xlcenter11 / w;
-                        for (int j = 0; j < xlcenter11Steps; j++)
+                        var length = nextPlanner.GetCircularArcLength();
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            xl.InterpolateCircularArc(w * j, out x);
-                            if (Math.Abs((x - t).Norm(2d) - z) < w) { p = w * j / xlcenter11; break; }
+                            nextPlanner.InterpolateCircularArc(step * j, out entryPoint);
+                            if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step) { entryRatio = step * j / length; break; }
                         }
                     }
                     else
                     {
-                        var xlcenter11 = xl.ComputeSegmentLengths(out var xlarcangle11);
-                        var xlcenter11Steps = xlcenter11 / w;
-                        for (int j = 0; j < xlcenter11Steps; j++)
+                        var length = nextPlanner.ComputeSegmentLengths(out var segmentLengths);
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            xl.GetPointByArcLength(w * j, out x);
-                            if (Math.Abs((x - t).Norm(2d) - z) < w)
+                            nextPlanner.GetPointByArcLength(step * j, out entryPoint);
+                            if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step)
                             { 
-                                if (Math.Abs((x - t).Norm(2d) - z) < w)
+                                if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step)
                                 {
-                                    p = w * j / xlcenter11; break;
+                                    entryRatio = step * j / length; break;
                                 }
                             }
                         }
                     }
                 }
-                else if (b.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
+                else if (next.Profile == MotionKind.Arc2 || next.Profile == MotionKind.Arc1 || next.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = xl.GetLength();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = nextPlanner.GetLength();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        xl.GetPointAtDistance(w * j, out x);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w) { p = w * j / xlcenter1; break; }
+                        nextPlanner.GetPointAtDistance(step * j, out entryPoint);
+                        if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step) { entryRatio = step * j / length; break; }
                     }
                 }
-                else if (b.Profile == MotionKind.Curve)
+                else if (next.Profile == MotionKind.Curve)
                 {
-                    var xlcenter1 = xl.SmoothWaypoints();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = nextPlanner.SmoothWaypoints();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        xl.InterpolateCircularArc(w * j, out x);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w || (x - t).Norm(2d) > z) { p = w * j / xlcenter1; break; }
+                        nextPlanner.InterpolateCircularArc(step * j, out entryPoint);
+                        if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step || (entryPoint - corner).Norm(2d) > distance) { entryRatio = step * j / length; break; }
                     }
                 }
-                if (o == 1 && p == 0)
+                if (exitRatio == 1 && entryRatio == 0)
                     return;
-                var centerH = ComputeAngleAtVertex(y, t, x);
-                if (centerH == 0 || centerH >= Math.PI)
+                var angle = ComputeAngleAtVertex(exitPoint, corner, entryPoint);
+                if (angle == 0 || angle >= Math.PI)
                     return;
-                z = (Math.Sin(centerH / 2) * u / (1 - Math.Sin(centerH / 2)) + u) * Math.Cos(centerH / 2);
-            } while (!(Math.Abs(z - u - w * bc) <= w + 0.00001));
-            var centerH11 = (x + y) / 2;
-            if ((centerH11 - y).Norm(2d) <= 0.00001)
+                distance = (Math.Sin(angle / 2) * radius / (1 - Math.Sin(angle / 2)) + radius) * Math.Cos(angle / 2);
+            } while (!(Math.Abs(distance - radius - step * iteration) <= step + 0.00001));
+            var midpoint = (entryPoint + exitPoint) / 2;
+            if ((midpoint - exitPoint).Norm(2d) <= 0.00001)
             {
                 return;
             }
-            Position centerH12;
-            if ((centerH11 - t).Norm(2d) != 0.0)
-                centerH12 = (centerH11 - t) / (centerH11 - t).Norm(2d) * u + t;
+            Position arcMidpoint;
+            if ((midpoint - corner).Norm(2d) != 0.0)
+                arcMidpoint = (midpoint - corner) / (midpoint - corner).Norm(2d) * radius + corner;
             else
-                centerH12 = t;
-            c = new BlendArc(y, centerH12, x);
+                arcMidpoint = corner;
+            blendArc = new BlendArc(exitPoint, arcMidpoint, entryPoint);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SolveBlendArcIterative(PlanRequest a, PlanRequest b, out BlendArc c, out double o, out double p)
+        private static void SolveBlendArcIterative(PlanRequest current, PlanRequest next, out BlendArc blendArc, out double exitRatio, out double entryRatio)
         {
-            var t = a.Waypoints.Last().ToXYZ();
-            var u = a.BlendRadius;
-            c = null;
-            var v = 0.0;
-            var w = 0.02;
-            var x = new Position();
-            var y = new Position();
-            int bc = 1;
-            double z;
-            double centerH;
+            var corner = current.Waypoints.Last().ToXYZ();
+            var radius = current.BlendRadius;
+            blendArc = null;
+            var tangentLength = 0.0;
+            var step = 0.02;
+            var entryPoint = new Position();
+            var exitPoint = new Position();
+            int iteration = 1;
+            double distance;
+            double angle;
             do
             {
-                o = 1;
-                p = 0;
-                z = u + w * bc;
-                bc++;
-                var @as = new CircularPathPlanner(a);
-                if (a.Profile == MotionKind.Line)
+                exitRatio = 1;
+                entryRatio = 0;
+                distance = radius + step * iteration;
+                iteration++;
+                var planner = new CircularPathPlanner(current);
+                if (current.Profile == MotionKind.Line)
                 {
-                    if (a.Waypoints.Count == 2)
+                    if (current.Waypoints.Count == 2)
                     {
-                        var first = (a.Waypoints[0] - a.Waypoints[1]).ToXYZ();
-                        y = t + z / first.Norm(2d) * first;
-                        o = 1 - (y - t).Norm(2d) / @as.GetChordLength();
+                        var direction = (current.Waypoints[0] - current.Waypoints[1]).ToXYZ();
+                        exitPoint = corner + distance / direction.Norm(2d) * direction;
+                        exitRatio = 1 - (exitPoint - corner).Norm(2d) / planner.GetChordLength();
                     }
-                    else if (a.Waypoints.Count == 3)
+                    else if (current.Waypoints.Count == 3)
                     {
-                        var xlcenter1 = @as.GetCircularArcLength();
-                        var xlcenter1Steps = xlcenter1 / w;
-                        for (int j = 0; j < xlcenter1Steps; j++)
+                        var length = planner.GetCircularArcLength();
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            @as.InterpolateCircularArc(w * j, out y);
-                            if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                            planner.InterpolateCircularArc(step * j, out exitPoint);
+                            if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step) { exitRatio = step * j / length; break; }
                         }
                     }
                     else
                     {
-                        var xlcenter1 = @as.ComputeSegmentLengths(out var xlarcangle1);
-                        var xlcenter1Steps = xlcenter1 / w;
-                        for (int j = 0; j < xlcenter1Steps; j++)
+                        var length = planner.ComputeSegmentLengths(out var segmentLengths);
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            @as.GetPointByArcLength(w * j, out y);
-                            if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                            planner.GetPointByArcLength(step * j, out exitPoint);
+                            if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step) { exitRatio = step * j / length; break; }
                         }
                     }
                 }
-                else if (a.Profile == MotionKind.Arc2 || a.Profile == MotionKind.Arc1 || a.Profile == MotionKind.ArcAngle)
+                else if (current.Profile == MotionKind.Arc2 || current.Profile == MotionKind.Arc1 || current.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = @as.GetLength();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = planner.GetLength();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        @as.GetPointAtDistance(w * j, out y);
-                        if (Math.Abs((y - t).Norm(2d) - z) < w) { o = w * j / xlcenter1; break; }
+                        planner.GetPointAtDistance(step * j, out exitPoint);
+                        if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step) { exitRatio = step * j / length; break; }
                     }
                 }
-                else if (a.Profile == MotionKind.Curve)
+                else if (current.Profile == MotionKind.Curve)
                 {
-                    var xlcenter1 = @as.SmoothWaypoints();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = planner.SmoothWaypoints();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        @as.InterpolateCircularArc(w * j, out y);
-                        if (Math.Abs((y - t).Norm(2d) - z) < w || (y - t).Norm(2d) < z) { o = w * j / xlcenter1; break; }
+                        planner.InterpolateCircularArc(step * j, out exitPoint);
+                        if (Math.Abs((exitPoint - corner).Norm(2d) - distance) < step || (exitPoint - corner).Norm(2d) < distance) { exitRatio = step * j / length; break; }
                     }
                 }
-                var xl = new CircularPathPlanner(b);
-                if (b.Profile == MotionKind.Line)
+                var nextPlanner = new CircularPathPlanner(next);
+                if (next.Profile == MotionKind.Line)
                 {
-                    if (b.Waypoints.Count == 2)
+                    if (next.Waypoints.Count == 2)
                     {
-                        var first = (b.Waypoints[1] - b.Waypoints[0]).ToXYZ();
-                        x = t + z / first.Norm(2d) * first;
-                        p = (x - t).Norm(2d) / xl.GetChordLength();
+                        var direction = (next.Waypoints[1] - next.Waypoints[0]).ToXYZ();
+                        entryPoint = corner + distance / direction.Norm(2d) * direction;
+                        entryRatio = (entryPoint - corner).Norm(2d) / nextPlanner.GetChordLength();
                     }
-                    else if (b.Waypoints.Count == 3)
+                    else if (next.Waypoints.Count == 3)
                     {
-                        var xlcenter11 = xl.GetCircularArcLength();
-                        var xlcenter11Steps = xlcenter11 / w;
-                        for (int j = 0; j < xlcenter11Steps; j++)
+                        var length = nextPlanner.GetCircularArcLength();
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            xl.InterpolateCircularArc(w * j, out x);
-                            if (Math.Abs((x - t).Norm(2d) - z) < w) { p = w * j / xlcenter11; break; }
+                            nextPlanner.InterpolateCircularArc(step * j, out entryPoint);
+                            if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step) { entryRatio = step * j / length; break; }
                         }
                     }
                     else
                     {
-                        var xlcenter11 = xl.ComputeSegmentLengths(out var xlarcangle11);
-                        var xlcenter11Steps = xlcenter11 / w;
-                        for (int j = 0; j < xlcenter11Steps; j++)
+                        var length = nextPlanner.ComputeSegmentLengths(out var segmentLengths);
+                        var stepCount = length / step;
+                        for (int j = 0; j < stepCount; j++)
                         {
-                            xl.GetPointByArcLength(w * j, out x);
-                            if (Math.Abs((x - t).Norm(2d) - z) < w)
+                            nextPlanner.GetPointByArcLength(step * j, out entryPoint);
+                            if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step)
                             {
-                                if (Math.Abs((x - t).Norm(2d) - z) < w)
+                                if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step)
                                 {
-                                    p = w * j / xlcenter11; break; 
+                                    entryRatio = step * j / length; break; 
                                 }
                             }
                         }
                     }
                 }
-                else if (b.Profile == MotionKind.Arc2 || b.Profile == MotionKind.Arc1 || b.Profile == MotionKind.ArcAngle)
+                else if (next.Profile == MotionKind.Arc2 || next.Profile == MotionKind.Arc1 || next.Profile == MotionKind.ArcAngle)
                 {
-                    var xlcenter1 = xl.GetLength();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = nextPlanner.GetLength();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        xl.GetPointAtDistance(w * j, out x);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w) { p = w * j / xlcenter1; break; }
+                        nextPlanner.GetPointAtDistance(step * j, out entryPoint);
+                        if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step) { entryRatio = step * j / length; break; }
                     }
                 }
-                else if (b.Profile == MotionKind.Curve)
+                else if (next.Profile == MotionKind.Curve)
                 {
-                    var xlcenter1 = xl.SmoothWaypoints();
-                    var xlcenter1Steps = xlcenter1 / w;
-                    for (int j = 0; j < xlcenter1Steps; j++)
+                    var length = nextPlanner.SmoothWaypoints();
+                    var stepCount = length / step;
+                    for (int j = 0; j < stepCount; j++)
                     {
-                        xl.InterpolateCircularArc(w * j, out x);
-                        if (Math.Abs((x - t).Norm(2d) - z) < w || (x - t).Norm(2d) > z) { p = w * j / xlcenter1; break; }
+                        nextPlanner.InterpolateCircularArc(step * j, out entryPoint);
+                        if (Math.Abs((entryPoint - corner).Norm(2d) - distance) < step || (entryPoint - corner).Norm(2d) > distance) { entryRatio = step * j / length; break; }
                     }
                 }
-                if (o == 1 && p == 0)
+                if (exitRatio == 1 && entryRatio == 0)
                     return;
-                centerH = ComputeAngleAtVertex(y, t, x);
-                if (centerH == 0 || centerH >= Math.PI)
+                angle = ComputeAngleAtVertex(exitPoint, corner, entryPoint);
+                if (angle == 0 || angle >= Math.PI)
                     return;
-                v = u / Math.Tan(centerH / 2);
-            } while (centerH <= 0 || z < v - w);
-            var centerH11 = (x + y) / 2;
-            if ((centerH11 - y).Norm(2d) <= 0.00001)
+                tangentLength = radius / Math.Tan(angle / 2);
+            } while (angle <= 0 || distance < tangentLength - step);
+            var midpoint = (entryPoint + exitPoint) / 2;
+            if ((midpoint - exitPoint).Norm(2d) <= 0.00001)
             {
                 return;
             }
-            Position centerH12;
-            var centerH2 = centerH11 - t;
-            var centerH22 = ComputeAngleAtVertex(y, t, x) / 2;
-            if (centerH22 == 0)
+            Position arcCenter;
+            var toMidpoint = midpoint - corner;
+            var halfAngle = ComputeAngleAtVertex(exitPoint, corner, entryPoint) / 2;
+            if (halfAngle == 0)
                 return;
-            var centerH3 = Math.PI / 2 - centerH22;
-            centerH12 = (centerH2.Norm(2d) + u * Math.Cos(centerH3)) / centerH2.Norm(2d) * centerH2 + t;
-            c = new BlendArc(centerH12, u, centerH3 * 2, y, x);
+            var halfArcAngle = Math.PI / 2 - halfAngle;
+            arcCenter = (toMidpoint.Norm(2d) + radius * Math.Cos(halfArcAngle)) / toMidpoint.Norm(2d) * toMidpoint + corner;
+            blendArc = new BlendArc(arcCenter, radius, halfArcAngle * 2, exitPoint, entryPoint);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
