@@ -10,46 +10,46 @@ namespace Garretor.Motion
         #region methods
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static double[] SolveLinearAxes(Matrix<double> a, double b, double c, Matrix<double> o)
+        static double[] SolveLinearAxes(Matrix<double> target, double angleB, double angleC, Matrix<double> parameters)
         {
             Matrix<double> J_0123 = matrixBuilder.Dense(3, 9);
             Matrix<double> M_456 = matrixBuilder.Dense(3, 3);
-            Vector<double> dev = BuildPoseFeatureVector(new Pose6D(0.0, 0.0, 0.0, 0.0,
-                b * Math.PI / 180, c * Math.PI / 180));
-            Vector<double> ii = vectorBuilder.Dense(9);
+            Vector<double> features = BuildPoseFeatureVector(new Pose6D(0.0, 0.0, 0.0, 0.0,
+                angleB * Math.PI / 180, angleC * Math.PI / 180));
+            Vector<double> rotaryFeatures = vectorBuilder.Dense(9);
             for (int i = 0; i < 3; i++)
             {
                 for (int j = 0; j < 9; j++)
                 {
-                    J_0123[i, j] = o[i * 4 + 3, j];
-                    ii[j] = dev[j];
+                    J_0123[i, j] = parameters[i * 4 + 3, j];
+                    rotaryFeatures[j] = features[j];
                 }
                 for (int j = 0; j < 3; j++)
                 {
-                    M_456[i, j] = o[i * 4 + 3, j + 9];
+                    M_456[i, j] = parameters[i * 4 + 3, j + 9];
                 }
             }
-            var res = J_0123 * ii;
-            Vector<double> A_04 = vectorBuilder.Dense(new double[] { a[0, 3], a[1, 3], a[2, 3] });
-            return (M_456.Inverse() * (A_04 - res)).ToArray();
+            var rotaryPart = J_0123 * rotaryFeatures;
+            Vector<double> targetPosition = vectorBuilder.Dense(new double[] { target[0, 3], target[1, 3], target[2, 3] });
+            return (M_456.Inverse() * (targetPosition - rotaryPart)).ToArray();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static Matrix<double> BuildTransform(Pose6D a, Matrix<double> o)
+        static Matrix<double> BuildTransform(Pose6D pose, Matrix<double> parameters)
         {
-            Matrix<double> res = matrixBuilder.Dense(4, 4);
-            Vector<double> dev = BuildPoseFeatureVector(new Pose6D(a.X, a.Y, a.Z, 0.0,
-                a.B * Math.PI / 180, a.C * Math.PI / 180));
-            res[3, 3] = 1;
+            Matrix<double> transform = matrixBuilder.Dense(4, 4);
+            Vector<double> features = BuildPoseFeatureVector(new Pose6D(pose.X, pose.Y, pose.Z, 0.0,
+                pose.B * Math.PI / 180, pose.C * Math.PI / 180));
+            transform[3, 3] = 1;
             for (int i = 0; i < 3; i++)
             {
                 for (int j = 0; j < 4; j++)
                 {
                     int k = 4 * i + j;
-                    res[i, j] = dev * o.Row(k);
+                    transform[i, j] = features * parameters.Row(k);
                 }
             }
-            return res;
+            return transform;
         }
         #endregion methods
 
@@ -67,25 +67,25 @@ namespace Garretor.Motion
         public static KT_RetCode WorkPiece_Offset(uint stationID, double[] offset)
         {
             Vector<double> v = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(offset);
-            if (stations.TryGetValue(stationID, out var args))
+            if (stations.TryGetValue(stationID, out var station))
             {
-                Position pI = new Position(offset);
-                if (pI != args.WorkPieceOffset)
+                Position offsetPoint = new Position(offset);
+                if (offsetPoint != station.WorkPieceOffset)
                 {
-                    args.TransformMatrix = CopyMatrix(args.CorrectedMatrix);
+                    station.TransformMatrix = CopyMatrix(station.CorrectedMatrix);
                     for (int i = 0; i < 4 * 3; i++)
                     {
-                        args.TransformMatrix[0 * 4 + 3, i] +=
+                        station.TransformMatrix[0 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.CorrectedMatrix[0, i] , args.CorrectedMatrix[1, i], args.CorrectedMatrix[2, i] }) * v;
-                        args.TransformMatrix[1 * 4 + 3, i] +=
+                            new double[] { station.CorrectedMatrix[0, i] , station.CorrectedMatrix[1, i], station.CorrectedMatrix[2, i] }) * v;
+                        station.TransformMatrix[1 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.CorrectedMatrix[4, i] , args.CorrectedMatrix[5, i] , args.CorrectedMatrix[6, i] })* v;
-                        args.TransformMatrix[2 * 4 + 3, i] +=
+                            new double[] { station.CorrectedMatrix[4, i] , station.CorrectedMatrix[5, i] , station.CorrectedMatrix[6, i] })* v;
+                        station.TransformMatrix[2 * 4 + 3, i] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.CorrectedMatrix[8, i] , args.CorrectedMatrix[9, i] , args.CorrectedMatrix[10, i] })* v;
-                        args.WorkPieceOffset = pI;
-                        stations[stationID] = args;
+                            new double[] { station.CorrectedMatrix[8, i] , station.CorrectedMatrix[9, i] , station.CorrectedMatrix[10, i] })* v;
+                        station.WorkPieceOffset = offsetPoint;
+                        stations[stationID] = station;
                     }
                 }
                 return KT_RetCode.OK;
@@ -108,20 +108,20 @@ namespace Garretor.Motion
             offset[1] *= -1;
             offset[2] *= -1;
             Vector<double> v = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(offset);
-            if (stations.TryGetValue(stationID, out var args))
+            if (stations.TryGetValue(stationID, out var station))
             {
-                args.TransformMatrix = CopyMatrix(args.CorrectedMatrix);
-                Position pI = new Position(offset);
-                if (pI != args.ToolOffset)
+                station.TransformMatrix = CopyMatrix(station.CorrectedMatrix);
+                Position offsetPoint = new Position(offset);
+                if (offsetPoint != station.ToolOffset)
                 {
                     for (int i = 0; i < 3; i++)
                     {
-                        args.TransformMatrix[i * 4 + 3, 8] +=
+                        station.TransformMatrix[i * 4 + 3, 8] +=
                         MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
-                            new double[] { args.CorrectedMatrix[i * 4 + 3, 9], args.CorrectedMatrix[i * 4 + 3, 10], args.CorrectedMatrix[i * 4 + 3, 11] }) * v;
+                            new double[] { station.CorrectedMatrix[i * 4 + 3, 9], station.CorrectedMatrix[i * 4 + 3, 10], station.CorrectedMatrix[i * 4 + 3, 11] }) * v;
                     }
-                    args.ToolOffset = pI;
-                    stations[stationID] = args;
+                    station.ToolOffset = offsetPoint;
+                    stations[stationID] = station;
                 }
                 return KT_RetCode.OK;
             }
@@ -140,18 +140,18 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static KT_RetCode Set_Axis_Limit(uint stationID, Axis axis, double max_pos, double min_pos)
         {
-            if (stations.TryGetValue(stationID, out var args))
+            if (stations.TryGetValue(stationID, out var station))
             {
-                args.Limits.SetMin(axis, min_pos);
-                args.Limits.SetMax(axis, max_pos);
-                stations[stationID] = args;
+                station.Limits.SetMin(axis, min_pos);
+                station.Limits.SetMax(axis, max_pos);
+                stations[stationID] = station;
             }
             else
             {
-                args = new StationData();
-                args.Limits.SetMin(axis, min_pos);
-                args.Limits.SetMax(axis, max_pos);
-                stations.Add(stationID, args);
+                station = new StationData();
+                station.Limits.SetMin(axis, min_pos);
+                station.Limits.SetMax(axis, max_pos);
+                stations.Add(stationID, station);
             }
 
             return KT_RetCode.OK;
@@ -169,9 +169,9 @@ namespace Garretor.Motion
         public static KT_RetCode Get_Axis_Limit(uint stationID, Axis axis, out double[] min_and_max_pos)
         {
             min_and_max_pos = new double[2];
-            if (stations.TryGetValue(stationID, out var args))
+            if (stations.TryGetValue(stationID, out var station))
             {
-                min_and_max_pos = new double[] { args.Limits.GetMin(axis), args.Limits.GetMax(axis) };
+                min_and_max_pos = new double[] { station.Limits.GetMin(axis), station.Limits.GetMax(axis) };
                 if (min_and_max_pos[0] == min_and_max_pos[1])
                 {
                     return KT_RetCode.AxisLimitNotSet;
@@ -190,19 +190,19 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static KT_RetCode Lock_RotAxis_A(uint stationID, double th_A)//角度转弧度
         {
-            if (stations.TryGetValue(stationID, out var args))
+            if (stations.TryGetValue(stationID, out var station))
             {
                 th_A = th_A * Math.PI / 180;
-                var dG = CopyMatrix(args.TransformMatrix);
+                var transform = CopyMatrix(station.TransformMatrix);
                 for (int i = 0; i < 4 * 3; i++)
                 {
-                    dG[i, 2] += dG[i, 4] * Math.Sin(th_A) + dG[i, 6] * Math.Cos(th_A);
-                    dG[i, 3] += dG[i, 5] * Math.Sin(th_A) + dG[i, 7] * Math.Cos(th_A);
-                    dG[i, 8] += dG[i, 0] * Math.Sin(th_A) + dG[i, 1] * Math.Cos(th_A);
-                    dG[i, 0] = dG[i, 1] = dG[i, 4] = dG[i, 5] = dG[i, 6] = dG[i, 7] = 0;
+                    transform[i, 2] += transform[i, 4] * Math.Sin(th_A) + transform[i, 6] * Math.Cos(th_A);
+                    transform[i, 3] += transform[i, 5] * Math.Sin(th_A) + transform[i, 7] * Math.Cos(th_A);
+                    transform[i, 8] += transform[i, 0] * Math.Sin(th_A) + transform[i, 1] * Math.Cos(th_A);
+                    transform[i, 0] = transform[i, 1] = transform[i, 4] = transform[i, 5] = transform[i, 6] = transform[i, 7] = 0;
                 }
-                args.TransformMatrix = CopyMatrix(dG);
-                stations[stationID] = args;
+                station.TransformMatrix = CopyMatrix(transform);
+                stations[stationID] = station;
                 return KT_RetCode.OK;
             }
             else return KT_RetCode.StationIDNotExist;
@@ -212,33 +212,33 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static KT_RetCode Lock_RotAxis_AC(uint stationID, double thetaA, double thetaC)//角度转弧度
         {
-            if (stations.TryGetValue(stationID, out var args))
+            if (stations.TryGetValue(stationID, out var station))
             {
                 thetaA = thetaA * Math.PI / 180;
                 thetaC = thetaC * Math.PI / 180;
 
-                var dG = CopyMatrix(args.TransformMatrix);
-                Vector<double> trigeV = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
+                var transform = CopyMatrix(station.TransformMatrix);
+                Vector<double> trigTerms = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(
                     new[] {Math.Sin(thetaA) , Math.Cos(thetaA) ,
                            Math.Sin(thetaC) , Math.Cos(thetaC) ,
                            Math.Sin(thetaA) * Math.Sin(thetaC) ,
                            Math.Sin(thetaA) * Math.Cos(thetaC) ,
                            Math.Cos(thetaA) * Math.Sin(thetaC) ,
                            Math.Cos(thetaA) * Math.Cos(thetaC) });
-                Vector<double> Greduceapart = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(8);
+                Vector<double> rotaryTerms = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(8);
                 for (int i = 0; i < 4 * 3; i++)
                 {
                     for (int j = 0; j < 8; j++)
                     {
-                        Greduceapart[j] = dG[i, j];
-                        dG[i, j] = 0;
+                        rotaryTerms[j] = transform[i, j];
+                        transform[i, j] = 0;
                     }
-                    dG[i, 8] += Greduceapart * trigeV;
+                    transform[i, 8] += rotaryTerms * trigTerms;
                 }
 
 
-                args.TransformMatrix = CopyMatrix(dG);
-                stations[stationID] = args;
+                station.TransformMatrix = CopyMatrix(transform);
+                stations[stationID] = station;
                 return KT_RetCode.OK;
             }
             else return KT_RetCode.StationIDNotExist;
@@ -379,9 +379,9 @@ namespace Garretor.Motion
             var v = AxisZ_Raise(stationID, startp, 1.0);
             PosAngToAxis5Dot(stationID, startp.ToArray(), out double[] axisA_upd, startp.C);
             PosAngToAxis5Dot(stationID, v.ToArray(), out double[] axisB_upd, v.C);
-            var mindicate = axisB_upd[2] - axisA_upd[2];
-            var minLength = coorZ - axisA_upd[2];
-            v = AxisZ_Raise(stationID, startp, minLength / mindicate);
+            var zPerUnit = axisB_upd[2] - axisA_upd[2];
+            var zToGo = coorZ - axisA_upd[2];
+            v = AxisZ_Raise(stationID, startp, zToGo / zPerUnit);
             return v;
         }
 
@@ -391,11 +391,11 @@ namespace Garretor.Motion
         /// <param name="m5">B/C轴的角度信息</param>
         /// <returns></returns>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static Pose6D DirectionFromAngles(double[] m5)//角度转弧度后的方向矢量
+        private static Pose6D DirectionFromAngles(double[] angles)//角度转弧度后的方向矢量
         {
-            var x = Math.Sin(m5[0] * Math.PI / 180) * Math.Sin(m5[1] * Math.PI / 180);
-            var y = Math.Sin(m5[0] * Math.PI / 180) * Math.Cos(m5[1] * Math.PI / 180);
-            var z = Math.Cos(m5[0] * Math.PI / 180);
+            var x = Math.Sin(angles[0] * Math.PI / 180) * Math.Sin(angles[1] * Math.PI / 180);
+            var y = Math.Sin(angles[0] * Math.PI / 180) * Math.Cos(angles[1] * Math.PI / 180);
+            var z = Math.Cos(angles[0] * Math.PI / 180);
             return new Pose6D(x, -y, z);
         }
         #endregion interfaces
