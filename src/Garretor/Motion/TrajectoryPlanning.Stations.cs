@@ -121,7 +121,7 @@ namespace Garretor.Motion
 		internal static int CountDistinctPoses(Pose6D[] poses)
 		{
 			List<Pose6D> list = new List<Pose6D>();
-			bool flag = false;
+			bool duplicate = false;
 			for (int i = 0; i < poses.Length; i++)
 			{
 				if (i == 0)
@@ -131,12 +131,12 @@ namespace Garretor.Motion
 				}
 				Pose6D right = poses[i];
 				Pose6D left = list[list.Count - 1];
-				flag = false;
+				duplicate = false;
 				if ((right - left).Norm(2.0) <= GeometryHelper.Tolerance)
 				{
-					flag = true;
+					duplicate = true;
 				}
-				if (!flag)
+				if (!duplicate)
 				{
 					list.Add(poses[i]);
 				}
@@ -244,8 +244,8 @@ namespace Garretor.Motion
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static double ArcLengthIntegral(double alpha, double beta, double vt)
 		{
-			double num = vt / 2.0 * Math.Sqrt(alpha * alpha + beta * beta + alpha * alpha * vt * vt) + (alpha * alpha + beta * beta) / (2.0 * alpha) * Math.Log(vt + Math.Sqrt(alpha * alpha + beta * beta + alpha * alpha * vt * vt) / alpha);
-			return 0.15915494309189535 * num;
+			double integral = vt / 2.0 * Math.Sqrt(alpha * alpha + beta * beta + alpha * alpha * vt * vt) + (alpha * alpha + beta * beta) / (2.0 * alpha) * Math.Log(vt + Math.Sqrt(alpha * alpha + beta * beta + alpha * alpha * vt * vt) / alpha);
+			return 0.15915494309189535 * integral;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -289,44 +289,44 @@ namespace Garretor.Motion
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static double ComputeSpeedMagnitude(double vt, double[,] controlPoints, double tension)
 		{
-			double num = 0.0;
+			double magnitude = 0.0;
 			if (controlPoints.Length != 12)
 			{
 				return 0.0;
 			}
 			for (int i = 0; i < 3; i++)
 			{
-				double num2 = controlPoints[0, i] * (4.0 * tension * vt - 3.0 * tension * vt * vt - tension) + controlPoints[1, i] * (3.0 * (2.0 - tension) * vt * vt + 2.0 * (tension - 3.0) * vt) + controlPoints[2, i] * (3.0 * (tension - 2.0) * vt * vt + 2.0 * (3.0 - 2.0 * tension) * vt + tension) + controlPoints[3, i] * (3.0 * tension * vt * vt - 2.0 * tension * vt);
-				num += Math.Pow(num2, 2.0);
+				double derivative = controlPoints[0, i] * (4.0 * tension * vt - 3.0 * tension * vt * vt - tension) + controlPoints[1, i] * (3.0 * (2.0 - tension) * vt * vt + 2.0 * (tension - 3.0) * vt) + controlPoints[2, i] * (3.0 * (tension - 2.0) * vt * vt + 2.0 * (3.0 - 2.0 * tension) * vt + tension) + controlPoints[3, i] * (3.0 * tension * vt * vt - 2.0 * tension * vt);
+				magnitude += Math.Pow(derivative, 2.0);
 			}
-			num = Math.Sqrt(num);
-			return num;
+			magnitude = Math.Sqrt(magnitude);
+			return magnitude;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static double GaussLegendreIntegral(double vt0, double vt1, double[,] controlPoints, double tension)
 		{
-			double[] array = new double[5] { 0.5688888888888889, 0.4786286704993665, 0.4786286704993665, 0.236926885061891, 0.236926885061891 };
-			double[] array2 = new double[5] { 0.0, -0.5384693101056831, 0.5384693101056831, -0.906179845938664, 0.906179845938664 };
-			double num = 0.0;
+			double[] weights = new double[5] { 0.5688888888888889, 0.4786286704993665, 0.4786286704993665, 0.236926885061891, 0.236926885061891 };
+			double[] nodes = new double[5] { 0.0, -0.5384693101056831, 0.5384693101056831, -0.906179845938664, 0.906179845938664 };
+			double integral = 0.0;
 			for (int i = 0; i < 5; i++)
 			{
-				num += 0.5 * (vt1 - vt0) * array[i] * ComputeSpeedMagnitude(0.5 * (vt1 - vt0) * array2[i] + (vt1 + vt0) / 2.0, controlPoints, tension);
+				integral += 0.5 * (vt1 - vt0) * weights[i] * ComputeSpeedMagnitude(0.5 * (vt1 - vt0) * nodes[i] + (vt1 + vt0) / 2.0, controlPoints, tension);
 			}
-			return num;
+			return integral;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static double NewtonSolve(double vtStart, double vt1, double I, double eps, double[,] controlPoints, double tension)
 		{
-			double num = I / GaussLegendreIntegral(vtStart, vt1, controlPoints, tension);
+			double vt = I / GaussLegendreIntegral(vtStart, vt1, controlPoints, tension);
 			for (int i = 0; i < 100; i++)
 			{
-				double num2 = num;
-				num -= (GaussLegendreIntegral(vtStart, num, controlPoints, tension) - I) / ComputeSpeedMagnitude(num, controlPoints, tension);
-				if (Math.Abs(num - num2) < eps)
+				double previous = vt;
+				vt -= (GaussLegendreIntegral(vtStart, vt, controlPoints, tension) - I) / ComputeSpeedMagnitude(vt, controlPoints, tension);
+				if (Math.Abs(vt - previous) < eps)
 				{
-					return num;
+					return vt;
 				}
 			}
 			return int.MinValue;
@@ -335,26 +335,26 @@ namespace Garretor.Motion
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static double BisectRoot(double vtStart, double vtEnd, double I, double eps, double[,] controlPoints, double tension)
 		{
-			double num = vtStart;
-			double num2 = vtEnd;
+			double low = vtStart;
+			double high = vtEnd;
 			for (int i = 0; i < 100; i++)
 			{
-				double num3 = (num + num2) / 2.0;
-				if (Math.Abs(GaussLegendreIntegral(vtStart, num3, controlPoints, tension) - I) <= eps)
+				double middle = (low + high) / 2.0;
+				if (Math.Abs(GaussLegendreIntegral(vtStart, middle, controlPoints, tension) - I) <= eps)
 				{
-					return num3;
+					return middle;
 				}
-				if (num >= num2)
+				if (low >= high)
 				{
 					return int.MinValue;
 				}
-				if ((GaussLegendreIntegral(vtStart, num, controlPoints, tension) - I) * (GaussLegendreIntegral(vtStart, num3, controlPoints, tension) - I) <= 0.0)
+				if ((GaussLegendreIntegral(vtStart, low, controlPoints, tension) - I) * (GaussLegendreIntegral(vtStart, middle, controlPoints, tension) - I) <= 0.0)
 				{
-					num2 = num3;
+					high = middle;
 				}
 				else
 				{
-					num = num3;
+					low = middle;
 				}
 			}
 			return 0.0;
@@ -390,9 +390,8 @@ namespace Garretor.Motion
 			result = default(Pose6D);
 			if (angleC != 0.0)
 			{
-				Pose6D original = target;
 				Pose6D direct = default(Pose6D);
-				SolveAxisAngles(original, transform, ref direct);
+				SolveAxisAngles(target, transform, ref direct);
 				while (direct.C - current.C > 300.0)
 				{
 					direct.C -= 360.0;
@@ -452,8 +451,7 @@ namespace Garretor.Motion
 					{
 						solutions[i].C += 360.0;
 					}
-					Pose6D reference = current;
-					costs[i] = Math.Abs(solutions[i].X - reference.X) + Math.Abs(solutions[i].Y - reference.Y) + Math.Abs(solutions[i].Z - reference.Z) + Math.Abs(solutions[i].A - reference.A) + Math.Abs(solutions[i].C - reference.C);
+					costs[i] = Math.Abs(solutions[i].X - current.X) + Math.Abs(solutions[i].Y - current.Y) + Math.Abs(solutions[i].Z - current.Z) + Math.Abs(solutions[i].A - current.A) + Math.Abs(solutions[i].C - current.C);
 				}
 				int best = ((costs[0] < costs[1]) ? 0 : 1);
 				if (costs[2] < costs[best])
@@ -486,11 +484,10 @@ namespace Garretor.Motion
 			matrix[0, 3] = pose.X;
 			matrix[1, 3] = pose.Y;
 			matrix[2, 3] = pose.Z;
-			Matrix<double> matrix2 = matrix.Inverse();
-			double[] angles = SolveJointAngles(matrix2, transform, pose.B, pose.C);
-			double[] linear = SolveLinearAxes(matrix2, angles[0], angles[1], transform);
-			double num = angles[0];
-			result = new Pose6D(linear[0], linear[1], linear[2], 0.0, num, angles[1]);
+			Matrix<double> target = matrix.Inverse();
+			double[] angles = SolveJointAngles(target, transform, pose.B, pose.C);
+			double[] linear = SolveLinearAxes(target, angles[0], angles[1], transform);
+			result = new Pose6D(linear[0], linear[1], linear[2], 0.0, angles[0], angles[1]);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -499,17 +496,17 @@ namespace Garretor.Motion
 			if (rotationOnly)
 			{
 				Pose6D delta = axes[1] - axes[0];
-				double num = Math.Sqrt(Math.Pow(delta.B, 2.0) + Math.Pow(delta.C, 2.0));
-				double num2 = Math.Abs(delta.B) / num * speed;
-				double num3 = Math.Abs(delta.C) / num * speed;
-				double num4 = speed / num * Math.Abs(delta.X);
-				double num5 = speed / num * Math.Abs(delta.Y);
-				double num6 = speed / num * Math.Abs(delta.Z);
+				double rotaryLength = Math.Sqrt(Math.Pow(delta.B, 2.0) + Math.Pow(delta.C, 2.0));
+				double speedB = Math.Abs(delta.B) / rotaryLength * speed;
+				double speedC = Math.Abs(delta.C) / rotaryLength * speed;
+				double speedX = speed / rotaryLength * Math.Abs(delta.X);
+				double speedY = speed / rotaryLength * Math.Abs(delta.Y);
+				double speedZ = speed / rotaryLength * Math.Abs(delta.Z);
 				Pose6D previous = list.Last();
-				Pose6D velocity = new Pose6D(num4, num5, num6, 0.0, num2, num3);
+				Pose6D velocity = new Pose6D(speedX, speedY, speedZ, 0.0, speedB, speedC);
 				Pose6D acceleration = (velocity - previous) / ts;
 				acceleration.Abs();
-				if (num4 > segments[0].MaxSpeed || num5 > segments[1].MaxSpeed || num6 > segments[2].MaxSpeed || num2 > segments[4].MaxSpeed || num3 > segments[5].MaxSpeed)
+				if (speedX > segments[0].MaxSpeed || speedY > segments[1].MaxSpeed || speedZ > segments[2].MaxSpeed || speedB > segments[4].MaxSpeed || speedC > segments[5].MaxSpeed)
 				{
 					return -2;
 				}
@@ -521,27 +518,27 @@ namespace Garretor.Motion
 			}
 			else
 			{
-				Pose6D delta2 = axes[1] - axes[0];
-				double num7 = delta2.ToXYZ().Norm(2.0);
-				double num8 = num7 / (positions[1] - positions[0]).ToXYZ().Norm(2.0) * speed;
-				double num9 = Math.Abs(delta2.X) * num8 / num7;
-				double num10 = Math.Abs(delta2.Y) * num8 / num7;
-				double num11 = Math.Abs(delta2.Z) * num8 / num7;
-				double num12 = Math.Abs(delta2.B) * num8 / num7;
-				double num13 = Math.Abs(delta2.C) * num8 / num7;
-				Pose6D velocity2 = new Pose6D(num9, num10, num11, 0.0, num12, num13);
-				Pose6D previous2 = list.Last();
-				Pose6D acceleration2 = (velocity2 - previous2) / ts;
-				acceleration2.Abs();
-				if (num9 > segments[0].MaxSpeed || num10 > segments[1].MaxSpeed || num11 > segments[2].MaxSpeed || num12 > segments[4].MaxSpeed || num13 > segments[5].MaxSpeed)
+				Pose6D delta = axes[1] - axes[0];
+				double linearLength = delta.ToXYZ().Norm(2.0);
+				double axisSpeed = linearLength / (positions[1] - positions[0]).ToXYZ().Norm(2.0) * speed;
+				double speedX = Math.Abs(delta.X) * axisSpeed / linearLength;
+				double speedY = Math.Abs(delta.Y) * axisSpeed / linearLength;
+				double speedZ = Math.Abs(delta.Z) * axisSpeed / linearLength;
+				double speedB = Math.Abs(delta.B) * axisSpeed / linearLength;
+				double speedC = Math.Abs(delta.C) * axisSpeed / linearLength;
+				Pose6D velocity = new Pose6D(speedX, speedY, speedZ, 0.0, speedB, speedC);
+				Pose6D previous = list.Last();
+				Pose6D acceleration = (velocity - previous) / ts;
+				acceleration.Abs();
+				if (speedX > segments[0].MaxSpeed || speedY > segments[1].MaxSpeed || speedZ > segments[2].MaxSpeed || speedB > segments[4].MaxSpeed || speedC > segments[5].MaxSpeed)
 				{
 					return -2;
 				}
-				if (acceleration2.X > segments[0].Acceleration || acceleration2.Y > segments[1].Acceleration || acceleration2.Z > segments[2].Acceleration || acceleration2.B > segments[4].Acceleration || acceleration2.C > segments[5].Acceleration)
+				if (acceleration.X > segments[0].Acceleration || acceleration.Y > segments[1].Acceleration || acceleration.Z > segments[2].Acceleration || acceleration.B > segments[4].Acceleration || acceleration.C > segments[5].Acceleration)
 				{
 					return -2;
 				}
-				list.Add(velocity2);
+				list.Add(velocity);
 			}
 			return 1;
 		}
@@ -552,17 +549,17 @@ namespace Garretor.Motion
 			if (rotationOnly)
 			{
 				Pose6D delta = axes[1] - axes[0];
-				double num = Math.Sqrt(Math.Pow(delta.B, 2.0) + Math.Pow(delta.C, 2.0));
-				double num2 = Math.Abs(delta.B) / num * speed;
-				double num3 = Math.Abs(delta.C) / num * speed;
-				double num4 = speed / num * Math.Abs(delta.X);
-				double num5 = speed / num * Math.Abs(delta.Y);
-				double num6 = speed / num * Math.Abs(delta.Z);
+				double rotaryLength = Math.Sqrt(Math.Pow(delta.B, 2.0) + Math.Pow(delta.C, 2.0));
+				double speedB = Math.Abs(delta.B) / rotaryLength * speed;
+				double speedC = Math.Abs(delta.C) / rotaryLength * speed;
+				double speedX = speed / rotaryLength * Math.Abs(delta.X);
+				double speedY = speed / rotaryLength * Math.Abs(delta.Y);
+				double speedZ = speed / rotaryLength * Math.Abs(delta.Z);
 				Pose6D previous = list.Last();
-				Pose6D velocity = new Pose6D(num4, num5, num6, 0.0, num2, num3);
+				Pose6D velocity = new Pose6D(speedX, speedY, speedZ, 0.0, speedB, speedC);
 				Pose6D acceleration = (velocity - previous) / ts;
 				acceleration.Abs();
-				if (num4 > segments[0].MaxSpeed || num5 > segments[1].MaxSpeed || num6 > segments[2].MaxSpeed || num2 > segments[4].MaxSpeed || num3 > segments[5].MaxSpeed)
+				if (speedX > segments[0].MaxSpeed || speedY > segments[1].MaxSpeed || speedZ > segments[2].MaxSpeed || speedB > segments[4].MaxSpeed || speedC > segments[5].MaxSpeed)
 				{
 					return -2;
 				}
@@ -574,31 +571,31 @@ namespace Garretor.Motion
 			}
 			else
 			{
-				Pose6D delta2 = axes[1] - axes[0];
-				double num7 = delta2.ToXYZ().Norm(2.0);
-				double num8 = num7 / (positions[1] - positions[0]).ToXYZ().Norm(2.0) * speed;
-				double num9 = Math.Abs(delta2.X) * num8 / num7;
-				double num10 = Math.Abs(delta2.Y) * num8 / num7;
-				double num11 = Math.Abs(delta2.Z) * num8 / num7;
-				double num12 = Math.Abs(delta2.B) * num8 / num7;
-				double num13 = Math.Abs(delta2.C) * num8 / num7;
-				Pose6D previous2 = list.Last();
-				Pose6D velocity2 = new Pose6D(num9, num10, num11, 0.0, num12, num13);
-				Pose6D acceleration2 = (velocity2 - previous2) / ts;
-				acceleration2.Abs();
-				if (num9 > segments[0].MaxSpeed || num10 > segments[1].MaxSpeed || num11 > segments[2].MaxSpeed || num12 > segments[4].MaxSpeed || num13 > segments[5].MaxSpeed)
+				Pose6D delta = axes[1] - axes[0];
+				double linearLength = delta.ToXYZ().Norm(2.0);
+				double axisSpeed = linearLength / (positions[1] - positions[0]).ToXYZ().Norm(2.0) * speed;
+				double speedX = Math.Abs(delta.X) * axisSpeed / linearLength;
+				double speedY = Math.Abs(delta.Y) * axisSpeed / linearLength;
+				double speedZ = Math.Abs(delta.Z) * axisSpeed / linearLength;
+				double speedB = Math.Abs(delta.B) * axisSpeed / linearLength;
+				double speedC = Math.Abs(delta.C) * axisSpeed / linearLength;
+				Pose6D previous = list.Last();
+				Pose6D velocity = new Pose6D(speedX, speedY, speedZ, 0.0, speedB, speedC);
+				Pose6D acceleration = (velocity - previous) / ts;
+				acceleration.Abs();
+				if (speedX > segments[0].MaxSpeed || speedY > segments[1].MaxSpeed || speedZ > segments[2].MaxSpeed || speedB > segments[4].MaxSpeed || speedC > segments[5].MaxSpeed)
 				{
 					return -2;
 				}
-				if (acceleration2.X > segments[0].Acceleration || acceleration2.Y > segments[1].Acceleration || acceleration2.Z > segments[2].Acceleration || acceleration2.B > segments[4].Acceleration || acceleration2.C > segments[5].Acceleration)
+				if (acceleration.X > segments[0].Acceleration || acceleration.Y > segments[1].Acceleration || acceleration.Z > segments[2].Acceleration || acceleration.B > segments[4].Acceleration || acceleration.C > segments[5].Acceleration)
 				{
 					return -2;
 				}
-				if (acceleration2.X > segments[0].Deceleration || acceleration2.Y > segments[1].Deceleration || acceleration2.Z > segments[2].Deceleration || acceleration2.B > segments[4].Deceleration || acceleration2.C > segments[5].Deceleration)
+				if (acceleration.X > segments[0].Deceleration || acceleration.Y > segments[1].Deceleration || acceleration.Z > segments[2].Deceleration || acceleration.B > segments[4].Deceleration || acceleration.C > segments[5].Deceleration)
 				{
 					return -2;
 				}
-				list.Add(velocity2);
+				list.Add(velocity);
 			}
 			return 1;
 		}
@@ -607,50 +604,50 @@ namespace Garretor.Motion
 		private static int AppendAcceleratedPoint(Pose6D[] positions, Pose6D[] axes, MotionSegment[] segments, Pose6D velocity, double period, ref List<Pose6D> list)
 		{
 			period /= 1000000.0;
-			Pose6D item = (axes[1] - axes[0] - velocity * period) / (0.5 * period * period);
-			PathBuffer.Add(item);
-			Pose6D item2 = velocity + item * period;
-			list.Add(item2);
+			Pose6D acceleration = (axes[1] - axes[0] - velocity * period) / (0.5 * period * period);
+			PathBuffer.Add(acceleration);
+			Pose6D nextVelocity = velocity + acceleration * period;
+			list.Add(nextVelocity);
 			return 1;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static KT_RetCode PlanTrajectorySegment(Pose6D[] positions, Pose6D[] axes, ref double maxSpeed, ref double speed, double ts, PlanRequest request, ref List<Pose6D> list, ref List<Pose6D> list1, ref List<Pose6D> list2, ref List<SamplePoint> list3, bool rotationOnly = false)
+		private static KT_RetCode PlanTrajectorySegment(Pose6D[] positions, Pose6D[] axes, ref double previousSpeed, ref double speed, double acceleration, PlanRequest request, ref List<Pose6D> speeds, ref List<Pose6D> axisTargets, ref List<Pose6D> poses, ref List<SamplePoint> samples, bool rotationOnly = false)
 		{
-			int num = TryAppendWaypoint(positions, axes, request.Segments, speed, request.CycleTime, ref list, rotationOnly);
-			int num2 = 0;
-			while (num != 1)
+			int result = TryAppendWaypoint(positions, axes, request.Segments, speed, request.CycleTime, ref speeds, rotationOnly);
+			int retries = 0;
+			while (result != 1)
 			{
-				if (speed > maxSpeed)
+				if (speed > previousSpeed)
 				{
-					speed = maxSpeed;
+					speed = previousSpeed;
 				}
 				else
 				{
 					speed *= 0.96;
 				}
-				double num3 = (positions[1] - positions[0]).ToXYZ().Norm(2.0);
-				double num4 = (Math.Pow(speed, 2.0) - Math.Pow(maxSpeed, 2.0)) / 2.0 / ts;
-				Pose6D intermediate = positions[0] + num4 / num3 * (positions[1] - positions[0]);
-				PosAngToAxis5Dot(request.StationId, intermediate.ToArray(), out var value, axes[0].C);
-				num = TryAppendWaypoint(new Pose6D[2] { positions[0], intermediate }, new Pose6D[2]
+				double segmentLength = (positions[1] - positions[0]).ToXYZ().Norm(2.0);
+				double distance = (Math.Pow(speed, 2.0) - Math.Pow(previousSpeed, 2.0)) / 2.0 / acceleration;
+				Pose6D intermediate = positions[0] + distance / segmentLength * (positions[1] - positions[0]);
+				PosAngToAxis5Dot(request.StationId, intermediate.ToArray(), out var axisValues, axes[0].C);
+				result = TryAppendWaypoint(new Pose6D[2] { positions[0], intermediate }, new Pose6D[2]
 				{
 					axes[0],
-					new Pose6D(value)
-				}, request.Segments, speed, request.CycleTime, ref list, rotationOnly);
-				num2++;
-				if (num2 > 10)
+					new Pose6D(axisValues)
+				}, request.Segments, speed, request.CycleTime, ref speeds, rotationOnly);
+				retries++;
+				if (retries > 10)
 				{
 					return KT_RetCode.OutOfAxisVel;
 				}
 			}
-			if (num == 1)
+			if (result == 1)
 			{
-				list1.Add(axes[1]);
-				list2.Add(positions[1]);
-				double lastTime = list3.Last().Time;
-				double lastDistance = list3.Last().Distance;
-				list3.Add(new SamplePoint((positions[1] - positions[0]).ToXYZ().Norm(2.0) + lastDistance, speed, request.CycleTime + lastTime));
+				axisTargets.Add(axes[1]);
+				poses.Add(positions[1]);
+				double lastTime = samples.Last().Time;
+				double lastDistance = samples.Last().Distance;
+				samples.Add(new SamplePoint((positions[1] - positions[0]).ToXYZ().Norm(2.0) + lastDistance, speed, request.CycleTime + lastTime));
 			}
 			return KT_RetCode.OK;
 		}
