@@ -311,16 +311,16 @@ namespace Garretor.Motion
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private unsafe static uint[] CopyUnmanagedArray(uint* source, uint count)
+        private unsafe static uint[] CopyUnmanagedArray(uint* a, uint b)
         {
-            var result = new uint[count];
-            var i = 0;
-            while (i < count)
+            var uintPtr = new uint[b];
+            var num = 0;
+            while (num < b)
             {
-                result[i] = source[i];
-                i++;
+                uintPtr[num] = a[num];
+                num++;
             }
-            return result;
+            return uintPtr;
         }
         #region  四轴和五轴相关转换
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -328,14 +328,14 @@ namespace Garretor.Motion
         {
             posAng= new Pose6D().ToArray();
             var pos = new Pose6D(Axis5);
-            if (!stations.TryGetValue(stationID, out var station))
+            if (!stations.TryGetValue(stationID, out var homo))
             {
                 return KT_RetCode.StationIDNotExist;
             }
             //归一化
             pos.C %= 360;
             //五轴坐标系到四轴坐标系转换
-            var transform = CopyMatrix(station.TransformMatrix);
+            var Homo = CopyMatrix(homo.TransformMatrix);
             //旋转
             var vector = BuildPoseFeatureVector(new Pose6D(pos.X, pos.Y, pos.Z, 0, pos.B * Math.PI / 180, pos.C * Math.PI / 180));
             //平移
@@ -345,11 +345,11 @@ namespace Garretor.Motion
             {
                 for (int j = 0; j < 4; j++)
                 {
-                    newHomo[i, j] = vector * transform.Row(4 * i + j);
+                    newHomo[i, j] = vector * Homo.Row(4 * i + j);
                 }
             }
             var Target = newHomo.Inverse();
-            var BC = SolveJointAngles(newHomo, transform, pos.B, pos.C);
+            var BC = SolveJointAngles(newHomo, Homo, pos.B, pos.C);
             var Axis4 = new Pose6D(Target[0, 3], Target[1, 3], Target[2, 3], 0, BC[0], BC[1]);
             if (Axis4.C - pos.C > 300)
             {
@@ -367,14 +367,14 @@ namespace Garretor.Motion
         public static KT_RetCode Axis5ToPosAngDot(uint stationID, Pose6D Axis5, out Pose6D posAng)
         {
             posAng = new Pose6D();
-            if (!stations.TryGetValue(stationID, out var station))
+            if (!stations.TryGetValue(stationID, out var homo))
             {
                 return KT_RetCode.StationIDNotExist;
             }
             //归一化
             Axis5.C %= 360;
             //五轴坐标系到四轴坐标系转换
-            var transform = CopyMatrix(station.TransformMatrix);
+            var Homo = CopyMatrix(homo.TransformMatrix);
             //旋转
             var vector = BuildPoseFeatureVector(new Pose6D(Axis5.X, Axis5.Y, Axis5.Z, 0, Axis5.B * Math.PI / 180, Axis5.C * Math.PI / 180));
             //平移
@@ -384,11 +384,11 @@ namespace Garretor.Motion
             {
                 for (int j = 0; j < 4; j++)
                 {
-                    newHomo[i, j] = vector * transform.Row(4 * i + j);
+                    newHomo[i, j] = vector * Homo.Row(4 * i + j);
                 }
             }
             var Target = newHomo.Inverse();
-            var BC = SolveJointAngles(newHomo, transform, Axis5.B, Axis5.C);
+            var BC = SolveJointAngles(newHomo, Homo, Axis5.B, Axis5.C);
             posAng = new Pose6D(Target[0, 3], Target[1, 3], Target[2, 3], 0, BC[0], BC[1]);
             if (posAng.C - Axis5.C > 300)
             {
@@ -407,40 +407,40 @@ namespace Garretor.Motion
         {
             Axis5 = new Pose6D().ToArray();
             var Axis4 = new Pose6D(posAng);
-            if (!stations.TryGetValue(stationID, out var station))
+            if (!stations.TryGetValue(stationID, out var homo))
             {
                 return KT_RetCode.StationIDNotExist;
             }
             Axis4.C %= 360;
-            if (Get_Axis_Limit(stationID, Axis.B, out var bLimits) != KT_RetCode.OK)
+            if (Get_Axis_Limit(stationID, Axis.B, out var BLimt) != KT_RetCode.OK)
             {
                 return KT_RetCode.AxisLimitNotSet;
             }
             //判断是否为奇异点
             var threshold = 1;
-            if (Math.Abs(bLimits[0]) > threshold * Math.Abs(bLimits[1]) && Axis4.B > 0)
+            if (Math.Abs(BLimt[0]) > threshold * Math.Abs(BLimt[1]) && Axis4.B > 0)
             {
                 var B = -Axis4.B;
                 var C = (Axis4.C + 180) % 360;
                 Axis4 = new Pose6D(Axis4.X, Axis4.Y, Axis4.Z, 0, B, C);
             }
-            else if (Math.Abs(bLimits[0]) < threshold * Math.Abs(bLimits[1]) && Axis4.B < 0)
+            else if (Math.Abs(BLimt[0]) < threshold * Math.Abs(BLimt[1]) && Axis4.B < 0)
             {
                 var B = -Axis4.B;
                 var C = (Axis4.C + 180) % 360;
                 Axis4 = new Pose6D(Axis4.X, Axis4.Y, Axis4.Z, 0, B, C);
             }
             //求出旋转基坐标变换
-            var transform = CopyMatrix(station.TransformMatrix);
+            var Homo = CopyMatrix(homo.TransformMatrix);
             //平移
-            var newHomo = BuildTransform(new Pose6D(0, 0, 0, 0, Axis4.B, Axis4.C), transform).Inverse();
+            var newHomo = BuildTransform(new Pose6D(0, 0, 0, 0, Axis4.B, Axis4.C), Homo).Inverse();
             newHomo[0, 3] = Axis4.X;
             newHomo[1, 3] = Axis4.Y;
             newHomo[2, 3] = Axis4.Z;
             //求逆解
             var inverse = newHomo.Inverse();
-            var BC = SolveJointAngles(inverse, transform, Axis4.B, Axis4.C);
-            var newposAng = SolveLinearAxes(inverse, BC[0], BC[1], transform);
+            var BC = SolveJointAngles(inverse, Homo, Axis4.B, Axis4.C);
+            var newposAng = SolveLinearAxes(inverse, BC[0], BC[1], Homo);
             while (BC[1] - baseC > 300)//规定越限
             {
                 BC[1] -= 360;
@@ -457,40 +457,40 @@ namespace Garretor.Motion
         public static KT_RetCode PosAngToAxis5Dot(uint stationID, Pose6D posAng, out Pose6D Axis5, double baseC)
         {
             Axis5 = new Pose6D();
-            if (!stations.TryGetValue(stationID, out var station))
+            if (!stations.TryGetValue(stationID, out var homo))
             {
                 return KT_RetCode.StationIDNotExist;
             }
             posAng.C %= 360;
-            if (Get_Axis_Limit(stationID, Axis.B, out var bLimits) != KT_RetCode.OK)
+            if (Get_Axis_Limit(stationID, Axis.B, out var BLimt) != KT_RetCode.OK)
             {
                 return KT_RetCode.AxisLimitNotSet;
             }
             //判断是否为奇异点
             var threshold = 1;
-            if (Math.Abs(bLimits[0]) > threshold * Math.Abs(bLimits[1]) && posAng.B > 0)
+            if (Math.Abs(BLimt[0]) > threshold * Math.Abs(BLimt[1]) && posAng.B > 0)
             {
                 var B = -posAng.B;
                 var C = (posAng.C + 180) % 360;
                 posAng = new Pose6D(posAng.X, posAng.Y, posAng.Z, 0, B, C);
             }
-            else if (Math.Abs(bLimits[0]) < threshold * Math.Abs(bLimits[1]) && posAng.B < 0)
+            else if (Math.Abs(BLimt[0]) < threshold * Math.Abs(BLimt[1]) && posAng.B < 0)
             {
                 var B = -posAng.B;
                 var C = (posAng.C + 180) % 360;
                 posAng = new Pose6D(posAng.X, posAng.Y, posAng.Z, 0, B, C);
             }
             //求出旋转基坐标变换
-            var transform = CopyMatrix(station.TransformMatrix);
+            var Homo = CopyMatrix(homo.TransformMatrix);
             //平移
-            var newHomo = BuildTransform(new Pose6D(0, 0, 0, 0, posAng.B, posAng.C), transform).Inverse();
+            var newHomo = BuildTransform(new Pose6D(0, 0, 0, 0, posAng.B, posAng.C), Homo).Inverse();
             newHomo[0, 3] = posAng.X;
             newHomo[1, 3] = posAng.Y;
             newHomo[2, 3] = posAng.Z;
             //求逆解
             var inverse = newHomo.Inverse();
-            var BC = SolveJointAngles(inverse, transform, posAng.B, posAng.C);
-            var newposAng = SolveLinearAxes(inverse, BC[0], BC[1], transform);
+            var BC = SolveJointAngles(inverse, Homo, posAng.B, posAng.C);
+            var newposAng = SolveLinearAxes(inverse, BC[0], BC[1], Homo);
             while (BC[1] - baseC > 300)//规定越限
             {
                 BC[1] -= 360;
@@ -508,40 +508,40 @@ namespace Garretor.Motion
         {
             Axis5 = new double[axisNum];
             var Axis4 = new Pose6D(posAng, (int)axisNum);
-            if (!stations.TryGetValue(stationID, out var station))
+            if (!stations.TryGetValue(stationID, out var homo))
             {
                 return KT_RetCode.StationIDNotExist;
             }
             Axis4.C %= 360;
-            if (Get_Axis_Limit(stationID, Axis.B, out var bLimits) != KT_RetCode.OK)
+            if (Get_Axis_Limit(stationID, Axis.B, out var BLimt) != KT_RetCode.OK)
             {
                 return KT_RetCode.AxisLimitNotSet;
             }
             //判断是否为奇异点
             var threshold = 1;
-            if (Math.Abs(bLimits[0]) > threshold * Math.Abs(bLimits[1]) && Axis4.B > 0)
+            if (Math.Abs(BLimt[0]) > threshold * Math.Abs(BLimt[1]) && Axis4.B > 0)
             {
                 var B = -Axis4.B;
                 var C = (Axis4.C+180)%360;
                 Axis4 = new Pose6D(Axis4.X, Axis4.Y, Axis4.Z, 0, B, C);
             }
-            else if (Math.Abs(bLimits[0]) < threshold * Math.Abs(bLimits[1]) && Axis4.B < 0)
+            else if (Math.Abs(BLimt[0]) < threshold * Math.Abs(BLimt[1]) && Axis4.B < 0)
             {
                 var B = -Axis4.B;
                 var C = (Axis4.C + 180) % 360;
                 Axis4 = new Pose6D(Axis4.X, Axis4.Y, Axis4.Z, 0, B, C);
             }
             //求出旋转基坐标变换
-            var transform = CopyMatrix(station.TransformMatrix);
+            var Homo = CopyMatrix(homo.TransformMatrix);
             //平移
-            var newHomo = BuildTransform(new Pose6D(0, 0, 0, 0, Axis4.B, Axis4.C), transform).Inverse();
+            var newHomo = BuildTransform(new Pose6D(0, 0, 0, 0, Axis4.B, Axis4.C), Homo).Inverse();
             newHomo[0,3] = Axis4.X;
             newHomo[1, 3] = Axis4.Y;
             newHomo[2, 3] = Axis4.Z;
             //求逆解
             var inverse = newHomo.Inverse();
-            var BC = SolveJointAngles(inverse, transform, Axis4.B, Axis4.C);
-            var posAng5 = SolveLinearAxes(inverse, BC[0], BC[1], transform);
+            var BC = SolveJointAngles(inverse, Homo, Axis4.B, Axis4.C);
+            var posAng5 = SolveLinearAxes(inverse, BC[0], BC[1], Homo);
             while (BC[1] - baseC > 300)//规定越限
             {
                 BC[1] -= 360;
@@ -558,7 +558,7 @@ namespace Garretor.Motion
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static double[] SolveJointAngles(Matrix<double> B0toT0, Matrix<double> B0toN0, double B = 0, double C = 0)
         {
-            var eps = 0.001;
+            var esp = 0.001;
             var B1 = B;
             var C1 = C;
             int N = 300,i =0;
@@ -567,7 +567,7 @@ namespace Garretor.Motion
                 var vector = ComputeNewtonStep(B1, C1, B0toT0, B0toN0);
                 B1 -= vector[0];
                 C1 -= vector[1];
-                if ((Math.Abs(vector[0]) < eps) && (Math.Abs(vector[1]) < eps))
+                if ((Math.Abs(vector[0]) < esp) && (Math.Abs(vector[1]) < esp))
                 {
                     break;
                 }
