@@ -99,12 +99,12 @@ namespace Garretor.Motion
 				{
 					duration = TrajectoryPlanning.ComputeTrapezoidalDuration(request.Segment, result.Length, out profileTimes, out profileValues);
 				}
-				int stepCount = (int)System.Math.Ceiling(duration * 1E+06 / (double)request.CycleTime);
+				int stepCount = (int)System.Math.Ceiling(duration * 1E+06 / request.CycleTime);
 				double distance;
 				double speed = 0.0;
 				for (int step = 0; step <= stepCount; step++)
 				{
-					double time = (double)(request.CycleTime * (uint)step) * 0.000001;
+					double time = request.CycleTime * (uint)step * 0.000001;
 					if (step == stepCount)
 					{
 						time = duration;
@@ -118,7 +118,7 @@ namespace Garretor.Motion
 						TrajectoryPlanning.SampleTrapezoidalProfile(request.Segment, profileTimes, profileValues, time, out distance, out speed);
 					}
 					double fraction = distance / result.Length;
-					if (fraction >= (double)request.StartRatio && fraction < (double)request.EndRatio)
+					if (fraction >= request.StartRatio && fraction < request.EndRatio)
 					{
 						if (request.Profile == MotionKind.Pulse)
 						{
@@ -175,8 +175,8 @@ namespace Garretor.Motion
 						}
 						double[] euler = TrajectoryPlanning.QuaternionToEuler(TrajectoryPlanning.Quaternion.Slerp(TrajectoryPlanning.EulerToQuaternion(startPose.C, startPose.B, startPose.A), TrajectoryPlanning.EulerToQuaternion(endPose.C, endPose.B, endPose.A), ratio));
 						Pose6D pose = new Pose6D(position.X, position.Y, position.Z,
-							euler[2] * 180.0 / 3.1415926535897931, euler[1] * 180.0 / 3.1415926535897931,
-							euler[0] * 180.0 / 3.1415926535897931);
+							euler[2] * 180.0 / Math.PI, euler[1] * 180.0 / Math.PI,
+							euler[0] * 180.0 / Math.PI);
 						Pose6D previousTarget;
 						Pose6D target;
 						if (step == 0 || targets.Count == 0)
@@ -411,7 +411,7 @@ namespace Garretor.Motion
 			{
 				vectorArray = new double[3];
 				RotationAxis = vectorBuilder.DenseOfArray(RotationAxis).Normalize(2.0).ToArray<double>();
-				angle = angle * 3.1415926535897931 / 180.0;
+				angle = angle * Math.PI / 180.0;
 				this.wValue = Math.Cos(angle / 2.0);
 				this.xValue = RotationAxis[0] * Math.Sin(angle / 2.0);
 				this.yValue = RotationAxis[1] * Math.Sin(angle / 2.0);

@@ -190,9 +190,9 @@ namespace Garretor.Motion
 		private static Vector<double> EulerToRotationArray(double A, double B, double C)
 		{
 			Vector<double> vector = vectorBuilder.Dense(9);
-			A *= 0.017453292519943295;
-			B *= 0.017453292519943295;
-			C *= 0.017453292519943295;
+			A *= MathHelper.DegToRad;
+			B *= MathHelper.DegToRad;
+			C *= MathHelper.DegToRad;
 			vector[0] = Math.Cos(C) * Math.Cos(B);
 			vector[1] = Math.Cos(C) * Math.Sin(B) * Math.Sin(A) - Math.Sin(C) * Math.Cos(A);
 			vector[2] = Math.Cos(C) * Math.Sin(B) * Math.Cos(A) + Math.Sin(C) * Math.Sin(A);

@@ -685,7 +685,7 @@ namespace Garretor.Motion
                 double Erro = 0.0;
                 for (int p = 0; p < 3; p++)
                 {
-                    Erro = Erro + Math.Pow(((double)(XYZ[k, p]) - (double)SS[p]), 2);
+                    Erro = Erro + Math.Pow(XYZ[k, p] - SS[p], 2);
                 }
                 Error = Error + Math.Sqrt(Erro);
             }
