@@ -10,12 +10,11 @@ namespace FiveAxisLib.Tests
 {
     public unsafe class BridgeTests
     {
-        // job 11
         [Fact]
         public void PlcBase_MasterAndOpenerShareTheBlock()
         {
-            var master = new PlcBase<long>(ProConEx.ShareMemoryType.windows, "Job11Block", 4, true);
-            var opener = new PlcBase<long>(ProConEx.ShareMemoryType.windows, "Job11Block", 4, false);
+            var master = new PlcBase<long>(ProConEx.ShareMemoryType.windows, "SharedBlock", 4, true);
+            var opener = new PlcBase<long>(ProConEx.ShareMemoryType.windows, "SharedBlock", 4, false);
             master.Bit_Base[3] = 42;
             Assert.Equal(42, opener.Bit_Base[3]);
             opener.Bit_Base[0] = -7;
@@ -23,10 +22,9 @@ namespace FiveAxisLib.Tests
             Assert.Equal(4 * sizeof(long), master.ByteCount);
 
             Assert.Throws<ArgumentException>(() => new PlcBase<long>(ProConEx.ShareMemoryType.windows, "NobodyCreatedThis", 1, false));
-            Assert.Throws<ArgumentException>(() => new PlcBase<long>(ProConEx.ShareMemoryType.windows, "Job11Block", 4, true));
+            Assert.Throws<ArgumentException>(() => new PlcBase<long>(ProConEx.ShareMemoryType.windows, "SharedBlock", 4, true));
         }
 
-        // job 12
         [Fact]
         public void StopGroup_CreatesTheCommandListAndEmptiesTheQueues()
         {
@@ -74,7 +72,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(KT_RetCode.OK, TrajectoryPlanning.Instance.InsertGroupPosition(0, ref point));
         }
 
-        // job 13
         [Fact]
         public void RunComplete_ReadsBackWhatWasSet()
         {
@@ -84,7 +81,6 @@ namespace FiveAxisLib.Tests
             Assert.False(ProConEx.RunComplete);
         }
 
-        // job 14
         [Fact]
         public void ErrProcess_SortsReturnCodes()
         {

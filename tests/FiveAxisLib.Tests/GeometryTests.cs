@@ -16,7 +16,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(expected.Z, actual.Z, 9);
         }
 
-        // job 9
         [Fact]
         public void Slerp_MidpointIsTheHalfRotation()
         {
@@ -48,7 +47,6 @@ namespace FiveAxisLib.Tests
             AssertSame(new Quaternion(0, 0, 0, 0), new Quaternion(1, 0, 0, 0).Log());
         }
 
-        // job 10
         [Fact]
         public void GeometryValues_ProductsAndNorms()
         {

@@ -22,7 +22,6 @@ namespace FiveAxisLib.Tests
             return values;
         }
 
-        // job 1
         [Fact]
         public void SetStructData_RewritesFileAndRegistersStation()
         {
@@ -61,7 +60,6 @@ namespace FiveAxisLib.Tests
             return poses;
         }
 
-        // job 2
         [Fact]
         public void SetStructDataAfterCameraChanged_MovesRotationCentre()
         {
@@ -103,7 +101,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(-1, SetStructDataAfterCameraChanged(id, missing, rows));
         }
 
-        // jobs 3 and 4
         [Fact]
         public void InverseThenForward_GivesBackThePose()
         {
@@ -152,7 +149,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(PoseA.ToArrayXYZ(), back.ToArrayXYZ(), new PrecisionComparer(6));
         }
 
-        // job 5
         [Fact]
         public void AxisLimits_ReadBackWhatWasStored()
         {
@@ -165,7 +161,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(KT_RetCode.AxisLimitNotSet, Get_Axis_Limit(id, Axis.Y, out _));
         }
 
-        // job 6
         [Fact]
         public void Offsets_ShiftTheInverseKinematics()
         {
@@ -184,7 +179,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(KT_RetCode.StationIDNotExist, Tool_PhyAxis_Offset(NextId(), new double[] { 1, 2, 3 }));
         }
 
-        // job 7
         [Fact]
         public void RotaryLocks_FixTheLockedAngles()
         {
@@ -208,7 +202,6 @@ namespace FiveAxisLib.Tests
             Assert.Equal(KT_RetCode.StationIDNotExist, Lock_RotAxis_AC(NextId(), 0, 0));
         }
 
-        // job 8
         [Fact]
         public void AxisZMoves_FollowTheToolAxis()
         {
