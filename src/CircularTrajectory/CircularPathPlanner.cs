@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra;
 using Geometry;
 using static Garretor.Motion.TrajectoryPlanning;

@@ -10,9 +10,11 @@
 using NoLib;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using YKCat2;
 
 namespace FiveAxisLib
 {

@@ -5,7 +5,9 @@
  * change to Epsilon moves every overload that takes no threshold at once.
  */
 using System;
+using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
+using MathNet.Numerics.LinearAlgebra.Double;
 
 namespace Garretor.Motion
 {

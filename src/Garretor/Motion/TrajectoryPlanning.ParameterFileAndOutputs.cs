@@ -4,7 +4,9 @@ using System.Runtime.InteropServices;
 using System.IO;
 using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
+using MathNet.Numerics.LinearAlgebra.Double;
 using System.Runtime.CompilerServices;
+using MathNet.Numerics;
 using ControlModes;
 
 namespace Garretor.Motion

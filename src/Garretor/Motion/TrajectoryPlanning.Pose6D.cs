@@ -1,6 +1,10 @@
+using MathNet.Numerics.LinearAlgebra;
 using MathNet.Numerics.LinearAlgebra.Double;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using Vector = MathNet.Numerics.LinearAlgebra.Vector<double>;
 

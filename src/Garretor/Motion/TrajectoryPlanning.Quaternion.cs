@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using MathNet.Numerics.LinearAlgebra;
 using ControlModes;
 using Geometry;
+using static Garretor.Motion.TrajectoryPlanning;
 
 namespace Garretor.Motion
 {

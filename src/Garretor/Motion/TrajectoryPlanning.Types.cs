@@ -4,8 +4,12 @@ namespace Garretor.Motion
   using System.Collections.Generic;
   using System.ComponentModel;
   using System.Runtime.InteropServices;
+  using System.Runtime.CompilerServices;
   using ControlModes;
+  using System.Diagnostics.CodeAnalysis;
+  using MathNet;
   using MathNet.Numerics.LinearAlgebra;
+  using MathNet.Numerics.LinearAlgebra.Double;
 
   public partial class TrajectoryPlanning
   {
