@@ -109,13 +109,13 @@ namespace Garretor.Motion
 
             var positionLimitValue = new Position();
 
-            var tempAcc = new List<Pose6D>();
+            var axisTargets = new List<Pose6D>();
             var resultPosition = new List<Pose6D>();//输出结果，规划中的位置
-            var resultAcc = new List<Pose6D>();
+            var speeds = new List<Pose6D>();
 
             planningResult.Parameters = new List<double>();
             double preActVel = 0.0;             //用于记录上一周期的理论速度
-            double preU = param.Segment.Acceleration;
+            double acceleration = param.Segment.Acceleration;
             int m = 0, n = 0;
             while (true)
             {
@@ -243,38 +243,38 @@ namespace Garretor.Motion
                         rad[0] = rad[0] / 180 * Math.PI;
                     }
                     var tempE = new Pose6D(positionLimitValue.X, positionLimitValue.Y, positionLimitValue.Z, rad[2] * 180 / Math.PI, rad[1] * 180 / Math.PI, rad[0] * 180 / Math.PI);
-                    var prePosition = j == 0 || tempAcc.Count == 0 ? param.StartAxes : tempAcc.Last();
-                    Pose6D tempJerk;
-                    ResolveStationTarget(param.StationId, prePosition, tempE, out tempJerk, j);
+                    var prePosition = j == 0 || axisTargets.Count == 0 ? param.StartAxes : axisTargets.Last();
+                    Pose6D axisTarget;
+                    ResolveStationTarget(param.StationId, prePosition, tempE, out axisTarget, j);
 
                     actlVels = actlVels <= 0 ? 1.0 : actlVels;
 
-                    if (j >= 1 && tempAcc.Count > 0)
+                    if (j >= 1 && axisTargets.Count > 0)
                     {
                         var ret = PlanTrajectorySegment(new[]
                         {
                           resultPosition.Last(), tempE
                         }, new[]
                         {
-                            prePosition, tempJerk
+                            prePosition, axisTarget
                         },
 
-                            ref preActVel, ref actlVels, preU,
-                                param, ref resultAcc,
-                                ref tempAcc, ref resultPosition, ref resultS, false);
+                            ref preActVel, ref actlVels, acceleration,
+                                param, ref speeds,
+                                ref axisTargets, ref resultPosition, ref resultS, false);
 
                         if (ret != KT_RetCode.OK)
                             return ret;
                     }
                     else
                     {
-                        resultAcc.Add(new Pose6D(param.Segment.StartSpeed,
+                        speeds.Add(new Pose6D(param.Segment.StartSpeed,
                             param.Segment.StartSpeed,
                             param.Segment.StartSpeed,
                             0, param.Segment.StartSpeed,
                             param.Segment.StartSpeed));
                         resultS.Add(new SamplePoint(step, actlVels, timeStamp));
-                        tempAcc.Add(tempJerk);
+                        axisTargets.Add(axisTarget);
                         resultPosition.Add(tempE);
                     }
 
@@ -286,16 +286,16 @@ namespace Garretor.Motion
                     if (actlVels > param.Segment.MaxSpeed)
                     {
                         param.Segment.MaxSpeed = actlVels;
-                        resultAcc.Clear();
+                        speeds.Clear();
                         resultS.Clear();
                         resultPosition.Clear();
-                        tempAcc.Clear();
+                        axisTargets.Clear();
                         planningResult.Parameters.Clear();
                         break;
                     }
 
                 }
-                if (tempAcc.Count() > 0)
+                if (axisTargets.Count() > 0)
                 {
                     break;
                 }
@@ -313,7 +313,7 @@ namespace Garretor.Motion
                 }
 
             }
-            var tempRet = CheckPathLimits(param.StationId, tempAcc);
+            var tempRet = CheckPathLimits(param.StationId, axisTargets);
             if (tempRet != KT_RetCode.OK)
                 return tempRet;
 
@@ -324,10 +324,10 @@ namespace Garretor.Motion
             planningResult.EndTime = resultS.Last().Time;
             planningResult.Length *= param.EndRatio - param.StartRatio;
             planningResult.PathPoints = resultPosition.Select(a => a.ToXYZ()).ToList();
-            planningResult.Points = tempAcc.ToList();
+            planningResult.Points = axisTargets.ToList();
             planningResult.SampleCount = param.Flags;
             //如果需要延时，则在规划结果的末尾继续添加延时周期
-            var finalLocation = tempAcc.Last();
+            var finalLocation = axisTargets.Last();
             if (param.DwellTime > 0)
             {
                 for (int a = 0; a < Math.Ceiling(param.DwellTime / param.CycleTime); a++)
@@ -352,9 +352,9 @@ namespace Garretor.Motion
             var actlPoints = new List<SamplePoint>();
             var wholePositions = new List<Pose6D>();
             var tempPositions = new List<Pose6D>();
-            var tempJerks = new List<Pose6D>();
+            var speeds = new List<Pose6D>();
             double preActVel = 0.0;
-            double preU = param.Segment.Acceleration;
+            double acceleration = param.Segment.Acceleration;
             var qs = new List<Quaternion>();
             KT_RetCode tempRet;
             foreach (var p in param.Waypoints)
@@ -427,8 +427,8 @@ namespace Garretor.Motion
 
                         Pose6D prePosition = j == 0 ? param.StartAxes : tempPositions.Last();
 
-                        Pose6D tempJerk;
-                        ResolveStationTarget(param.StationId, prePosition, tempLocation, out tempJerk, j);
+                        Pose6D axisTarget;
+                        ResolveStationTarget(param.StationId, prePosition, tempLocation, out axisTarget, j);
 
                         actlVels = actlVels <= 0 ? 1.0 : actlVels;
 
@@ -439,25 +439,25 @@ namespace Garretor.Motion
                           wholePositions.Last(), tempLocation
                         }, new[]
                             {
-                            prePosition, tempJerk
+                            prePosition, axisTarget
                         },
 
                              ref preActVel, ref actlVels,
-                            preU, param,
-                            ref tempJerks, ref tempPositions,
+                            acceleration, param,
+                            ref speeds, ref tempPositions,
                             ref wholePositions, ref actlPoints, true);
                             if (tempRet != KT_RetCode.OK)
                                 return tempRet;
                         }
                         else
                         {
-                            tempJerks.Add(new Pose6D(param.Segment.MaxSpeed,
+                            speeds.Add(new Pose6D(param.Segment.MaxSpeed,
                                 param.Segment.MaxSpeed,
                                 param.Segment.MaxSpeed,
                                 0,
                                 param.Segment.MaxSpeed,
                                 param.Segment.MaxSpeed));
-                            tempPositions.Add(tempJerk);
+                            tempPositions.Add(axisTarget);
                             wholePositions.Add(tempLocation);
                             actlPoints.Add(new SamplePoint(step, actlVels, u));
                         }
@@ -467,7 +467,7 @@ namespace Garretor.Motion
                         if (actlVels > param.Segment.MaxSpeed)
                         {
                             param.Segment.MaxSpeed = actlVels;
-                            tempJerks.RemoveRange(segmentStart, tempJerks.Count - segmentStart);
+                            speeds.RemoveRange(segmentStart, speeds.Count - segmentStart);
                             actlPoints.RemoveRange(segmentStart, actlPoints.Count - segmentStart);
                             tempPositions.RemoveRange(segmentStart, tempPositions.Count - segmentStart);
                             wholePositions.RemoveRange(segmentStart, wholePositions.Count - segmentStart);
